@@ -1,0 +1,14 @@
+using System.Threading;
+using System.Threading.Tasks;
+using RenneTo.DownloadManager.Domain.Models;
+
+namespace RenneTo.DownloadManager.Business
+{
+    /// <summary>
+    /// Runs one download task until done or cancelled.
+    /// </summary>
+    public interface ITaskProcessor
+    {
+        Task Start(DownloadTask activeTask, CancellationToken cancellationToken);
+    }
+}

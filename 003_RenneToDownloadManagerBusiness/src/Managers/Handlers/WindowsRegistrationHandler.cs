@@ -1,0 +1,65 @@
+using RenneTo.DownloadManager.Business.Handlers;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+
+namespace RenneTo.DownloadManager.Business.Managers.Handlers
+{
+    public class WindowsRegistrationHandler : IWindowsRegistrationHandler
+    {
+        private readonly ILogger _logger;
+
+        public WindowsRegistrationHandler(ILogger<WindowsRegistrationHandler> logger)
+        {
+            _logger = logger;
+        }
+
+        public Task RegisterApp()
+        {
+            string appPath = GetAppPath();
+            // Reads only this process's environment, so a value set by setx shows up only after
+            // restart.
+            var systemValue = Environment.GetEnvironmentVariable("DownloadManager");
+            _logger.LogDebug("RegisterApp: Existing path: DownloadManager=" + systemValue);
+
+            // Case-insensitive compare avoids re-running setx for paths that differ only in case.
+            if (appPath.ToUpper() != systemValue?.ToUpper())
+            {
+                SetDownloadManagerPath(appPath);
+            }
+
+            return Task.CompletedTask;
+        }
+
+        private void ExecuteCommand(string fileName, string arguments)
+        {
+            Process execCmd = new Process();
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = fileName,
+                Arguments = arguments,
+                Verb = "runas",
+                UseShellExecute = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            };
+            execCmd.StartInfo = startInfo;
+            // Fire and forget: the exit code is never checked, so a declined elevation prompt goes
+            // unnoticed.
+            execCmd.Start();
+        }
+
+        private void SetDownloadManagerPath(string appPath)
+        {
+            string arguments = $"DownloadManager \"{appPath}\" -M";
+            _logger.LogDebug("SetDownloadManagerPath: DownloadManager=" + appPath);
+            ExecuteCommand("setx.exe", arguments);
+        }
+
+        private string GetAppPath()
+        {
+            string appPath = Process.GetCurrentProcess().MainModule?.FileName;
+            return appPath;
+        }
+    }
+}

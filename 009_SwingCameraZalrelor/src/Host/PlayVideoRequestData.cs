@@ -1,0 +1,10 @@
+namespace SwingCameraZalrelor.Host
+{
+    /// <summary>
+    /// Request body carrying a video index.
+    /// </summary>
+    internal class PlayVideoRequestData
+    {
+        public int Index { get; set; }
+    }
+}

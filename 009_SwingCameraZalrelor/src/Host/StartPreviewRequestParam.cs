@@ -1,0 +1,7 @@
+namespace SwingCameraZalrelor.Host
+{
+    class StartPreviewRequestParam
+    {
+        public string Moniker { get; set; }
+    }
+}

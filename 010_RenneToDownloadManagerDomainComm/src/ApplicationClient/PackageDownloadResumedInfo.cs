@@ -1,0 +1,21 @@
+using RenneTo.DownloadManager.Communication.Models.Commands;
+using Newtonsoft.Json;
+
+namespace RenneTo.DownloadManager.Domain.Communication.ApplicationClient
+{
+    public class PackageDownloadResumedInfo : IMetadataKey
+    {
+        /// <summary>
+        /// Excluded from JSON so the payload holds only the identifiers.
+        /// </summary>
+        [JsonIgnore]
+        public string MetadataKey => "PackageDownloadResumedInfo";
+
+        public string PublicPackageId { get; set; }
+
+        /// <summary>
+        /// Matches the id returned in DownloadPackageResult for the resumed task.
+        /// </summary>
+        public System.Guid DownloadTaskId { get; set; }
+    }
+}
