@@ -135,7 +135,7 @@ namespace RenneTo.DownloadManager.Communication.Server
             }
 
             _logger.LogInformation($"TCP Client disconnected: {client.IpPort} ({args.Reason})");
-            ClientDisconnected?.Invoke(client, args.Reason);
+            ClientDisconnected?.Invoke(client, (ClientDisconnectReason)args.Reason);
         }
 
         private void OnMessageReceived(object sender, MessageReceivedEventArgs args)

@@ -7,4 +7,11 @@ namespace RenneTo.DownloadManager.Domain.Entities.Base
     {
         T Id { get; set; }
     }
+
+    /// <summary>
+    /// Untyped marker for every entity, so repositories and configurations can constrain on it.
+    /// </summary>
+    public interface IEntity
+    {
+    }
 }
