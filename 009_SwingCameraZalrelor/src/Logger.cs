@@ -21,7 +21,7 @@ namespace SwingCameraZalrelor
         private static void WriteLog(string msg, LogType type)
         {
             if (_writer == null)
-                _writer = new StreamWriter(_logPath, true);
+                _writer = new StreamWriter(_logPath, true) { AutoFlush = true };
 
             var time = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             var t = string.Empty;

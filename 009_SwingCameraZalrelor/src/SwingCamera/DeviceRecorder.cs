@@ -222,7 +222,6 @@ namespace SwingCameraZalrelor.SwingCamera
                                 Logger.Log($"[{Device.Name}]-- Closing Writer");
                                 _writer.Close();
                                 this._canRestart = true;
-                                this.Device.IsRecording = false;
 
                                 var timeSinceImpact = this._impactTime - this._oldTime;
                                 Logger.Log($"[{Device.Name}]--Stop Recording Process ContactTime: {timeSinceImpact}");
@@ -279,6 +278,7 @@ namespace SwingCameraZalrelor.SwingCamera
                                 Logger.Log(arguments);
                                 proceso.Start();
                                 proceso.WaitForExit();
+                                this.Device.IsRecording = false;
                                 _impactTime = default(DateTime);
                                 _oldTime = default(DateTime);
                                 Logger.Log($"[{Device.Name}]-- Removing Listener");
@@ -291,6 +291,7 @@ namespace SwingCameraZalrelor.SwingCamera
                 catch (Exception ex)
                 {
                     Logger.LogError($"DeviceRecorder[{this.Device.Name}].VideoSourceNewFrame --Error: {ex}");
+                    this.Device.IsRecording = false;
                     Logger.Log($"DeviceRecorder[{this.Device.Name}].VideoSourceNewFrame --Removing Listener");
                     _realDevice.RemoveEventListener(VideoSourceNewFrame);
                 }

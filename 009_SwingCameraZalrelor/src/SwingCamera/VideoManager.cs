@@ -1,4 +1,3 @@
-using Accord.Math;
 using System;
 using System.Drawing;
 using System.Linq;

@@ -36,15 +36,14 @@ namespace SwingCameraZalrelor.SwingCamera
 
         public void AddEventListener(Action<object, NewFrameEventArgs> action)
         {
-            // Each call wraps the action in a new delegate, so removal must pass the same action
-            // to match.
-            VideoSource.NewFrame += new NewFrameEventHandler(action.Invoke);
+            // The handler is made from the action's own target and method, so removal matches it.
+            VideoSource.NewFrame += (NewFrameEventHandler)Delegate.CreateDelegate(typeof(NewFrameEventHandler), action.Target, action.Method);
             _count++;
         }
 
         public void RemoveEventListener(Action<object, NewFrameEventArgs> action)
         {
-            VideoSource.NewFrame -= new NewFrameEventHandler(action.Invoke);
+            VideoSource.NewFrame -= (NewFrameEventHandler)Delegate.CreateDelegate(typeof(NewFrameEventHandler), action.Target, action.Method);
             _count--;
         }
 

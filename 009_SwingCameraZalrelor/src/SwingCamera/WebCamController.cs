@@ -372,8 +372,8 @@ namespace SwingCameraZalrelor.SwingCamera
 			{
 				if (recordId == record.Id)
 				{
-					// Returns IsRecording for a found record; an unknown id returns false.
-					return record.IsRecording();
+					// A found record is finished once it no longer records; an unknown id returns false.
+					return !record.IsRecording();
 				}
 			}
 
