@@ -118,7 +118,8 @@ namespace RenneTo.DownloadManager.Common
                 }
             }
 
-            return baseDirectoryConfig;
+            // Paths written with Windows separators still resolve elsewhere.
+            return baseDirectoryConfig.Replace('\\', Path.DirectorySeparatorChar);
         }
     }
 }

@@ -198,14 +198,14 @@ namespace RenneTo.DownloadManager.Business
             var state = await downloadTaskRepository.GetTaskState(downloadTaskId);
             // Only a task waiting for install may move to Installing; any other state is rejected
             // with an error message instead of an exception.
-            if (state != TaskState.WaitingForInstall)
+            if (state != TaskState.WaitApplicationReadyToInstallPackage)
             {
-                return (false, $"Incorrect Task State: {state} ({TaskState.WaitingForInstall} expected)");
+                return (false, $"Incorrect Task State: {state} ({TaskState.WaitApplicationReadyToInstallPackage} expected)");
             }
 
             var task = await downloadTaskRepository.GetDownloadTask(downloadTaskId);
             await downloadTaskRepository.UpdateTaskRestartAfterInstall(task, restartAfterInstall);
-            await downloadTaskRepository.UpdateTaskState(task, TaskState.Installing);
+            await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage);
 
             // The running install processor holds its own DownloadTask object, so the restart flag
             // is copied onto it to take effect without a reload.
@@ -231,7 +231,7 @@ namespace RenneTo.DownloadManager.Business
             {
                 return;
             }
-            if (_activeInstallTask.DownloadTask.CurrentState != TaskState.Installing)
+            if (_activeInstallTask.DownloadTask.CurrentState != TaskState.InstallPackage)
             {
                 return;
             }

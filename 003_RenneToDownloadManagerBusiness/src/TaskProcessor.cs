@@ -80,7 +80,7 @@ namespace RenneTo.DownloadManager.Business
 
                     // Delete the downloaded file.
                     // This may need to be moved if we need to retry installations in the case where the installer has failed.
-                    if (activeTask.CurrentState != TaskState.Success)
+                    if (activeTask.CurrentState != TaskState.Downloaded)
                     {
                         await DeleteTempData(activeTask);
                     }
@@ -100,7 +100,7 @@ namespace RenneTo.DownloadManager.Business
 
                 var downloadTaskRepository = _serviceProvider.GetRequiredService<IDownloadTaskRepository>();
                 activeTask.CurrentState =
-                    await downloadTaskRepository.UpdateTaskState(activeTask, TaskState.UnknownError);
+                    await downloadTaskRepository.UpdateTaskState(activeTask, TaskState.InternalApplicationError);
 
                 await DeleteTempData(activeTask);
 

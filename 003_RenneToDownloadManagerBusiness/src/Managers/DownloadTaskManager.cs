@@ -5,7 +5,6 @@ using RenneTo.DownloadManager.Domain.Enums;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Repository.EntityFramework;
 using RenneTo.DownloadManager.Repository.EntityFramework.Exceptions;
-using RenneTo.DownloadManager.Repository.EntityFramework.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
@@ -69,7 +68,7 @@ namespace RenneTo.DownloadManager.Business.Managers
             {
                 _logger.LogError(ex, "StartDownloadTask error: DownloadTaskId={DownloadTaskId}", task.DownloadTaskId);
 
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.Error);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.FileNotFoundError);
                 // IApplicationManager is resolved from the provider at call time rather than
                 // injected through the constructor.
                 var applicationManager = _serviceProvider.GetRequiredService<IApplicationManager>();

@@ -45,7 +45,7 @@ namespace RenneTo.DownloadManager.Business.Managers
             // The updated fields are saved before the state change, so the stored row holds the
             // target path by the time it reaches GettingPackage.
             await _downloadTaskRepository.UpdateDownloadTask(task);
-            task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, Domain.Enums.TaskState.GettingPackage);
+            task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, Domain.Enums.TaskState.PackageReference);
             return task;
         }
     }

@@ -1,5 +1,4 @@
 using RenneTo.DownloadManager.Common;
-using RenneTo.DownloadManager.Domain.Constants;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Repository.EntityFramework;
 using RenneTo.DownloadManager.Utils.JsonSerialization;

@@ -2,6 +2,7 @@ using RenneTo.DownloadManager.Business.Managers;
 using RenneTo.DownloadManager.Business.Managers.Applications;
 using RenneTo.DownloadManager.Business.Managers.Handlers;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers;
+using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.FssRepository;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.DebugApp;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.DownloadManager;
@@ -112,7 +113,7 @@ namespace RenneTo.DownloadManager.Business.Registrations
             // Keys are CommandType names, and an incoming command type picks its handler by that
             // string. Renaming an enum member changes the key.
             services.AddByName<IRemoteCommandHandler>()
-               .Add<DownloadPackageCommandHandler>(CommandType.DownloadApp.ToString())
+               .Add<DownloadPackageCommandHandler>(CommandType.DownloadPackage.ToString())
                .Add<RequestGameStatusCommandHandler>(CommandType.RequestGameStatus.ToString())
                .Add<RequestQueueStatusCommandHandler>(CommandType.RequestQueueStatus.ToString())
                .Add<CancelDownloadTaskCommandHandler>(CommandType.CancelDownloadTask.ToString())
@@ -130,7 +131,7 @@ namespace RenneTo.DownloadManager.Business.Registrations
         {
             // Scoped, so it is shared within a scope. The transient source handlers resolved in
             // the same scope get the same helper.
-            services.AddScoped<IPribevioRepositoryHelper, PribevioRepositoryHelper>();
+            services.AddScoped<IPribevioRepositoryHelper, FssRepositoryHelper>();
 
             services.AddTransient<DebugPackageSourceCourseHandler>();
             services.AddTransient<DebugPackageSourceGameUpdateHandler>();

@@ -38,16 +38,15 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
             var applicationId = await _applicationRepository.GetApplicationEntityId(task.PublicAppId);
 
             var maxOrder = await BaseRepository.AsQueryable()
-                .Select(x => x.Order)
-                .DefaultIfEmpty(0)
-                .MaxAsync();
+                .Select(x => (int?)x.Order)
+                .MaxAsync() ?? 0;
 
             var taskEntity = new DownloadTaskEntity
             {
                 ApplicationId = applicationId,
                 PackageType = task.PackageType,
                 PublicPackageId = task.PublicPackageId,
-                CurrentState = Domain.Enums.TaskState.CreatedByUser,
+                CurrentState = Domain.Enums.TaskState.Created,
                 Title = task.Title,
                 Version = task.Version,
                 Order = maxOrder + 1,
@@ -60,8 +59,8 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
                         // The initial history row records the move from NoTask to CreatedByUser.
                         // It is saved by the same SaveChangesAsync as the task, so a new task
                         // never exists without its first history entry.
-                        OldState = Domain.Enums.TaskState.NoTask,
-                        NewState = Domain.Enums.TaskState.CreatedByUser
+                        OldState = Domain.Enums.TaskState.None,
+                        NewState = Domain.Enums.TaskState.Created
                     }
                 }
             };
@@ -231,7 +230,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
                 throw new TaskNotFoundException();
             }
 
-            await UpdateTaskState(bottom, Domain.Enums.TaskState.Cancelled);
+            await UpdateTaskState(bottom, Domain.Enums.TaskState.Canceling);
         }
 
         public async Task<Domain.Enums.TaskState> GetTaskState(Guid downloadTaskId)

@@ -68,15 +68,15 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
         public static IQueryable<DownloadTaskEntity> QueuedTab(this IQueryable<DownloadTaskEntity> query)
         {
             return query
-                .Where(x => x.CurrentState != TaskState.Successful)
+                .Where(x => x.CurrentState != TaskState.Completed)
                 .Where(x =>
                     x.CurrentState == TaskState.Queued ||
-                    x.CurrentState == TaskState.Paused ||
+                    x.CurrentState == TaskState.Created ||
                     x.CurrentState == TaskState.Downloaded ||
-                    x.CurrentState == TaskState.LoadingPackage ||
-                    x.CurrentState == TaskState.InstallingPackage ||
-                    x.CurrentState == TaskState.NotLoadingPackage ||
-                    x.CurrentState == TaskState.DownloadingPackage)
+                    x.CurrentState == TaskState.PackageReference ||
+                    x.CurrentState == TaskState.InstallPackage ||
+                    x.CurrentState == TaskState.WaitApplicationReadyToInstallPackage ||
+                    x.CurrentState == TaskState.Downloading)
                 .OrderBy(x => x.IsPaused)
                 .ThenBy(x => x.Order);
         }
@@ -86,7 +86,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
             // Keeps only states ordered at or after Canceled, so this filter depends on the
             // numeric order of the TaskState values.
             return query
-                .Where(x => x.CurrentState != TaskState.Successful)
+                .Where(x => x.CurrentState != TaskState.Completed)
                 .Where(x => x.CurrentState >= TaskState.Canceled);
         }
 
@@ -94,9 +94,9 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
         {
             return query
                 .Where(x => x.CurrentState == TaskState.Queued ||
-                    x.CurrentState == TaskState.Paused ||
-                    x.CurrentState == TaskState.LoadingPackage ||
-                    x.CurrentState == TaskState.DownloadingPackage)
+                    x.CurrentState == TaskState.Created ||
+                    x.CurrentState == TaskState.PackageReference ||
+                    x.CurrentState == TaskState.Downloading)
                 .OrderBy(x => x.IsPaused)
                 .ThenBy(x => x.Order);
         }
@@ -108,9 +108,9 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
         {
             return query
                 .Where(x => x.CurrentState == TaskState.Downloaded ||
-                    x.CurrentState == TaskState.NotLoadingPackage ||
-                    x.CurrentState == TaskState.InstallingPackage ||
-                    x.CurrentState == TaskState.RefreshingDeviceManager);
+                    x.CurrentState == TaskState.WaitApplicationReadyToInstallPackage ||
+                    x.CurrentState == TaskState.InstallPackage ||
+                    x.CurrentState == TaskState.Canceling);
         }
 
 

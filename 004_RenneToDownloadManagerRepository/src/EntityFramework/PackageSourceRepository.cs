@@ -2,6 +2,7 @@ using RenneTo.DownloadManager.Domain.Communication;
 using RenneTo.DownloadManager.Domain.Entities;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Repository.EntityFramework.Base;
+using RenneTo.DownloadManager.Utils.JsonSerialization;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
@@ -31,6 +32,12 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
         /// Finds the one source of the given package type under an application, matched by the
         /// application's public id, or returns null if there is none.
         /// </summary>
+        public async Task<object> GetPackageSourceParams(string publicPackageSourceId, Type type)
+        {
+            var data = await GetPackageSourceData(publicPackageSourceId);
+            return data == null ? null : JsonSerializerHelper.Deserialize(JsonSerializerHelper.Serialize(data), type);
+        }
+
         public async Task<string> GetPublicPackageSourceId(string publicApplicationId, PackageType packageType)
         {
             // Two sources of the same type under one application make SingleOrDefaultAsync throw.

@@ -45,6 +45,17 @@ namespace RenneTo.DownloadManager.Domain.Enums
         /// <summary>
         /// Catch-all for failures not covered by a specific error value.
         /// </summary>
-        InternalApplicationError
+        InternalApplicationError,
+
+        /// <summary>
+        /// Results of the download manager's own update check and install, reported to the
+        /// application; no task is stored in these states.
+        /// </summary>
+        NeedUpdate,
+        NoNeedToUpdate,
+        NewVersionAvailable,
+        DMInstallerNotExist,
+        DMInstallerNotExistsAfterUnpack,
+        InstallerStartFail
     }
 }

@@ -58,5 +58,8 @@ namespace RenneTo.DownloadManager.Domain.Models
         /// </summary>
         public bool? RestartAfterInstall { get; set; }
 
+        /// <summary> Why the package source could not give the package (not stored)</summary>
+        public string ErrorDetails { get; set; }
+
     }
 }

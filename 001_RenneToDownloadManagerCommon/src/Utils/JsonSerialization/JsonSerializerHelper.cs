@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using System;
 
 namespace RenneTo.DownloadManager.Utils.JsonSerialization
 {
@@ -22,6 +23,11 @@ namespace RenneTo.DownloadManager.Utils.JsonSerialization
         public static T Deserialize<T>(string json)
         {
             return JsonConvert.DeserializeObject<T>(json, Settings);
+        }
+
+        public static object Deserialize(string json, Type type)
+        {
+            return JsonConvert.DeserializeObject(json, type, Settings);
         }
     }
 }

@@ -1,4 +1,3 @@
-using RenneTo.DownloadManager.Business.Handlers;
 using System;
 using System.Diagnostics;
 using System.IO;

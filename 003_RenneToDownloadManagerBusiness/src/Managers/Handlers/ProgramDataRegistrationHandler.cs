@@ -1,4 +1,3 @@
-using RenneTo.DownloadManager.Business.Handlers;
 using RenneTo.DownloadManager.Utils.Helpers;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;

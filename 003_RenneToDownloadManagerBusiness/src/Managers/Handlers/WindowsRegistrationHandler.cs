@@ -1,4 +1,3 @@
-using RenneTo.DownloadManager.Business.Handlers;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics;

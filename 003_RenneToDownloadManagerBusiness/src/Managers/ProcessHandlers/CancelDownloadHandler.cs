@@ -1,8 +1,6 @@
 using RenneTo.DownloadManager.Business.Managers.Applications;
 using RenneTo.DownloadManager.Business.Managers.States;
 using RenneTo.DownloadManager.Domain.Enums;
-using RenneTo.DownloadManager.Domain.Events;
-using RenneTo.DownloadManager.Domain.Helpers;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Repository.EntityFramework;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,7 +17,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 		private readonly ILogger<CancelDownloadHandler> _logger;
 		private readonly IServiceProvider _serviceProvider;
 
-		public static TaskState State => TaskState.StartingCancelDownload;
+		public static TaskState State => TaskState.Canceling;
 
 		public CancelDownloadHandler(
 			ILogger<CancelDownloadHandler> logger,
@@ -46,7 +44,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 			{
 				_logger.LogError(e, $"Error with file removing taskId: {task.DownloadTaskId}"); // Exceptions should be logged here
 			}
-			task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.CanceledDownload);
+			task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.Canceled);
 
 			var applicationManager = _serviceProvider.GetRequiredService<IApplicationManager>();
 			await applicationManager.SendPackageDownloadCanceledNotification(task.PublicAppId, task.PublicPackageId, task.DownloadTaskId);

@@ -2,8 +2,6 @@ using RenneTo.DownloadManager.Business.Download;
 using RenneTo.DownloadManager.Business.Managers.Applications;
 using RenneTo.DownloadManager.Business.Managers.States;
 using RenneTo.DownloadManager.Domain.Enums;
-using RenneTo.DownloadManager.Domain.Events;
-using RenneTo.DownloadManager.Domain.Helpers;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Repository.EntityFramework;
 using Microsoft.Extensions.DependencyInjection;

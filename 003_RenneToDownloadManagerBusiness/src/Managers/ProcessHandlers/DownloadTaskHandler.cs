@@ -13,7 +13,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 		private readonly IServiceProvider _serviceProvider;
 		private readonly IDownloadTaskManager _downloadTaskManager;
 
-		public static TaskState State => TaskState.Download;
+		public static TaskState State => TaskState.PackageReference;
 
 		public DownloadTaskHandler(
 			IServiceProvider serviceProvider,
@@ -25,11 +25,11 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 
 		public async Task<DownloadTask> Handle(DownloadTask task, CancellationToken cancellationToken)
 		{
-			if (task.CurrentState == TaskState.Download)
+			if (task.CurrentState == TaskState.PackageReference)
 			{
 				_ = SendPackageDownloadStartedNotification(task);
 			}
-			else if (task.CurrentState == TaskState.DownloadAfterPauseFail)
+			else if (task.CurrentState == TaskState.Downloading)
 			{
 				_ = SendPackageDownloadResumedNotification(task);
 			}

@@ -18,7 +18,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 {
     public class InstallPackageHandler : ITaskHandler, IInstallPackageHandler
     {
-        public static TaskState State => TaskState.WaitingToInstall;
+        public static TaskState State => TaskState.InstallPackage;
 
         private readonly ILogger _logger;
         private readonly IServiceProvider _serviceProvider;
@@ -46,13 +46,13 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
                     success = await InstallGameUpdate(task, queueStateManager, downloadTaskRepository, applicationManager);
                     break;
 
-                case PackageType.None:
+                case PackageType.DMUpdate:
                     success = true;
                     break;
                 default:
                     success = false;
                     _logger.LogError($"InstallPackageHandler: task.PackageType not supported: {task.PackageType}");
-                    task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode9);
+                    task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_UnknownPackageType_Error);
                     break;
             }
 
@@ -65,7 +65,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
                 return task;
             }
 
-            task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.PackageInstalled);
+            task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.Completed);
             await applicationManager.SendPackageInstalledNotification(task.PublicAppId, task.PublicPackageId, task.DownloadTaskId);
 
             queueStateManager.NotifyDataChanged();
@@ -78,7 +78,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             if (string.IsNullOrWhiteSpace(task.FolderPathToInstallPackage))
             {
                 _logger.LogError("InstallPackageHandler.InstallCourse: FolderPathToInstallPackage: value is empty");
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode10);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_FolderPathToInstallEmpty_Error);
                 return false;
             }
 
@@ -91,7 +91,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             if (!File.Exists(task.TargetPath))
             {
                 _logger.LogError("InstallPackageHandler.InstallCourse: File not exist: TargetPath=" + task.TargetPath);
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode13);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_PackageNotExist_Error);
                 return false;
             }
 
@@ -108,21 +108,21 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             if (string.IsNullOrWhiteSpace(applicationPath) || !File.Exists(applicationPath))
             {
                 _logger.LogError("InstallPackageHandler.InstallGameUpdate: Application Path not exist: " + applicationPath);
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode12);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_ApplicationPathNotExist_Error);
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(task.FolderPathToInstallPackage))
             {
                 _logger.LogError("InstallPackageHandler.InstallGameUpdate: FolderPathToInstallPackage: value is empty");
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode10);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_FolderPathToInstallEmpty_Error);
                 return false;
             }
 
             if (!Directory.Exists(task.FolderPathToInstallPackage))
             {
                 _logger.LogError("InstallPackageHandler.InstallGameUpdate: FolderPathToInstallPackage not exist: " + task.FolderPathToInstallPackage);
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode11);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_FolderPathToInstallNotExist_Error);
                 return false;
             }
 
@@ -130,7 +130,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             if (applicationProcessId < 1)
             {
                 _logger.LogError($"InstallPackageHandler.InstallGameUpdate: Application ProcessId is empty: {applicationProcessId}");
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode14);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_ApplicationProcessIdEmpty_Error);
                 return false;
             }
 
@@ -150,14 +150,14 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             catch (Exception e)
             {
                 _logger.LogError(e, "InstallPackageHandler.InstallGameUpdate: Get Application process error:");
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode15);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_GetApplicationProcess_Error);
                 return false;
             }
 
             if (!File.Exists(task.TargetPath))
             {
                 _logger.LogError("InstallPackageHandler.InstallGameUpdate: File not exist: TargetPath=" + task.TargetPath);
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode13);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_PackageNotExist_Error);
                 return false;
             }
 
@@ -169,7 +169,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             catch (Exception e)
             {
                 _logger.LogError(e, "InstallPackageHandler.InstallGameUpdate: ZipExtractToDirectory error:");
-                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.StatusCode16);
+                task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_ZipExtractToDirectory_Error);
                 return false;
             }
 

@@ -7,7 +7,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 {
     public class PackageReferenceTaskHandler : ITaskHandler, IPackageReferenceTaskHandler
     {
-        public static TaskState State => TaskState.ReceivingPackageReferences;
+        public static TaskState State => TaskState.Queued;
         private readonly IPackageReferenceManager _packageReferenceManager;
 
         public PackageReferenceTaskHandler(IPackageReferenceManager packageReferenceManager)

@@ -10,7 +10,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 {
     public class PutToQueueHandler : ITaskHandler, IPutToQueueHandler
     {
-        public static TaskState State => TaskState.ReadyToDownload;
+        public static TaskState State => TaskState.Created;
 
         private readonly IServiceProvider _serviceProvider;
 
@@ -22,7 +22,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
         public async Task<DownloadTask> Handle(DownloadTask task, CancellationToken cancellationToken)
         {
             var downloadTaskRepository = _serviceProvider.GetRequiredService<IDownloadTaskRepository>();
-            task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.ReceivingPackageReferences);
+            task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.Queued);
 
             return task;
         }

@@ -14,6 +14,11 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
     public class WaitApplicationReadyHandler : ITaskHandler, IWaitApplicationReadyHandler
     {
         public static TaskState State => TaskState.Downloaded;
+        /// <summary>
+        /// A task found already waiting (after a restart of the download manager) asks the
+        /// application again.
+        /// </summary>
+        public static TaskState StateTimeout => TaskState.WaitApplicationReadyToInstallPackage;
 
         private readonly ILogger _logger;
         private readonly IServiceProvider _serviceProvider;
@@ -26,12 +31,12 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 
         public async Task<DownloadTask> Handle(DownloadTask task, CancellationToken cancellationToken)
         {
-            if (task.CurrentState != TaskState.WaitingApplicationReady)
+            if (task.CurrentState != TaskState.WaitApplicationReadyToInstallPackage)
             {
                 using (var scope = _serviceProvider.CreateScope())
                 {
                     var downloadTaskRepository = scope.ServiceProvider.GetRequiredService<IDownloadTaskRepository>();
-                    task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.WaitingApplicationReady);
+                    task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.WaitApplicationReadyToInstallPackage);
 
                     var queueStateManager = scope.ServiceProvider.GetRequiredService<IQueueStateManager>();
                     queueStateManager.NotifyDataChanged();
@@ -41,7 +46,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 
             await SendWaitApplicationReadyToInstallPackage(task);
 
-            while (task.CurrentState != TaskState.WaitingToInstall)
+            while (task.CurrentState != TaskState.InstallPackage)
             {
                 if (cancellationToken.IsCancellationRequested)
                     break;

@@ -4,8 +4,6 @@ using System;
 
 namespace RenneTo.DownloadManager.Business.Managers.States
 {
-    public delegate void DataChangedDelegate();
-    public delegate void ProgressChangedDelegate(Guid downloadTaskId, long totalSize, long downloadedSize);
 
     /// <summary>
     /// Base for the state managers. It raises change events to the UI and resolves scoped services

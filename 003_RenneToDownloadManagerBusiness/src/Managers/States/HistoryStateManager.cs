@@ -1,5 +1,4 @@
 using RenneTo.DownloadManager.Domain.Models;
-using RenneTo.DownloadManager.Repository.EntityFramework.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;

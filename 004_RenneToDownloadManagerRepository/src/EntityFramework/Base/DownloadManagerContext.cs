@@ -31,7 +31,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework.Base
         {
             // Without a connection string the file defaults to a path under the program data
             // folder.
-            var databaseFilePath = _configuration.GetConnectionString("DownloadManagerDatabase") ?? "%programdata%\\RenneTo\\Range\\DownloadManager\\DownloadManagerDB.db";
+            var databaseFilePath = _configuration?.GetConnectionString("DownloadManagerDatabase") ?? "%programdata%\\RenneTo\\Range\\DownloadManager\\DownloadManagerDB.db";
 
             // The path holds a %...% token that must be expanded before any file system call.
             databaseFilePath = FilePaths.ProcessFilePath(databaseFilePath);
@@ -65,6 +65,8 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework.Base
         public void Migrate()
         {
             Database.Migrate();
+            // The queue loop and the TCP thread write at once; in WAL mode a reader never blocks them.
+            Database.ExecuteSqlRaw("PRAGMA journal_mode=WAL;");
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)

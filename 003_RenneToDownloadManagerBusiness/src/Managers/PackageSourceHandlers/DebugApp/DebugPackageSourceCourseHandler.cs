@@ -1,5 +1,3 @@
-using RenneTo.DownloadManager.Business.Communication.Communication.Responses;
-using RenneTo.DownloadManager.Business.Handlers;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Repository.EntityFramework;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,4 @@
-using RenneTo.DownloadManager.Business.Communication.Communication.Responses;
-using RenneTo.DownloadManager.Business.Handlers;
+using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.FssRepository;
 using RenneTo.DownloadManager.Domain.Enums;
 using RenneTo.DownloadManager.Domain.Models;
@@ -20,11 +19,11 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
     public class DMUpdatePackageSourceHandler : IPackageSourceHandler
     {
         private readonly ILogger _logger;
-        private readonly IFssRepositoryHelper _fssRepositoryHelper;
+        private readonly IPribevioRepositoryHelper _fssRepositoryHelper;
 
         public static string PublicPackageSourceId => "DMUpdatePackageSource";
 
-        public DMUpdatePackageSourceHandler(ILogger<DMUpdatePackageSourceHandler> logger, IFssRepositoryHelper fssRepositoryHelper, IDownloadTaskRepository downloadTaskRepository)
+        public DMUpdatePackageSourceHandler(ILogger<DMUpdatePackageSourceHandler> logger, IPribevioRepositoryHelper fssRepositoryHelper, IDownloadTaskRepository downloadTaskRepository)
         {
             _logger = logger;
             _fssRepositoryHelper = fssRepositoryHelper;
@@ -38,7 +37,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             if (string.IsNullOrWhiteSpace(actualVersion))
             {
                 _logger.LogError("Actual Version is empty");
-                task.CurrentState = TaskState.ApplicationPackageNotFound;
+                task.CurrentState = TaskState.PackageSource_VersionNotFound_Error;
 
                 return task;
             }
@@ -50,7 +49,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             {
                 _logger.LogError("PackageSource.InfoUrl is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}");
-                task.CurrentState = TaskState.UpdatePackageSourceForeignIdError;
+                task.CurrentState = TaskState.PackageSource_Configuration_Error;
 
                 return task;
             }
@@ -60,7 +59,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             {
                 _logger.LogError("PackageSource.DownloadUrl is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}");
-                task.CurrentState = TaskState.UpdatePackageSourceForeignIdError;
+                task.CurrentState = TaskState.PackageSource_Configuration_Error;
 
                 return task;
             }
@@ -71,7 +70,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
                 _logger.LogError("PackageInfos is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}");
-                task.CurrentState = TaskState.UpdatePackageSourceForeignIdNoContentError;
+                task.CurrentState = TaskState.PackageSource_EmptyData_Error;
 
                 return task;
             }
@@ -86,7 +85,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             if (actualVersion.ParseToVersion() >= newVersion.ParseToVersion())
             {
                 _logger.LogInformation("No need to update");
-                task.CurrentState = TaskState.ApplicationUpToDate;
+                task.CurrentState = TaskState.Completed;
 
                 return task;
             }
@@ -100,7 +99,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}" + Environment.NewLine +
                     $"PackageInfos={packageInfosResultJson}");
-                task.CurrentState = TaskState.ApplicationPackageNotFound;
+                task.CurrentState = TaskState.PackageSource_VersionNotFound_Error;
 
                 return task;
             }
@@ -112,7 +111,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}" + Environment.NewLine +
                     $"PackageInfo={packageSourceInfoJson}");
-                task.CurrentState = TaskState.ApplicationPackageNotFoundInResponse;
+                task.CurrentState = TaskState.PackageSource_MetadataNotFound_Error;
 
                 return task;
             }

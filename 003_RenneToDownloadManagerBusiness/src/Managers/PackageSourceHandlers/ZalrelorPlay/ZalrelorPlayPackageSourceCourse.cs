@@ -48,31 +48,31 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
                 return task;
             }
 
-            if (string.IsNullOrWhiteSpace(task.PublicId))
+            if (string.IsNullOrWhiteSpace(task.PublicPackageId))
             {
                 const string errorMessage = "ZalrelorPlayPackageSourceCourseHandler: PublicId value is empty";
                 _logger.LogError(errorMessage);
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.SourceURLError);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_EmptyDownloadUrl_Error);
                 task.ErrorDetails = errorMessage;
                 return task;
             }
 
-            var package = (ZalrelorPlayPackageSourceCourseModel)await _packageSourceRepository.GetPackageSourceParams(task.PackageSourceId, typeof(ZalrelorPlayPackageSourceCourseModel));
+            var package = (ZalrelorPlayPackageSourceCourseModel)await _packageSourceRepository.GetPackageSourceParams(task.PublicPackageSourceId, typeof(ZalrelorPlayPackageSourceCourseModel));
             if (package == null)
             {
                 const string errorMessage = "ZalrelorPlayPackageSourceCourseHandler: ZalrelorPlayPackageSourceCourseModel is NULL";
                 _logger.LogError(errorMessage);
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.SourceURLError);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_EmptyDownloadUrl_Error);
                 task.ErrorDetails = errorMessage;
                 return task;
             }
 
-            var apiUrl = string.Format(package.ApiUrl, task.PublicVersionPackageId);
+            var apiUrl = string.Format(package.ApiUrl, task.PublicPackageId);
             var packageData = await DownloadPackageInfo(apiUrl);
             if (string.IsNullOrWhiteSpace(packageData))
             {
                 const string errorMessage = "ZalrelorPlayPackageSourceCourseHandler: DownloadPackageInfo return empty response";
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.SourceURLError);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_EmptyDownloadUrl_Error);
                 task.ErrorDetails = errorMessage;
                 return task;
             }

@@ -1,5 +1,4 @@
-using RenneTo.DownloadManager.Business.Communication.Communication.Responses;
-using RenneTo.DownloadManager.Business.Handlers;
+using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.FssRepository;
 using RenneTo.DownloadManager.Domain.Enums;
 using RenneTo.DownloadManager.Domain.Models;
@@ -19,12 +18,12 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
     public class ZalrelorPlayPackageSourceGameUpdateHandler : IPackageSourceHandler
     {
         private readonly ILogger _logger;
-        private readonly IFssRepositoryHelper _fssRepositoryHelper;
+        private readonly IPribevioRepositoryHelper _fssRepositoryHelper;
         private readonly IDownloadTaskRepository _downloadTaskRepository;
 
         public static string PublicPackageSourceId => "ZalrelorPlayPackageSourceGameUpdate";
 
-        public ZalrelorPlayPackageSourceGameUpdateHandler(ILogger<ZalrelorPlayPackageSourceGameUpdateHandler> logger, IFssRepositoryHelper fssRepositoryHelper, IDownloadTaskRepository downloadTaskRepository)
+        public ZalrelorPlayPackageSourceGameUpdateHandler(ILogger<ZalrelorPlayPackageSourceGameUpdateHandler> logger, IPribevioRepositoryHelper fssRepositoryHelper, IDownloadTaskRepository downloadTaskRepository)
         {
             _logger = logger;
             _fssRepositoryHelper = fssRepositoryHelper;
@@ -44,7 +43,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
             {
                 _logger.LogError("PackageSource.InfoUrl is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}");
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.UpdatePackageSourceForeignIdError);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_Configuration_Error);
                 return task;
             }
 
@@ -53,7 +52,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
             {
                 _logger.LogError("PackageSource.DownloadUrl is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}");
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.UpdatePackageSourceForeignIdError);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_Configuration_Error);
                 return task;
             }
 
@@ -65,7 +64,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
                     $"InfoUrl={packageInfoUrlReplaced}");
                 // An unreachable list and an unparsable one both arrive here as null, and both get
                 // the no-content state.
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.UpdatePackageSourceForeignIdNoContentError);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_EmptyData_Error);
                 return task;
             }
 
@@ -85,7 +84,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}" + Environment.NewLine +
                     $"PackageInfos={packageInfosResultJson}");
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.ApplicationPackageNotFound);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_VersionNotFound_Error);
                 return task;
             }
 
@@ -98,7 +97,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Zalrel
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}" + Environment.NewLine +
                     $"PackageInfo={packageSourceInfoJson}");
-                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.ApplicationPackageNotFoundInResponse);
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_MetadataNotFound_Error);
                 return task;
             }
 

@@ -79,18 +79,18 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             if (string.IsNullOrWhiteSpace(model.ActualVersion))
             {
                 _logger.LogError("Actual Version is empty");
-                model.CurrentState = TaskState.HealthDownloadManagerCheckUpdatesFail;
+                model.CurrentState = TaskState.PackageSource_VersionNotFound_Error;
                 return;
             }
 
             var appName = "DownloadManager";
-            var appType = PackageType.Application;
+            var appType = PackageType.DMUpdate;
 
             model.PublicPackageSourceId = await _pribevioRepositoryHelper.GetPublicPackageSourceId(appName, appType);
             if (string.IsNullOrWhiteSpace(model.PublicPackageSourceId))
             {
                 _logger.LogError($"PublicPackageSourceId is empty:{Environment.NewLine}AppName={appName}{Environment.NewLine}PackageType={appType}");
-                model.CurrentState = TaskState.PublicPackageSourceIdNotFound;
+                model.CurrentState = TaskState.PackageSource_Configuration_Error;
                 return;
             }
 
@@ -99,7 +99,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             if (string.IsNullOrWhiteSpace(packageSource?.InfoUrl))
             {
                 _logger.LogError(@$"PackageSource.InfoUrl is empty:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}");
-                model.CurrentState = TaskState.PublicPackageSourceIdNotFound;
+                model.CurrentState = TaskState.PackageSource_Configuration_Error;
                 return;
             }
 
@@ -108,7 +108,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             if (string.IsNullOrWhiteSpace(model.PublicPackageId))
             {
                 _logger.LogError(@$"PackageSource.InfoUrl.PublicPackageId not found:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}{Environment.NewLine}InfoUrl={infoUrl}");
-                model.CurrentState = TaskState.PublicPackageSourceIdNotFound;
+                model.CurrentState = TaskState.PackageSource_Configuration_Error;
                 return;
             }
 
@@ -116,7 +116,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             if (string.IsNullOrWhiteSpace(downloadUrl))
             {
                 _logger.LogError(@$"PackageSource.DownloadUrl is empty:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}");
-                model.CurrentState = TaskState.PublicPackageSourceIdNotFound;
+                model.CurrentState = TaskState.PackageSource_Configuration_Error;
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             if (packageInfos == null || !packageInfos.Any())
             {
                 _logger.LogError(@$"PackageInfos is empty:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}{Environment.NewLine}InfoUrl={infoUrl}");
-                model.CurrentState = TaskState.HealthDownloadManagerCheckUpdatesIsEmpty;
+                model.CurrentState = TaskState.PackageSource_EmptyData_Error;
                 return;
             }
 
@@ -145,7 +145,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             {
                 var json = JsonSerializerHelper.Serialize(packageInfos);
                 _logger.LogError(@$"PackageInfo.Version={model.ActualVersion} not found:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}{Environment.NewLine}InfoUrl={infoUrl}{Environment.NewLine}PackageInfos={json}");
-                model.CurrentState = TaskState.HealthDownloadManagerCheckUpdatesFail;
+                model.CurrentState = TaskState.PackageSource_VersionNotFound_Error;
                 return;
             }
 
@@ -153,7 +153,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             {
                 var json = JsonSerializerHelper.Serialize(packageInfo);
                 _logger.LogError(@$"PackageInfo.ProductUpdateID is empty:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}{Environment.NewLine}InfoUrl={infoUrl}{Environment.NewLine}PackageInfo={json}");
-                model.CurrentState = TaskState.HealthDownloadManagerCheckUpdatesOutdated;
+                model.CurrentState = TaskState.PackageSource_MetadataNotFound_Error;
                 return;
             }
 
@@ -205,14 +205,14 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
                 var success = await fileDownloadClient.Start();
                 if (!success)
                 {
-                    result.Error = TaskState.FileDownloadFail.ToString();
+                    result.Error = TaskState.FileNotFoundError.ToString();
                     return result;
                 }
             }
             catch (Exception exception)
             {
                 _logger.LogError(exception, "fileDownloadClient.Start error:");
-                result.Error = TaskState.FileDownloadFail.ToString();
+                result.Error = TaskState.FileNotFoundError.ToString();
                 return result;
             }
 

@@ -36,7 +36,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 			var state = await InstallUpdate();
 			switch (state)
 			{
-				case TaskState.Success:
+				case TaskState.Downloaded:
 					result.Success = true;
 					break;
 				default:
@@ -52,11 +52,11 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 		{
 			_logger.LogInformation("Install DMInstallerUpdate...");
 
-			string publicPackageSourceId = await _pribevioRepositoryHelper.GetPublicPackageSourceId("DownloadManager", PackageType.Application);
+			string publicPackageSourceId = await _pribevioRepositoryHelper.GetPublicPackageSourceId("DownloadManager", PackageType.DMInstallerUpdate);
 			if (string.IsNullOrWhiteSpace(publicPackageSourceId))
 			{
-				_logger.LogError("PublicPackageSourceId is empty:" + Environment.NewLine + "AppName=" + "DownloadManager" + Environment.NewLine + "PackageType=" + PackageType.Application);
-				return TaskState.FailedOnPackageSourceCalculation;
+				_logger.LogError("PublicPackageSourceId is empty:" + Environment.NewLine + "AppName=" + "DownloadManager" + Environment.NewLine + "PackageType=" + PackageType.DMInstallerUpdate);
+				return TaskState.PackageSource_Configuration_Error;
 			}
 
 			var packageSource = await _pribevioRepositoryHelper.GetPackageSource(publicPackageSourceId);
@@ -64,28 +64,28 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 			if (string.IsNullOrWhiteSpace(infoUrl))
 			{
 				_logger.LogError("PackageSource.InfoUrl is empty:" + Environment.NewLine + "PublicPackageSourceId=" + publicPackageSourceId);
-				return TaskState.FailedOnPackageSourceCalculation;
+				return TaskState.PackageSource_Configuration_Error;
 			}
 
 			string publicPackageId = _pribevioRepositoryHelper.GetUrlPublicPackageId(infoUrl);
 			if (string.IsNullOrWhiteSpace(publicPackageId))
 			{
 				_logger.LogError("PackageSource.InfoUrl.PublicPackageId not found:" + Environment.NewLine + "PublicPackageSourceId=" + publicPackageSourceId + Environment.NewLine + "InfoUrl=" + infoUrl);
-				return TaskState.FailedOnPackageSourceCalculation;
+				return TaskState.PackageSource_Configuration_Error;
 			}
 
 			string downloadUrl = packageSource?.DownloadUrl;
 			if (string.IsNullOrWhiteSpace(downloadUrl))
 			{
 				_logger.LogError("PackageSource.DownloadUrl is empty:" + Environment.NewLine + "PublicPackageSourceId=" + publicPackageSourceId);
-				return TaskState.FailedOnPackageSourceCalculation;
+				return TaskState.PackageSource_Configuration_Error;
 			}
 
 			var packageInfos = await _pribevioRepositoryHelper.DownloadPackageInfos(infoUrl);
 			if (packageInfos == null || !packageInfos.Any())
 			{
 				_logger.LogError("PackageInfos is empty:" + Environment.NewLine + "PublicPackageSourceId=" + publicPackageSourceId + Environment.NewLine + "InfoUrl=" + infoUrl);
-				return TaskState.RepositoryError;
+				return TaskState.PackageSource_EmptyData_Error;
 			}
 
 			var version = packageInfos.First().Version;
@@ -98,7 +98,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 					"PublicPackageSourceId=" + publicPackageSourceId + Environment.NewLine +
 					"InfoUrl=" + infoUrl + Environment.NewLine +
 					"PackageInfos=" + json);
-				return TaskState.VersionNotFoundInRepository;
+				return TaskState.PackageSource_VersionNotFound_Error;
 			}
 
 			if (string.IsNullOrWhiteSpace(packageInfo.ProductUpdateID))
@@ -108,7 +108,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 					"PublicPackageSourceId=" + publicPackageSourceId + Environment.NewLine +
 					"InfoUrl=" + infoUrl + Environment.NewLine +
 					"PackageInfo=" + json);
-				return TaskState.ProductUpdateIdEmpty;
+				return TaskState.PackageSource_MetadataNotFound_Error;
 			}
 			
 			string sourceUrl = _pribevioRepositoryHelper.SetUrlProductUpdateId(downloadUrl, packageInfo.ProductUpdateID);
@@ -123,13 +123,13 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 				var success = await fileDownloadClient.Start();
 				if (!success)
 				{
-					return TaskState.DownloadError;
+					return TaskState.FileNotFoundError;
 				}
 			}
 			catch (Exception e)
 			{
 				_logger.LogError(e, "fileDownloadClient.Start error:"); // Exceptions should be logged here
-				return TaskState.DownloadError;
+				return TaskState.FileNotFoundError;
 			}
 
 			// Unpack downloaded file into Installer dir
@@ -144,7 +144,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 			catch (Exception e)
 			{
 				_logger.LogError(e, "ZipExtractToDirectory error:"); // Exceptions should be logged here
-				return TaskState.UnpackError;
+				return TaskState.InstallPackage_ZipExtractToDirectory_Error;
 			}
 
 			//Check that DM Installer exists
@@ -158,7 +158,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 			_logger.LogInformation("Delete temp file: TargetPath=" + targetPath);
 			File.Delete(targetPath);
 
-			return TaskState.Success;
+			return TaskState.Downloaded;
 		}
 	}
 }

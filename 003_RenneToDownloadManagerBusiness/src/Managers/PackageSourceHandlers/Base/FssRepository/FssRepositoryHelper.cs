@@ -1,3 +1,4 @@
+using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
 using RenneTo.DownloadManager.Domain.Communication;
 using RenneTo.DownloadManager.Repository.EntityFramework;
 using RenneTo.DownloadManager.Utils.JsonSerialization;
@@ -10,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.FssRepository
 {
-    public partial class FssRepositoryHelper : IFssRepositoryHelper
+    public partial class FssRepositoryHelper : IPribevioRepositoryHelper
     {
         private readonly ILogger _logger;
         private readonly IPackageSourceRepository _packageSourceRepository;

@@ -1,3 +1,4 @@
+using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.FssRepository;
 using RenneTo.DownloadManager.Domain.Communication;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -13,7 +14,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.P
     {
         Task<string> GetPublicPackageSourceId(string publicApplicationId, PackageType packageType);
 
-        Task<PribevioRepositoryPackageSource> GetPackageSource(string publicPackageSourceId);
+        Task<FssRepositoryPackageSource> GetPackageSource(string publicPackageSourceId);
 
         /// <summary>
         /// Returns a new URL string that carries the given package id; the input string is not
@@ -28,14 +29,14 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.P
 
         string SetUrlProductUpdateId(string url, string productUpdateId);
 
-        Task<List<PribevioRepositoryPackageInfo>> DownloadPackageInfos(string infoUrl);
+        Task<List<FssRepositoryPackageInfo>> DownloadPackageInfos(string infoUrl);
 
         /// <summary>
         /// Try-pattern: returns false when no record matches the version, and the out value must
         /// not be used then.
         /// </summary>
-        bool TryGetPackageRecord(List<PribevioRepositoryPackageInfo> packageInfos,
+        bool TryGetPackageRecord(List<FssRepositoryPackageInfo> packageInfos,
                                  string version,
-                                 out PribevioRepositoryPackageInfo packageInfo);
+                                 out FssRepositoryPackageInfo packageInfo);
     }
 }

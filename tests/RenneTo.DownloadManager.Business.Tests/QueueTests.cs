@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using RenneTo.DownloadManager.Business.Managers;
+using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
+using RenneTo.DownloadManager.Business.Managers.ProcessHandlers;
+using RenneTo.DownloadManager.Communication.Extensions;
+using RenneTo.DownloadManager.Communication.Models;
+using RenneTo.DownloadManager.Domain.Communication;
+using RenneTo.DownloadManager.Domain.Communication.ApplicationClient;
+using RenneTo.DownloadManager.Domain.Entities;
+using RenneTo.DownloadManager.Domain.Enums;
+using RenneTo.DownloadManager.Domain.Extensions;
+using RenneTo.DownloadManager.Domain.Models;
+using RenneTo.DownloadManager.Repository.EntityFramework;
+using RenneTo.DownloadManager.Repository.EntityFramework.Base;
+using Xunit;
+
+namespace RenneTo.DownloadManager.Business.Tests
+{
+    /// <summary>
+    /// The download queue as AddBusiness and AddRepository join it. Tests in one class run one at
+    /// a time, which the shared populate.json needs.
+    /// </summary>
+    public class QueueTests
+    {
+        private static Task<DownloadTask> Queue(DownloadManagerHost host, PackageType type, string packageId, string version, string folder) =>
+            host.Get<INewDownloadTaskHandler>().Handle(new NewDownloadTask
+            {
+                PackageType = type, PublicAppId = "Game", PublicPackageId = packageId, Title = packageId, Version = version, FolderPathToInstallPackage = folder
+            });
+
+        [Fact]
+        public async Task Database_IsMigratedAndSeededFromThePopulateFile_Once()
+        {
+            using var host = new DownloadManagerHost();
+            // A second start seeds nothing more.
+            await host.Get<IPopulateDatabaseManager>().PopulateDatabase();
+
+            var applications = host.Get<IContext>().Set<ApplicationEntity>().Include(x => x.PackageSources).ToList();
+            Assert.Equal(new[] { "DownloadManager", "Game" }, applications.Select(x => x.PublicApplicationId).OrderBy(x => x));
+            Assert.Equal(2, applications.Single(x => x.PublicApplicationId == "Game").PackageSources.Count);
+            var source = await host.Get<IPribevioRepositoryHelper>().GetPackageSource("ZalrelorPlayPackageSourceGameUpdate");
+            Assert.Equal(host.BaseUrl + "[[PUBLIC_PACKAGE_ID]].json", source.InfoUrl);
+            Assert.Equal(host.BaseUrl + "[[PRODUCT_UPDATE_ID]].zip", source.DownloadUrl);
+        }
+
+        [Fact]
+        public async Task CourseAndGameUpdate_AreDownloadedAndInstalled()
+        {
+            using var host = new DownloadManagerHost();
+            host.ConnectGame();
+            var dispatcher = host.Get<ITaskDispatcher>();
+            var courses = Path.Combine(host.Folder, "courses");
+            var course = await Queue(host, PackageType.Course, "course-1", "1.0", courses);
+            // Half of the course came down in an earlier run: the rest is fetched from there on.
+            var partial = PackageReferenceExtensions.PrepareTargetPath("Game", "course-1", "1.0", course.DownloadTaskId);
+            File.WriteAllBytes(partial, DownloadManagerHost.Bytes(300_000).Take(150_000).ToArray());
+
+            await host.RunUntil(course.DownloadTaskId, x => x == TaskState.WaitApplicationReadyToInstallPackage);
+            Assert.Equal((true, null), await dispatcher.ApplicationReadyToInstallPackage(course.DownloadTaskId, null));
+            Assert.Equal(TaskState.Completed, await host.RunUntil(course.DownloadTaskId, x => x >= TaskState.Completed));
+            Assert.Equal(DownloadManagerHost.Bytes(300_000), File.ReadAllBytes(Path.Combine(courses, "course-1.crs")));
+            Assert.False(File.Exists(partial));
+
+            var game = Path.Combine(host.Folder, "game");
+            Directory.CreateDirectory(game);
+            // No version asked: the newest in the list.
+            var update = await Queue(host, PackageType.GameUpdate, "game-1", null, game);
+            await host.RunUntil(update.DownloadTaskId, x => x == TaskState.WaitApplicationReadyToInstallPackage);
+            Assert.True((await dispatcher.ApplicationReadyToInstallPackage(update.DownloadTaskId, false)).success);
+            Assert.Equal(TaskState.Completed, await host.RunUntil(update.DownloadTaskId, x => x >= TaskState.Completed));
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(game, "bin", "game.dll")));
+            Assert.Equal("2.0", (await host.Get<IApplicationRepository>().GetApplicationEntity("Game")).Version);
+
+            Assert.Equal(new[]
+            {
+                CommandType.PackageDownloadStarted, CommandType.PackageDownloaded, CommandType.WaitApplicationReadyToInstallPackage, CommandType.PackageInstalled,
+                CommandType.PackageDownloadStarted, CommandType.PackageDownloaded, CommandType.WaitApplicationReadyToInstallPackage, CommandType.PackageInstalled
+            }.Select(x => x.ToString()), host.App.Commands());
+            var history = host.Get<IContext>().Set<DownloadTaskHistoryEntity>().Where(x => x.DownloadTaskId == update.DownloadTaskId)
+                .OrderBy(x => x.ChangedAt).Select(x => x.NewState).ToList();
+            Assert.Equal(new[]
+            {
+                TaskState.Created, TaskState.Queued, TaskState.PackageReference, TaskState.Downloading, TaskState.Downloaded,
+                TaskState.WaitApplicationReadyToInstallPackage, TaskState.InstallPackage, TaskState.Completed
+            }, history);
+            // Installing is allowed only while the task waits for it.
+            Assert.False((await dispatcher.ApplicationReadyToInstallPackage(update.DownloadTaskId, null)).success);
+        }
+
+        [Fact]
+        public async Task Tasks_ArePausedResumedMovedToTopAndCanceled()
+        {
+            using var host = new DownloadManagerHost(bytesPerSecond: 100_000);
+            host.ConnectGame();
+            var dispatcher = host.Get<ITaskDispatcher>();
+            var folder = Path.Combine(host.Folder, "courses");
+            var first = await Queue(host, PackageType.Course, "course-1", "1.0", folder);
+            var second = await Queue(host, PackageType.Course, "course-1", "1.0", folder);
+            var third = await Queue(host, PackageType.Course, "course-1", "1.0", folder);
+
+            await host.RunUntil(first.DownloadTaskId, x => x == TaskState.Downloading);
+            await Task.Delay(1500);
+            await dispatcher.PauseDownloadTask(first.DownloadTaskId);
+            // The paused task steps aside for the next one.
+            await host.RunUntil(second.DownloadTaskId, x => x == TaskState.Downloading);
+            Assert.True((await host.Get<IDownloadTaskRepository>().GetQueueItems()).Single(x => x.DownloadTaskId == first.DownloadTaskId).IsPaused);
+
+            // A waiting task moved to the top takes over.
+            await dispatcher.ChangeTaskPriority(third.DownloadTaskId);
+            await host.RunUntil(third.DownloadTaskId, x => x == TaskState.Downloading);
+            Assert.Equal(third.DownloadTaskId, dispatcher.ActiveDownloadTaskId);
+
+            // The active task canceled: its partial file goes and the app is told.
+            await dispatcher.CancelDownloadTask(third.DownloadTaskId);
+            Assert.Equal(TaskState.Canceled, await host.RunUntil(third.DownloadTaskId, x => x == TaskState.Canceled));
+            Assert.False(File.Exists(PackageReferenceExtensions.PrepareTargetPath("Game", "course-1", "1.0", third.DownloadTaskId)));
+            Assert.Contains(third.DownloadTaskId, (await host.Get<IDownloadTaskRepository>().GetHistoryItems()).Select(x => x.DownloadTaskId));
+
+            // The paused one resumes where it stopped once moved to the top.
+            await dispatcher.ResumeDownloadTask(first.DownloadTaskId);
+            await host.RunUntil(first.DownloadTaskId, x => x == TaskState.WaitApplicationReadyToInstallPackage);
+            await dispatcher.ApplicationReadyToInstallPackage(first.DownloadTaskId, null);
+            await host.RunUntil(first.DownloadTaskId, x => x == TaskState.Completed);
+            Assert.Equal(DownloadManagerHost.Bytes(300_000), File.ReadAllBytes(Path.Combine(folder, "course-1.crs")));
+
+            Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadPaused.ToString() && Is(x, first.DownloadTaskId));
+            Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadResumed.ToString() && Is(x, first.DownloadTaskId));
+            Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadPaused.ToString() && Is(x, second.DownloadTaskId));
+            Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadCanceled.ToString() && Is(x, third.DownloadTaskId));
+        }
+
+        private static bool Is(RenneTo.DownloadManager.Communication.Models.Commands.ICommand notification, Guid taskId) =>
+            notification.Metadata.Values.Any(x => Equals(x.GetType().GetProperty("DownloadTaskId")?.GetValue(x), taskId));
+
+        [Theory]
+        [InlineData("2.0", "no DownloadUrl", "PackageSource_Configuration_Error")]
+        [InlineData("2.0", "empty list", "PackageSource_EmptyData_Error")]
+        [InlineData("9.9", null, "PackageSource_VersionNotFound_Error")]
+        [InlineData("4.0", null, "PackageSource_MetadataNotFound_Error")]
+        [InlineData("3.0", null, "FileNotFoundError")]
+        public async Task PackageSourceAndDownloadFailures_EndTheTaskAndTellTheApp(string version, string source, string error)
+        {
+            using var host = new DownloadManagerHost(source switch
+            {
+                "no DownloadUrl" => url => new { InfoUrl = url + "[[PUBLIC_PACKAGE_ID]].json" },
+                "empty list" => url => new { InfoUrl = url + "empty.json", DownloadUrl = url + "[[PRODUCT_UPDATE_ID]].zip" },
+                _ => null
+            });
+            host.ConnectGame();
+            var game = Path.Combine(host.Folder, "game");
+            Directory.CreateDirectory(game);
+            var task = await Queue(host, PackageType.GameUpdate, "game-1", version, game);
+
+            await host.RunUntil(task.DownloadTaskId, x => x.ToString().EndsWith("Error"));
+            var notified = host.App.WaitFor(CommandType.PackageDownloadError.ToString());
+            Assert.True(notified.TryFromMetadata(out PackageDownloadErrorInfo info));
+            Assert.Equal((error, task.DownloadTaskId), (info.ErrorMessage, info.DownloadTaskId));
+        }
+    }
+}
