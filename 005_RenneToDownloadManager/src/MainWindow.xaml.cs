@@ -81,7 +81,7 @@ namespace RenneTo.DownloadManager
         
         private void OnUnhandledException(object sender, string errorDetails, Exception exception)
         {
-            App.SetApplicationExitCode(ApplicationExitCodes.ApplicationUnhandledException);
+            App.SetApplicationExitCode(ApplicationExitCodes.UnhandledExceptionError);
             Log(sender, errorDetails, exception);
         }
         

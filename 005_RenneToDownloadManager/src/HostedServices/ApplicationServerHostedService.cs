@@ -103,7 +103,7 @@ namespace RenneTo.DownloadManager.HostedServices
             _logger.LogInformation($"OnClientDisconnected: {client.IpPort} ({reason})");
 
             // This lets the application manager forget the client's app mapping, so a reconnect
-            // must send ClientSetPublicAppId again.
+            // must send SetPublicAppId again.
             _applicationManager.ClientDisconnected(client);
         }
         
@@ -125,7 +125,7 @@ namespace RenneTo.DownloadManager.HostedServices
         }
 
         /// <summary>
-        /// Answers a synchronous request; ClientSetPublicAppId is the only command accepted before
+        /// Answers a synchronous request; SetPublicAppId is the only command accepted before
         /// the client is registered.
         /// </summary>
         private IRemoteClientNotification OnSyncRequestReceived(IRemoteClientCommand command)
@@ -135,7 +135,7 @@ namespace RenneTo.DownloadManager.HostedServices
             IRemoteClientNotification result;
 
             // First command to set AppId (other command will be accepted only after this)
-            if (command.Command == CommandType.ClientSetPublicAppId.ToString())
+            if (command.Command == CommandType.SetPublicAppId.ToString())
             {
                 result = SetPublicAppId(command);
             }
@@ -175,31 +175,31 @@ namespace RenneTo.DownloadManager.HostedServices
             if (!command.TryFromMetadata(out SetPublicAppIdInfo info))
             {
                 error = "Can't parse SetPublicAppIdInfo metadata: " + command.ToLogString();
-                connectionResult = ConnectionResult.ProtocolError;
+                connectionResult = ConnectionResult.InvalidMetadataError;
             }
             // Empty PublicAppId
             else if (string.IsNullOrWhiteSpace(info.PublicAppId))
             {
                 error = "SetPublicAppIdInfo.PublicAppId is empty";
-                connectionResult = ConnectionResult.InvalidPublicAppId;
+                connectionResult = ConnectionResult.InvalidApplicationIdError;
             }
             // Invalid PublicAppId
             else if (string.Equals(info.PublicAppId, "DownloadManager", StringComparison.OrdinalIgnoreCase))
             {
                 error = "SetPublicAppIdInfo.PublicAppId can't be 'DownloadManager'";
-                connectionResult = ConnectionResult.InvalidPublicAppId;
+                connectionResult = ConnectionResult.InvalidApplicationIdError;
             }
             // Empty AppVersion
             else if (string.IsNullOrWhiteSpace(info.PublicAppVersion))
             {
                 error = "SetPublicAppIdInfo.PublicAppVersion is empty";
-                connectionResult = ConnectionResult.EmptyAppVersion;
+                connectionResult = ConnectionResult.InvalidApplicationVersionError;
             }
             // Empty AppBuild
             else if (string.IsNullOrWhiteSpace(info.DllVersion))
             {
                 error = "SetPublicAppIdInfo.DllVersion is empty";
-                connectionResult = ConnectionResult.InvalidAppBuild;
+                connectionResult = ConnectionResult.InvalidDllVersionError;
             }
             // Invalid version of AppBuild
             else
@@ -208,7 +208,7 @@ namespace RenneTo.DownloadManager.HostedServices
                 if (adapterBuildVersion == null)
                 {
                     error = "SetPublicAppIdInfo.DllVersion has invalid format: " + info.DllVersion;
-                    connectionResult = ConnectionResult.InvalidAppBuild;
+                    connectionResult = ConnectionResult.InvalidDllVersionError;
                 }
                 else
                 {
@@ -218,7 +218,7 @@ namespace RenneTo.DownloadManager.HostedServices
                     if (adapterBuildVersion > supportedVersion)
                     {
                         error = $"SetPublicAppIdInfo.DllVersion not supported: AppVersion={supportedVersion}";
-                        connectionResult = ConnectionResult.InvalidAppBuild;
+                        connectionResult = ConnectionResult.InvalidDllVersionError;
                     }
                 }
             }
@@ -240,7 +240,7 @@ namespace RenneTo.DownloadManager.HostedServices
             {
                 error = "PublicAppId=" + info.PublicAppId + " Version=" + info.PublicAppVersion + " is not exist in Database";
                 result = command.NotificationError(error)
-                    .AddMetadata(new SetPublicAppIdResult { ConnectionResult = ConnectionResult.InvalidPublicAppId, DMVersion = Constants.ApplicationVersion });
+                    .AddMetadata(new SetPublicAppIdResult { ConnectionResult = ConnectionResult.InvalidApplicationIdError, DMVersion = Constants.ApplicationVersion });
             }
             // Success
             else if (added.Value)
@@ -253,7 +253,7 @@ namespace RenneTo.DownloadManager.HostedServices
             {
                 error = "Can't add PublicAppId=" + info.PublicAppId + ", key already exist";
                 result = command.NotificationError(error)
-                    .AddMetadata(new SetPublicAppIdResult { ConnectionResult = ConnectionResult.InvalidPublicAppId, DMVersion = Constants.ApplicationVersion });
+                    .AddMetadata(new SetPublicAppIdResult { ConnectionResult = ConnectionResult.InvalidApplicationIdError, DMVersion = Constants.ApplicationVersion });
             }
             
             // Return

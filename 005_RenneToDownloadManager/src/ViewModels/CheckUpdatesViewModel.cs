@@ -9,7 +9,7 @@ using RenneTo.DownloadManager.Domain.Communication.ApplicationClient;
 using RenneTo.DownloadManager.ViewModel.Base;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 
 namespace RenneTo.DownloadManager.ViewModels
 {

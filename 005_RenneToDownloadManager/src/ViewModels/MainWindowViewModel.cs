@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -135,7 +135,7 @@ namespace RenneTo.DownloadManager.ViewModels
             Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 await Task.Delay(TimeSpan.FromSeconds(3));
-                App.SetApplicationExitCode(ApplicationExitCodes.PRIBEVIO_FOR_MANUAL_INSTALLER);
+                App.SetApplicationExitCode(ApplicationExitCodes.ClosedAfterInstallerStarted);
                 Application.Current.MainWindow.Close();
             });
         }

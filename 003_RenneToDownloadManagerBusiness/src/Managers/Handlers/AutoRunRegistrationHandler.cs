@@ -7,7 +7,7 @@ using IWshRuntimeLibrary;
 
 namespace RenneTo.DownloadManager.Business.Managers.Handlers
 {
-    public class AutoRunRegistrationHandler : IAutoRunRegistrationHandler
+    public class AutoRunRegistrationHandler : IAutoRunRegistrationHandler, IApplicationService
     {
         public AutoRunRegistrationHandler()
         {
@@ -37,6 +37,14 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
             // appPath is the exe file itself, so the icon path is built beneath the file name.
             shortcut.IconLocation = appPath + @"\IconMain.ico";
             shortcut.Save();
+        }
+
+        /// <summary>
+        /// The shortcut that AutoRunRegistration writes to the Startup folder.
+        /// </summary>
+        public string GetAutoRunLnkName()
+        {
+            return Environment.GetFolderPath(Environment.SpecialFolder.Startup) + $@"\{Path.GetFileNameWithoutExtension(GetAppPath())}.lnk";
         }
 
         public string GetAppPath()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using RenneTo.DownloadManager.Domain.Enums;
 using RenneTo.DownloadManager.Domain.Models;
 using RenneTo.DownloadManager.Utils.Extensions;
@@ -186,12 +186,12 @@ namespace RenneTo.DownloadManager.ViewModels.Queue
         private string GetDescription()
         {
             // The install states take priority over Status in the description text.
-            if (_model.State == TaskState.WaitInstall)
+            if (_model.State == TaskState.WaitApplicationReadyToInstallPackage)
             {
                 return "Wait Application ready to Install Package";
             }
             
-            if (_model.State == TaskState.Installing)
+            if (_model.State == TaskState.InstallPackage)
             {
                 return "Install Package";
             }
