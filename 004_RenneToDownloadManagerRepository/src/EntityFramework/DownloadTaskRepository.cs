@@ -30,8 +30,8 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
 
         /// <summary>
         /// The Order scan covers every stored task, not only queued ones, so a new task always
-        /// lands after all existing ones. DefaultIfEmpty(0) keeps MaxAsync from failing on an empty
-        /// table, so the first task gets Order 1.
+        /// lands after all existing ones. An empty table gives no maximum, taken as 0, so the first
+        /// task gets Order 1.
         /// </summary>
         public async Task<DownloadTask> AddDownloadTask(NewDownloadTask task)
         {
