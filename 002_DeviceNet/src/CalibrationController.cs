@@ -751,7 +751,7 @@ public class CalibrationController : MonoBehaviour
         }
         // The error is posted through UnityMainThreadDispatcher so that the message handlers run
         // on the main thread.
-        UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage(MessageComponent.MessageTypes.ErrorNoDevicesConnected));
+        UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.CouldNotReconnectDevice));
         yield return 1;
     }
 

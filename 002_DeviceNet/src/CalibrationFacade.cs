@@ -11,8 +11,8 @@ using CommonNet.Math;
 using DeviceNet.Data;
 using DeviceNet.Devices;
 using CydeRel;
-using CydeRel.InboardZoneDataModel;
-using CydeRel.OutboardZoneDataModel;
+using static CydeRel.InboardZoneDataModel;
+using static CydeRel.OutboardZoneDataModel;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Events;
@@ -344,12 +344,12 @@ internal class CalibrationFacade : MonoBehaviour
                     if (!isRoomMapped)
                     {
                         CalibrationMediator.TriggerOnHittingAreaCompleted();
-                        CalibrationMediator.OnMessage.Invoke(CalibrationMediator.MessageType.WaitingOnRoomPanel);
+                        CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.HittingAreaIsCompleted);
                     }
                     else
                     {
                         CalibrationMediator.TriggerOnHittingAndRoomAreaCompleted();
-                        CalibrationMediator.OnMessage.Invoke(CalibrationMediator.MessageType.CalibrationComplete);
+                        CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.HittingAndRoomAreaIsCompleted);
                     }
                 }
             }
@@ -369,7 +369,7 @@ internal class CalibrationFacade : MonoBehaviour
                 if (!locator.GetCalibrationController().GetIsLoading && isHittingAreaMapped)
                 {
                     CalibrationMediator.TriggerOnRoomAreaCompleted();
-                    CalibrationMediator.OnMessage.Invoke(CalibrationMediator.MessageType.WaitingOnHittingPanel);
+                    CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.RoomIsCompleted);
                 }
             }
         }
@@ -956,11 +956,23 @@ internal class CalibrationFacade : MonoBehaviour
                 // Each local IPv4 address gets an endpoint with port 0, so the operating system
                 // picks the port. A failure here leaves calibrationSystem null, and the commands
                 // guarded by a null check then do nothing.
-                var portsToUse = Dns.GetHostEntry(Dns.GetHostName()).AddressList.Where(a =>
-                    a.AddressFamily == AddressFamily.InterNetwork).Select(a =>
-                    new IPEndPoint(a, 0)).ToArray();
+                string configPath = Path.Combine(Application.persistentDataPath,
+                    UniversalConstantMembers.ConfigFileName + UniversalConstantMembers.FileFormat);
+                string discoveryAddress = JsonConvert.DeserializeObject<ConfigurationDataModel>(File.ReadAllText(configPath))?.DiscoveryAddress;
+                NetDeviceFinder deviceFinder;
+                if (string.IsNullOrEmpty(discoveryAddress))
+                {
+                    var portsToUse = Dns.GetHostEntry(Dns.GetHostName()).AddressList.Where(a =>
+                        a.AddressFamily == AddressFamily.InterNetwork).Select(a =>
+                        new IPEndPoint(a, 0)).ToArray();
 
-                var deviceFinder = new NetDeviceFinder(portsToUse);
+                    deviceFinder = new NetDeviceFinder(portsToUse);
+                }
+                else
+                {
+                    var address = IPAddress.Parse(discoveryAddress);
+                    deviceFinder = new NetDeviceFinder(address, new IPEndPoint(address, 0));
+                }
 
                 var deviceManager = new DeviceManager(deviceFinder);
 

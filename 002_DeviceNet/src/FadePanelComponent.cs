@@ -37,6 +37,14 @@ public class FadePanelComponent : MonoBehaviour
       StartCoroutine(FadeOut());
   }
 
+  /// <summary>
+  /// The short form: false hides the panel, true shows it, blocking raycasts if asked.
+  /// </summary>
+  public void SetVisibility(bool visible, bool blocksRaycasts = false)
+  {
+    SetVisibility(visible, blocksRaycasts, visible ? 1 : 0);
+  }
+
   public void InstantHide()
   {
     GetCanvas();

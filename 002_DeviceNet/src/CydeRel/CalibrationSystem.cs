@@ -260,7 +260,7 @@ namespace CydeRel
                 catch (Exception ex)
                 {
                     Debug.Log(ex + "An error occurred during device connection.");
-                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                 }
                 finally
                 {
@@ -319,7 +319,7 @@ namespace CydeRel
             catch (Exception ex)
             {
                 LogProcessor.Log("CalibrationSystem", "An error occured during start wand capture command: " + ex.Message, true);
-                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                 releaseEvent = true;
             }
             finally
@@ -366,7 +366,7 @@ namespace CydeRel
 
             if (isConnected == false)
             {
-                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                 locator.GetCalibrationController().HandleReconnectToDevice(this.CurrentDeviceSerial);
                 LogProcessor.Log("CalibrationSystem", $"Failed to set WandSampleFile.DeviceInfo: {device} not connected", false);
                 return;
@@ -415,7 +415,7 @@ namespace CydeRel
 
                 if (isConnected == false)
                 {
-                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                     locator.GetCalibrationController().HandleReconnectToDevice(this.CurrentDeviceSerial);
                 }
                 else
@@ -427,7 +427,7 @@ namespace CydeRel
             catch (Exception ex)
             {
                 Debug.Log("An error occured while sending stop calibration command: " + ex.Message);
-                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
             }
         }
 
@@ -446,7 +446,7 @@ namespace CydeRel
 
                 if (isConnected == false)
                 {
-                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                     locator.GetCalibrationController().HandleReconnectToDevice(this.CurrentDeviceSerial);
                 }
                 else
@@ -517,7 +517,7 @@ namespace CydeRel
                                 bool setProperly = IsLineInAcceptableRange(wandSampleFile.ZeroAzimuthSampleSet, true, SetCenterLineDegreeLimit);
                                 if (setProperly)
                                 {
-                                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ActionSetCenterlineSuccess));
+                                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.SuccessCenterLine));
                                     UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnCenterLineSet());
                                 }
                                 else
@@ -571,7 +571,7 @@ namespace CydeRel
 
                 if (isConnected == false)
                 {
-                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                     locator.GetCalibrationController().HandleReconnectToDevice(this.CurrentDeviceSerial);
                 }
                 else
@@ -636,8 +636,8 @@ namespace CydeRel
                                 bool setProperly = IsLineInAcceptableRange(wandSampleFile.OrthogonalSampleSet, false, SetGroundPlaneDegreeLimit);
                                 if (setProperly)
                                 {
-                                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ActionSetGroundPlaneSuccess));
-                                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.OnGroundPlaneSet());
+                                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.SuccessGroundPlane));
+                                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnGroundPlaneSet());
                                 }
                                 else
                                 {
@@ -694,7 +694,7 @@ namespace CydeRel
             {
                 if (!CheckDeviceConnection(this.selectedDevice))
                 {
-                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                    UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                     locator.GetCalibrationController().HandleReconnectToDevice(this.CurrentDeviceSerial);
 
                     Debug.LogError("  [1/7]: This calibration is invalid since no device is connected.");
@@ -1293,9 +1293,9 @@ namespace CydeRel
             }
             else
             {   
-                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.ErrorCommError));
+                UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                 //Trying to Restart Device:
-                GchVersionData verData = device.Tcp.ResetDevice( 500 ).Result;
+                bool isReset = device.Tcp.ResetDevice( 500 ).Result;
                 deviceManager.Refresh();
                 return false;
             }

@@ -8,5 +8,14 @@ namespace CommonNet.Math
         {
             return d.ToString(doubleFormat);
         }
+
+        /// <summary>
+        /// Sine and cosine of an angle in radians, in one call.
+        /// </summary>
+        public static void SinCos(this double radians, out double sin, out double cos)
+        {
+            sin = System.Math.Sin(radians);
+            cos = System.Math.Cos(radians);
+        }
     }
 }

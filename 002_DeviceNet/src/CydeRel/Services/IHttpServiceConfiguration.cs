@@ -3,8 +3,6 @@ using System.IO;
 
 using Newtonsoft.Json;
 
-using CydeRel.Globals;
-
 namespace CydeRel.Services {
     public interface IHttpServiceConfiguration {
         string ServiceBaseUrl { get; }

@@ -26,6 +26,12 @@ namespace DeviceNet.Data
 		/// </summary>
 		public const ushort GetDeviceInfo = 514;
 		public const ushort GetDeviceInfoResp = 4610;
+		/// <summary>
+		/// No ID for the factory reset stands anywhere in the code or its notes. These are
+		/// placeholders, following the plus 0x1000 rule, until the device's own ID is known.
+		/// </summary>
+		public const ushort FactoryReset = 0x0FFF;
+		public const ushort FactoryResetResponse = 0x1FFF;
 		#endregion
 	}
 }

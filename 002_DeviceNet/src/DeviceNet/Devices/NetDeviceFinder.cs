@@ -10,11 +10,6 @@ using DeviceNet.Data;
 using DeviceNet.Messaging;
 using DeviceNet.Data.Formatters;
 using DeviceNet.Channels.Net;
-using DeviceNet.Messaging.Formatters;
-using DeviceNet.Data.Formatters.Net;
-using DeviceNet.Channels.Net.Messaging.Net.Formatters;
-using DeviceNet.Channels.Net.Data.Formatters;
-using DeviceNet.Channels.Net.Data;
 using DeviceNet.Channels;
 using System.Reactive.Concurrency;
 
@@ -30,9 +25,10 @@ namespace DeviceNet.Devices
     internal class NetDeviceFinder : INetDeviceFinder, IDisposable
     {
         /// <summary>
-        /// Every channel sends discovery to this broadcast endpoint on port 9965.
+        /// Every channel sends discovery to this endpoint on port 9965: the broadcast address
+        /// unless a discovery address is given.
         /// </summary>
-        private static readonly IPEndPoint UdpBroadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, 9965);
+        private readonly IPEndPoint UdpBroadcastEndpoint;
 
         /// <summary>
         /// Kept index-aligned with lastUpdateTimes: entry i was last refreshed at
@@ -68,7 +64,13 @@ namespace DeviceNet.Devices
 
 
         public NetDeviceFinder(params IPEndPoint[] endPoints)
+            : this(IPAddress.Broadcast, endPoints)
         {
+        }
+
+        public NetDeviceFinder(IPAddress discoveryAddress, params IPEndPoint[] endPoints)
+        {
+            UdpBroadcastEndpoint = new IPEndPoint(discoveryAddress, 9965);
             deviceConnectionInfos = new List<DeviceConnectionInfo<NetworkConnectionInfo>>();
             udpChannels = new Dictionary<System.Net.IPEndPoint, DeviceUdpChannel>();
             lastUpdateTimes = new List<DateTime>();
@@ -83,16 +85,9 @@ namespace DeviceNet.Devices
             for (int i = 0; i < endPoints.Length; i++)
             {
                 DeviceUdpChannel udpChannel = new DeviceUdpChannel();
-                //Having these come in at the new thread scheduler seems to make it so that
-                //once a kayak enters its primary state, we can still receive UDP
-                IDisposable subscription = udpChannel.NetworkMessageObservable.SubscribeOn(NewThreadScheduler.Default).Subscribe(
-                    UDPReceiveHandler);
 
-                //Add to our lists
-                udpObservableSubscriptions.Add(subscription);
-
-                // The channel's remote endpoint is the broadcast address, so plain sends go to
-                // every device on the subnet.
+                // The channel's remote endpoint is the discovery endpoint; the broadcast address
+                // reaches every device on the subnet.
                 udpChannel.ConnectionInfo = new NetworkConnectionInfo(endPoints[i], UdpBroadcastEndpoint);
                 // Connect must come before the Client.Client.LocalEndPoint read below, which needs
                 // the underlying client to exist.
@@ -100,6 +95,17 @@ namespace DeviceNet.Devices
 
                 //The underlying udp client is still null if we don't at least try to connect?
                 udpChannels.Add((IPEndPoint)udpChannel.Client.Client.LocalEndPoint, udpChannel);
+
+                // Subscribed only once connected: setting ConnectionInfo cancels the channel's first
+                // token, and a wait begun on that token ended the channel's message stream for good.
+                // Messages that arrive before the subscription are kept by the channel.
+                //Having these come in at the new thread scheduler seems to make it so that
+                //once a kayak enters its primary state, we can still receive UDP
+                IDisposable subscription = udpChannel.NetworkMessageObservable.SubscribeOn(NewThreadScheduler.Default).Subscribe(
+                    UDPReceiveHandler);
+
+                //Add to our lists
+                udpObservableSubscriptions.Add(subscription);
             }
         }
 

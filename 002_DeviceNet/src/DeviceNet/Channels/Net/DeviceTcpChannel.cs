@@ -12,7 +12,6 @@ using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using ChannelsNet.IP;
 using System.IO;
 using ChannelsNet.Net;
 using ChannelsNet;
@@ -226,8 +225,10 @@ namespace DeviceNet.Channels.Net
         public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageId, double timeout_ms = 500)
         {
             // Replay is connected before sending, so a reply that arrives before the await below
-            // is buffered rather than lost. Disposing the connection stops listening.
-            var subject = NetworkMessageObservable.SubscribeOn(NewThreadScheduler.Default).Where(x => x.Message.ID == returnMessageId).Replay();
+            // is buffered rather than lost. Disposing the connection stops listening. Both happen
+            // on this thread: subscribing or leaving later, on another thread, let a quick reply
+            // to the next request reach this finished subscription and be lost.
+            var subject = NetworkMessageObservable.Where(x => x.Message.ID == returnMessageId).Replay();
             using (var scn = subject.Connect())
             {
                 await SendAsync(data).ConfigureAwait(false);
@@ -239,14 +240,14 @@ namespace DeviceNet.Channels.Net
 
         public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = 500d)
         {
-            var msg = await SendReceiveAsync(new Message(MessageId.DeviceInfoRequest, new byte[0]), MessageId.DeviceInfoResponse, timeout_ms).ConfigureAwait(false);
+            var msg = await SendReceiveAsync(new Message(MessageID.GetDeviceInfo, new byte[0]), MessageID.GetDeviceInfoResp, timeout_ms).ConfigureAwait(false);
             var device = messageSerializer.Deserialize<DeviceInfo>(msg.Message);
             return device;
         }
 
         public async Task<bool> ResetDevice(double timeout_ms = 500d)
         {
-            var msg = await SendReceiveAsync(new Message(MessageId.FactoryResetRequest, Array.Empty<byte>()), MessageId.FactoryResetResponse, timeout_ms).ConfigureAwait(false);
+            var msg = await SendReceiveAsync(new Message(MessageID.FactoryReset, Array.Empty<byte>()), MessageID.FactoryResetResponse, timeout_ms).ConfigureAwait(false);
             // The first 4 payload bytes are read as a uint, and only 1 means success. A payload
             // shorter than 4 bytes throws.
             var result = BitConverter.ToUInt32(msg.Message.Payload, 0) == 1;
@@ -256,13 +257,13 @@ namespace DeviceNet.Channels.Net
         public async Task SetAutoShotSavingMode(bool enabled)
         {
             // This sends a single byte (1 for enabled, 0 for disabled) and waits for no reply.
-            await SendAsync(new Message(MessageId.CameraSettingsRequest, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
+            await SendAsync(new Message(MessageID.SetAutoShotSaveMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
         }
 
         public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = 500)
         {
             var sendMessage = messageSerializer.Serialize(pingData);
-            var receiveMessage = await SendReceiveAsync(sendMessage, MessageId.SeenetHelloResponse, timeout_ms);
+            var receiveMessage = await SendReceiveAsync(sendMessage, MessageID.PingResponse, timeout_ms);
             var pingResponseData = messageSerializer.Deserialize<PingResponseData>(receiveMessage.Message);
             return pingResponseData;
         }

@@ -163,9 +163,10 @@ namespace DeviceNet.Channels.Net
                     frame.HeaderBufferOffset += byteCount;
                     frame.NextState();
                 }
-                else // frame.State == MessageFrameState.Payload
+                // Runs straight after a finished header too, so an empty payload completes at once.
+                if (frame.State == FrameMessageState.Payload)
                 {
-                    var byteCount = Math.Min(frame.RemainingPayloadByteCount, bytesRemaining);
+                    var byteCount = Math.Min(frame.RemainingPayloadByteCount, data.Length - dataIndex);
                     Buffer.BlockCopy(data, dataIndex, frame.PayloadBuffer, frame.PayloadBufferOffset, byteCount);
                     dataIndex += byteCount;
                     frame.PayloadBufferOffset += byteCount;

@@ -35,7 +35,7 @@ namespace DeviceNet.Data.Formatters
                 Buffer.BlockCopy(bytes, 0, payload, 40, Math.Min(8, bytes.Length));
             }
             payload[48] = data.GroupNumber;
-            return new Message(MessageId.HostAlive, payload);
+            return new Message(MessageID.HostAlive, payload);
         }
 
         HostAliveMessageData IMessageFormatter<HostAliveMessageData>.Deserialize(Message message)

@@ -21,7 +21,7 @@ namespace DeviceNet.Data.Formatters
             var payload = new byte[DataLength];
             Buffer.BlockCopy(BitConverter.GetBytes(data.TestWord), 0, payload, 0, 4);
 
-            var id = data.IsResponse ? MessageId.PingHostResponse : MessageId.PingHostRequest;
+            var id = data.IsResponse ? MessageID.PingHostResponse : MessageID.PingHost;
             return new Message(id, payload);
         }
 
@@ -31,7 +31,7 @@ namespace DeviceNet.Data.Formatters
             var rawdata = message.Payload;
             // The payload holds only the 4-byte test word; any extra bytes are ignored.
             if (rawdata.Length < DataLength) throw new ArgumentException("The message payload is not long enough!", "payload");
-            data.IsResponse = message.ID == MessageId.PingHostResponse;
+            data.IsResponse = message.ID == MessageID.PingHostResponse;
             data.TestWord = BitConverter.ToUInt32(rawdata, 0);
             return data;
         }

@@ -19,7 +19,7 @@ namespace DeviceNet.Data.Formatters
             var payload = new byte[DataLength];
             Buffer.BlockCopy(BitConverter.GetBytes((uint)data.Result), 0, payload, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(data.TestDataInverse), 0, payload, 4, 4);
-            return new Message(MessageId.SeenetHelloResponse, payload);
+            return new Message(MessageID.PingResponse, payload);
         }
 
         PingResponseData IMessageFormatter<PingResponseData>.Deserialize(Message message)
