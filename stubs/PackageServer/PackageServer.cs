@@ -54,6 +54,9 @@ namespace PackageServer
         {
             var request = context.Request;
             var response = context.Response;
+            // One request a connection: the listener resets idle kept-alive connections, which a
+            // client that pooled them would see as a failed request.
+            response.KeepAlive = false;
             try
             {
                 var path = Path.GetFullPath(Path.Combine(_root, Uri.UnescapeDataString(request.Url.AbsolutePath).TrimStart('/')));
