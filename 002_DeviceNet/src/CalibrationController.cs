@@ -230,7 +230,7 @@ public class CalibrationController : MonoBehaviour
 
     public void HandleReconnectToDevice(string deviceSerial)
     {
-        LogProcessor.Log(nameof(CalibrationController), $"Attempt Device Reconnect = {deviceSerial}");
+        StartCoroutine(AttemptDeviceReconnect(deviceSerial));
     }
 
 

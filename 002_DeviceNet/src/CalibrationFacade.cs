@@ -526,7 +526,9 @@ internal class CalibrationFacade : MonoBehaviour
             // A negative difference is how many more point objects the pool must supply. With 3
             // positions held and 2 sample sets of 4 points each, 3 - 8 = -5, so 5 more are
             // borrowed. A zero or positive value borrows nothing and keeps the extra objects.
-            var amountNeeded = calibrationPositions.Count - (wandSampleSets.Count * WandSamplePoints);
+            // Capture may add sets while this runs over several frames: the sets there now are drawn.
+            int setCount = wandSampleSets.Count;
+            var amountNeeded = calibrationPositions.Count - (setCount * WandSamplePoints);
             if (amountNeeded < 0)
             {
                 List<Transform> poolables = calibrationPointPool.GetTransformOfPoolables(Mathf.Abs(amountNeeded));
@@ -537,7 +539,7 @@ internal class CalibrationFacade : MonoBehaviour
             }
 
             //this is inbound and outbound point positions
-            for (int i = wandSampleSetsAlreadyRendered; i < wandSampleSets.Count; i++)
+            for (int i = wandSampleSetsAlreadyRendered; i < setCount; i++)
             {
                 for (int x = 0; x < wandSampleSets[i].WorldPoints.Count; x++)
                 {
@@ -572,7 +574,7 @@ internal class CalibrationFacade : MonoBehaviour
             }
 
             // The next call resumes after these sets.
-            wandSampleSetsAlreadyRendered = wandSampleSets.Count;
+            wandSampleSetsAlreadyRendered = setCount;
 
             LoadComplete();
         }

@@ -124,7 +124,10 @@ namespace UnityEngine
             while (stack.Count > 0)
             {
                 var top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
+                // As in the engine, an exception ends the coroutine and is logged.
+                bool moved;
+                try { moved = top.MoveNext(); } catch (Exception e) { Debug.LogException(e); stack.Clear(); return; }
+                if (!moved) { stack.Pop(); continue; }
                 switch (top.Current)
                 {
                     case IEnumerator nested: stack.Push(nested); continue;

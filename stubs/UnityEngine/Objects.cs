@@ -27,9 +27,9 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            var copy = Instantiate(original, parent);
-            if (copy is GameObject go) go.transform.SetPositionAndRotation(position, rotation);
-            return copy;
+            // As in the engine, the copy is in place before its scripts wake.
+            if (original is GameObject go) return (T)(Object)go.Clone(parent, position, rotation);
+            return Instantiate(original, parent);
         }
 
         /// <summary>Destroys now, or after t seconds of engine time.</summary>
@@ -90,10 +90,11 @@ namespace UnityEngine
         internal IEnumerable<Component> Tree() =>
             components.Concat(transform.children.SelectMany(t => t.gameObject.Tree()));
 
-        internal GameObject Clone(Transform parent)
+        internal GameObject Clone(Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
             var map = new Dictionary<Object, Object>();
             var copy = CloneTree(parent, map);
+            if (position != null) copy.transform.SetPositionAndRotation(position.Value, rotation.Value);
             // Fields of the copies that point inside the original now point at the matching copies.
             foreach (var c in map.Values.OfType<Component>().ToList())
                 for (var t = c.GetType(); t != typeof(Component); t = t.BaseType)

@@ -43,7 +43,8 @@ namespace DeviceNet.Tests
 
             Assert.Equal(Rig.Serial, file.DeviceInfo.SerialNumber);
             Assert.Equal("1.7.0.0", file.DeviceInfo.FirmwareVersion);
-            Assert.Equal(105u, rig.System.CalibrationDataModel.GetCurrentWandSampleSet.FrameID);
+            // The latest set becomes current on the main thread, at the next frame.
+            Rig.Until(() => rig.System.CalibrationDataModel.GetCurrentWandSampleSet?.FrameID == 105u);
             Assert.Equal(new byte[] { 0, 2 }, file.SampleSets[2].Samples.Select(s => s.CameraID));
         }
 

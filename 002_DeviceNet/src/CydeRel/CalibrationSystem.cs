@@ -1053,9 +1053,8 @@ namespace CydeRel
                     }
                 }
 
-                // The deleted name has the form WandFileName + serial + "_" + number + FileFormat.
-                // This differs from the name written by SaveCalibrationFile, which has no suffix.
-                string fileName = string.Format("{0}{1}_{2}{3}", UniversalConstantMembers.WandFileName,
+                // The deleted name is the one SaveCalibrationFile writes: WandFileName + serial + FileFormat.
+                string fileName = string.Format("{0}{1}{3}", UniversalConstantMembers.WandFileName,
                                                                   serialNumber,
                                                                   highestNumber,
                                                                   UniversalConstantMembers.FileFormat);
@@ -1082,7 +1081,7 @@ namespace CydeRel
             string serialNumber = "";
             if (this.selectedDevice != null) serialNumber = this.selectedDevice.DeviceInfo.SerialNumber;
 
-            // The serial is read but not passed on; the load handler decides which file to open.
+            this.CalibrationDataModel.SetWandSampleFile(LoadPreviousWandSampleFile(serialNumber));
             CalibrationMediator.TriggerOnLoadWandSampleFile();
         }
 
@@ -1142,8 +1141,9 @@ namespace CydeRel
                 }
             }
             
-            this.CalibrationDataModel.SetCurrentWandSampleSet(newSampleSet);
-            UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnNetworkWandSampleMessage());
+            // Made current on the main thread, just before its own messages, so each set is drawn even when
+            // several arrive within one frame.
+            UnityMainThreadDispatcher.Instance().Enqueue(() => { this.CalibrationDataModel.SetCurrentWandSampleSet(newSampleSet); CalibrationMediator.TriggerOnNetworkWandSampleMessage(); });
             // Every parsed set is appended to the file, even sets with no camera pair, so
             // SampleSets.Count can exceed the sum of the pair counters.
             AddCurrentSampleToWandSampleCollection(newSampleSet);

@@ -77,6 +77,10 @@ namespace CydeRel.Services {
                     case  ProdTextValue:
                         ServiceBaseUrl = ProductionServiceMainUrl;
                         break;
+                    // Any other value that is an address is taken as the server itself, such as a local one.
+                    default:
+                        if (Uri.IsWellFormedUriString(val.Trim(), UriKind.Absolute)) ServiceBaseUrl = val.Trim();
+                        break;
                 }
             }
         }
