@@ -1,4 +1,3 @@
-using RenneTo.DownloadManager.Utils.JsonSerialization;
 using System.Threading.Tasks;
 
 namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.FssRepository
@@ -11,8 +10,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.F
         /// </summary>
         public async Task<FssRepositoryPackageSource> GetPackageSource(string publicPackageSourceId)
         {
-            var data = await _packageSourceRepository.GetPackageSourceData(publicPackageSourceId);
-            return data == null ? null : JsonSerializerHelper.Deserialize<FssRepositoryPackageSource>(JsonSerializerHelper.Serialize(data));
+            return (FssRepositoryPackageSource)await _packageSourceRepository.GetPackageSourceParams(publicPackageSourceId, typeof(FssRepositoryPackageSource));
         }
     }
 }
