@@ -100,8 +100,9 @@ namespace RenneTo.DownloadManager.Business
             // We have an active task, but it may be completed.  We need to check before deciding to create a new task
             if (activeTask != null && activeTask.DownloadTask.DownloadTaskId == downloadTask.DownloadTaskId)
             {
-                // The same task still heads the queue; it is restarted only if its previous run
-                // has finished, otherwise the running one is left alone.
+                // The same task still heads the queue; when its previous run has finished, the slot is
+                // left empty for this pass, because this copy may have been read before that run ended.
+                // The next pass restarts it from a fresh read; a running one is left alone.
                 if (activeTask.ProcessTask.IsCompleted)
                 {
                     if (activeTask.ProcessTask.IsFaulted && activeTask.ProcessTask.Exception != null)
@@ -111,6 +112,7 @@ namespace RenneTo.DownloadManager.Business
                     }
 
                     activeTask = null;
+                    return;
                 }
             }
 

@@ -52,9 +52,9 @@ namespace RenneTo.DownloadManager.Business.Tests
 
         /// <summary>
         /// gameUpdate gives the game's GameUpdate source data from the server's URL; bytesPerSecond
-        /// slows the server.
+        /// slows the server; configure changes the services after the program's registrations.
         /// </summary>
-        public DownloadManagerHost(Func<string, object> gameUpdate = null, int bytesPerSecond = 0)
+        public DownloadManagerHost(Func<string, object> gameUpdate = null, int bytesPerSecond = 0, Action<IServiceCollection> configure = null)
         {
             Folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Packages = Path.Combine(Folder, "packages");
@@ -77,6 +77,7 @@ namespace RenneTo.DownloadManager.Business.Tests
             services.AddSingleton<IApplicationServerManager>(App);
             services.AddBusiness();
             services.AddRepository();
+            configure?.Invoke(services);
             Services = services.BuildServiceProvider();
 
             lock (PopulateLock)

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using RenneTo.DownloadManager.Business.Managers;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
 using RenneTo.DownloadManager.Business.Managers.ProcessHandlers;
@@ -89,6 +91,73 @@ namespace RenneTo.DownloadManager.Business.Tests
             }, history);
             // Installing is allowed only while the task waits for it.
             Assert.False((await dispatcher.ApplicationReadyToInstallPackage(update.DownloadTaskId, null)).success);
+        }
+
+        /// <summary>Repository calls pass through; the queue pass's read of the install task waits on Hold.</summary>
+        public class HeldInstallRead : DispatchProxy
+        {
+            public IDownloadTaskRepository Inner;
+            public Func<DownloadTask, Task> Hold;
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                var result = method.Invoke(Inner, args);
+                return method.Name == nameof(IDownloadTaskRepository.GetNextQueueInstallTask) && Hold != null ? Held((Task<DownloadTask>)result) : result;
+            }
+
+            private async Task<DownloadTask> Held(Task<DownloadTask> read)
+            {
+                var task = await read;
+                await Hold(task);
+                return task;
+            }
+        }
+
+        [Fact]
+        public async Task InstallRun_FinishingWhileAQueuePassHoldsItsOldRead_IsNotRunAgain()
+        {
+            Func<DownloadTask, Task> hold = null;
+            using var host = new DownloadManagerHost(configure: services => services.AddTransient(provider =>
+            {
+                var proxy = DispatchProxy.Create<IDownloadTaskRepository, HeldInstallRead>();
+                ((HeldInstallRead)(object)proxy).Inner = ActivatorUtilities.CreateInstance<DownloadTaskRepository>(provider);
+                ((HeldInstallRead)(object)proxy).Hold = task => hold?.Invoke(task) ?? Task.CompletedTask;
+                return proxy;
+            }));
+            host.ConnectGame();
+            var course = await Queue(host, PackageType.Course, "course-1", "1.0", Path.Combine(host.Folder, "courses"));
+            await host.RunUntil(course.DownloadTaskId, x => x == TaskState.WaitApplicationReadyToInstallPackage);
+            await host.Get<ITaskDispatcher>().ApplicationReadyToInstallPackage(course.DownloadTaskId, null);
+
+            // This pass reads the task while it installs, and goes on only once its install run is over.
+            hold = async task =>
+            {
+                hold = null;
+                Assert.Equal(TaskState.InstallPackage, task.CurrentState);
+                host.App.WaitFor(CommandType.PackageInstalled.ToString());
+                await Task.Delay(500);
+            };
+            await host.Get<ITaskDispatcher>().ProcessNextTaskInQueue();
+            await Task.Delay(1000);
+
+            Assert.Equal(TaskState.Completed, await host.Get<IDownloadTaskRepository>().GetTaskState(course.DownloadTaskId));
+            Assert.Equal(CommandType.PackageInstalled.ToString(), host.App.Commands().Last());
+        }
+
+        [Fact]
+        public async Task DMUpdateWithNothingNew_IsStoredFinished_AndTheNextTaskIsDownloaded()
+        {
+            using var host = new DownloadManagerHost();
+            host.ConnectGame();
+            host.WriteList("dm", ("1.0.1.1", "dm-1"));
+            var update = await host.Get<INewDownloadTaskHandler>().Handle(new NewDownloadTask
+            {
+                PackageType = PackageType.DMUpdate, PublicAppId = "DownloadManager", PublicPackageId = "dm", Title = "dm", Version = "1.0.1.1"
+            });
+            var course = await Queue(host, PackageType.Course, "course-1", "1.0", Path.Combine(host.Folder, "courses"));
+
+            Assert.Equal(TaskState.Completed, await host.RunUntil(update.DownloadTaskId, x => x >= TaskState.Completed));
+            await host.RunUntil(course.DownloadTaskId, x => x == TaskState.WaitApplicationReadyToInstallPackage);
         }
 
         [Fact]

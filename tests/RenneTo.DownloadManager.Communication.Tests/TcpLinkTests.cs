@@ -125,6 +125,20 @@ namespace RenneTo.DownloadManager.Communication.Tests
         }
 
         [Fact]
+        public async Task StartContinuous_BeforeTheServer_ConnectsOnceItStarts()
+        {
+            await _server.Stop();
+            var client = new PribevioTcpClient(NullLogger<PribevioTcpClient>.Instance);
+            _settings.ShortRetryConnectTimeInSeconds = 1;
+            client.StartContinuous(_settings);
+            await Task.Delay(1500);
+
+            await _server.Start(_settings);
+            Assert.True(_connected.TryTake(out _, 5000));
+            client.Stop();
+        }
+
+        [Fact]
         public async Task Disconnects_RaiseClientDisconnected_WithTheirReason()
         {
             var leaving = Connect(out var leavingSide);

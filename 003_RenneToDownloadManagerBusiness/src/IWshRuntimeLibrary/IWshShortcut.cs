@@ -4,13 +4,14 @@ namespace IWshRuntimeLibrary
 {
     /// <summary>
     /// COM interface embedded from the WSH type library. The Guid and DispIds must match that
-    /// library, and with ComImport the order of members sets the vtable layout, so do not reorder,
-    /// add or rename members.
+    /// library; it lists only the members the code calls, so it is called through IDispatch by
+    /// those DispIds, not by vtable position.
     /// </summary>
     [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     [System.Reflection.DefaultMemberAttribute("FullName")]
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface IWshShortcut
     {
         /// <summary>

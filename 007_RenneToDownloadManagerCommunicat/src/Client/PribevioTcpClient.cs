@@ -117,7 +117,7 @@ namespace RenneTo.DownloadManager.Communication.Client
                 }
 
                 var success = CreateWatsonTcpClient();
-                if (!success)
+                if (success)
                 {
                     break;
                 }

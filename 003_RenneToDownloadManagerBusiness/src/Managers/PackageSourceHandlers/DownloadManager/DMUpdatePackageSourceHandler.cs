@@ -14,12 +14,14 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
 {
     /// <summary>
     /// Decides whether a self-update is due by comparing the task's current version with the newest
-    /// published one; it sets states on the task but never persists it.
+    /// published one; like its sibling handlers it saves each finishing state, and the reference
+    /// manager saves the task when a new version is found.
     /// </summary>
     public class DMUpdatePackageSourceHandler : IPackageSourceHandler
     {
         private readonly ILogger _logger;
         private readonly IPribevioRepositoryHelper _fssRepositoryHelper;
+        private readonly IDownloadTaskRepository _downloadTaskRepository;
 
         public static string PublicPackageSourceId => "DMUpdatePackageSource";
 
@@ -27,6 +29,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
         {
             _logger = logger;
             _fssRepositoryHelper = fssRepositoryHelper;
+            _downloadTaskRepository = downloadTaskRepository;
         }
 
         public async Task<DownloadTask> Handle(DownloadTask task)
@@ -37,7 +40,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             if (string.IsNullOrWhiteSpace(actualVersion))
             {
                 _logger.LogError("Actual Version is empty");
-                task.CurrentState = TaskState.PackageSource_VersionNotFound_Error;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_VersionNotFound_Error);
 
                 return task;
             }
@@ -49,7 +52,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             {
                 _logger.LogError("PackageSource.InfoUrl is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}");
-                task.CurrentState = TaskState.PackageSource_Configuration_Error;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_Configuration_Error);
 
                 return task;
             }
@@ -59,7 +62,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             {
                 _logger.LogError("PackageSource.DownloadUrl is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}");
-                task.CurrentState = TaskState.PackageSource_Configuration_Error;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_Configuration_Error);
 
                 return task;
             }
@@ -70,7 +73,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
                 _logger.LogError("PackageInfos is empty:" + Environment.NewLine +
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}");
-                task.CurrentState = TaskState.PackageSource_EmptyData_Error;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_EmptyData_Error);
 
                 return task;
             }
@@ -85,7 +88,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             if (actualVersion.ParseToVersion() >= newVersion.ParseToVersion())
             {
                 _logger.LogInformation("No need to update");
-                task.CurrentState = TaskState.Completed;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.Completed);
 
                 return task;
             }
@@ -99,7 +102,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}" + Environment.NewLine +
                     $"PackageInfos={packageInfosResultJson}");
-                task.CurrentState = TaskState.PackageSource_VersionNotFound_Error;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_VersionNotFound_Error);
 
                 return task;
             }
@@ -111,7 +114,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
                     $"PublicPackageSourceId={task.PublicPackageSourceId}" + Environment.NewLine +
                     $"InfoUrl={packageInfoUrlReplaced}" + Environment.NewLine +
                     $"PackageInfo={packageSourceInfoJson}");
-                task.CurrentState = TaskState.PackageSource_MetadataNotFound_Error;
+                task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, TaskState.PackageSource_MetadataNotFound_Error);
 
                 return task;
             }
