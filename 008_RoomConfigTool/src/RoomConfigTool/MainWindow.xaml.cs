@@ -338,8 +338,9 @@ namespace RoomConfigTool
         }
 
         /// <summary>
-        /// While a box fails to parse, the device and unit lists are disabled, because switching
-        /// either one runs double.Parse on every box.
+        /// While any of the six boxes fails to parse, the device and unit lists and Save are
+        /// disabled, because switching either list or saving runs double.Parse on every box; the
+        /// status names the first such box.
         /// </summary>
         private void TextChanged(object sender, TextChangedEventArgs e)
         {
@@ -348,17 +349,19 @@ namespace RoomConfigTool
 
             TextBox textBox = sender as TextBox;
             double value = 0;
+            TextBox invalidBox = Array.Find(new[] { ImageWidth, ImageHeight, DZTextBox, DXTextBox, DYTextBox, AzimuthTextBox },
+                box => !Double.TryParse(box.Text, out value));
 
             Status.Foreground = Brushes.Red;
             Status.Content = ChangesString;
 
-            if (textBox == null || !Double.TryParse(textBox.Text, out value)) 
+            if (textBox == null || invalidBox != null) 
             {
                 DeviceList.IsEnabled = false;
                 UnitList.IsEnabled = false;
 
                 SaveButton.IsEnabled = false;
-                Status.Content = "Invalid value: " + textBox.Name;
+                Status.Content = "Invalid value: " + (invalidBox ?? textBox).Name;
             }
             else
             {
