@@ -612,7 +612,7 @@ public class CalibrationController : MonoBehaviour
                 calibrationFacade.ActivateWand(true);
 
                 // Mapping restarts unless both the room and the hitting area are already mapped.
-                // This keeps earlier zones when the user returns here with Back.
+                // This keeps earlier zones when the user returns here with Back, and next goes on.
                 if (!calibrationFacade.GetIsRoomMapped || !calibrationFacade.GetIsHittingAreaMapped)
                 {
                     calibrationFacade.StartCalibration();
@@ -622,6 +622,7 @@ public class CalibrationController : MonoBehaviour
                     // When coming from a back button after mapping is already complete, there is no need to recalculate the zones, but we
                     // do need to refresh the device info on the console
                     calibrationFacade.SetDeviceInfo();
+                    nextButton.SetVisibility(true, true);
                 }
 
                 calibrationFacade.SetRoomZoneAreaVisibilty(false);
@@ -632,6 +633,9 @@ public class CalibrationController : MonoBehaviour
                 break;
 
             case CalibrationController.CalibrationPanel.MapRoomArea:
+                // With both areas mapped, as on Back from ImpactScreen, next goes on.
+                if (calibrationFacade.GetIsRoomMapped && calibrationFacade.GetIsHittingAreaMapped)
+                    nextButton.SetVisibility(true, true);
                 calibrationFacade.ActivateWand(true);
                 calibrationFacade.SetRoomZoneAreaVisibilty(true);
                 calibrationFacade.SetHittingAreaZoneVisibilty(false);

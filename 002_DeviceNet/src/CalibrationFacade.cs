@@ -334,24 +334,28 @@ internal class CalibrationFacade : MonoBehaviour
             {
                 isHittingAreaMapped = true;
 
-                // While a calibration file is loading, zones are marked complete silently. Only
-                // the flag is set, and no mediator event or message is sent.
+                // While a calibration file is loading, zones are marked complete silently: only
+                // the flag is set, and LoadComplete announces the areas when loading ends.
                 if (!locator.GetCalibrationController().GetIsLoading)
-                {
-                    // The outcome depends on order. If the room was mapped first, completing the
-                    // hitting area finishes calibration. Otherwise the operator is sent on to the
-                    // room panel.
-                    if (!isRoomMapped)
-                    {
-                        CalibrationMediator.TriggerOnHittingAreaCompleted();
-                        CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.HittingAreaIsCompleted);
-                    }
-                    else
-                    {
-                        CalibrationMediator.TriggerOnHittingAndRoomAreaCompleted();
-                        CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.HittingAndRoomAreaIsCompleted);
-                    }
-                }
+                    AnnounceHittingAreaCompleted();
+            }
+        }
+
+        /// <summary>
+        /// The outcome depends on order. If the room was mapped first, completing the hitting area
+        /// finishes calibration. Otherwise the operator is sent on to the room panel.
+        /// </summary>
+        private void AnnounceHittingAreaCompleted()
+        {
+            if (!isRoomMapped)
+            {
+                CalibrationMediator.TriggerOnHittingAreaCompleted();
+                CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.HittingAreaIsCompleted);
+            }
+            else
+            {
+                CalibrationMediator.TriggerOnHittingAndRoomAreaCompleted();
+                CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.HittingAndRoomAreaIsCompleted);
             }
         }
 
@@ -781,6 +785,17 @@ internal class CalibrationFacade : MonoBehaviour
 
         private void GenerateZones()
         {
+            // The zones of an earlier connect or load go back to their pools first.
+            outboardGridZoneTransforms.ForEach(zone => outboardGridPool.AddPoolable(zone.GetComponent<IPoolable>()));
+            leftGridZoneTransforms.ForEach(zone => inboardGridLeftPool.AddPoolable(zone.GetComponent<IPoolable>()));
+            rightGridZoneTransforms.ForEach(zone => inboardGridRightPool.AddPoolable(zone.GetComponent<IPoolable>()));
+            outboardGridZoneCalComponents.Clear();
+            outboardGridZoneMeshRenderer.Clear();
+            leftGridZoneCalComponents.Clear();
+            leftGridZoneMeshRenderer.Clear();
+            rightGridZoneCalComponents.Clear();
+            rightGridZoneMeshRenderer.Clear();
+
             // outboard area
             List<ZoneProcessor.SubZone> outboardSubZones = GetSubZones();
             outboardGridZoneTransforms = outboardGridPool.GetTransformOfPoolables(outboardSubZones.Count);
@@ -1088,6 +1103,10 @@ internal class CalibrationFacade : MonoBehaviour
         private void LoadComplete()
         {
             locator.GetCalibrationController().SetIsLoading(false);
+            // The areas mapped while loading are announced now, as a finished capture announces
+            // them. A room mapped without the hitting area waits, as it does in capture.
+            if (isHittingAreaMapped)
+                AnnounceHittingAreaCompleted();
         }
 
         private void DisplaySelectedDevice()

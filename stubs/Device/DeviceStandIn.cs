@@ -1,5 +1,6 @@
 // Stand-in for a GCHawk / Falcon unit (the device is not rebuilt). It listens on 127.0.0.1 only: UDP 9965 for
 // discovery, and a TCP port it names in its discovery answer for the messages the calibration wizard sends.
+// Devices that take no UDP port of their own are answered for by the one that does (its Others).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -73,20 +74,23 @@ namespace DeviceStandIn
         /// <summary>Every message ID received over TCP, in order.</summary>
         public ConcurrentQueue<ushort> Received { get; } = new ConcurrentQueue<ushort>();
         public int TcpPort => ((IPEndPoint)tcp.LocalEndpoint).Port;
+        /// <summary>Devices without a UDP port of their own whose discovery answers this device sends; disposed with it.</summary>
+        public List<Device> Others { get; } = new List<Device>();
         public event Action<string> Log;
 
         /// <param name="falcon">A Falcon (FF100) rather than a GCHawk (GCH100).</param>
         /// <param name="sampleFile">Wand sample file to replay, or null for none.</param>
-        public Device(bool falcon, string serialNumber, string sampleFile)
+        /// <param name="discovery">Takes UDP port 9965; without it, another device's Others answer for this one.</param>
+        public Device(bool falcon, string serialNumber, string sampleFile, bool discovery = true)
         {
             ProductName = falcon ? "Falcon" : "GCHawk";
             ModelNumber = falcon ? "FF100" : "GCH100";
             SerialNumber = serialNumber;
             samples = sampleFile == null ? new SampleFile() : JsonConvert.DeserializeObject<SampleFile>(File.ReadAllText(sampleFile));
-            udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DiscoveryPort));
+            if (discovery) udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DiscoveryPort));
             tcp = new TcpListener(IPAddress.Loopback, 0);
             tcp.Start();
-            Task.Run(AnswerDiscovery);
+            if (discovery) Task.Run(AnswerDiscovery);
             Task.Run(AcceptConnections);
         }
 
@@ -97,20 +101,23 @@ namespace DeviceStandIn
                 UdpReceiveResult r;
                 try { r = await udp.ReceiveAsync(); } catch { return; }
                 if (r.Buffer.Length < 6 || BitConverter.ToUInt16(r.Buffer, 0) != HostAlive) continue;
-                // Device-alive: product 0-19, serial 20-27, model 28-35, date 36-44, hardware 45-48,
-                // channel type 49 (1, the network), port count 50, ports from 51.
-                var p = new byte[83];
-                Encoding.ASCII.GetBytes(ProductName, 0, Math.Min(20, ProductName.Length), p, 0);
-                Encoding.ASCII.GetBytes(SerialNumber, 0, Math.Min(8, SerialNumber.Length), p, 20);
-                Encoding.ASCII.GetBytes(ModelNumber, 0, ModelNumber.Length, p, 28);
-                Encoding.ASCII.GetBytes("01JAN2026", 0, 9, p, 36);
-                Encoding.ASCII.GetBytes("1.0", 0, 3, p, 45);
-                p[49] = 1;
-                p[50] = 1;
-                BitConverter.GetBytes((ushort)TcpPort).CopyTo(p, 51);
-                var data = Frame(DeviceAlive, p);
-                await udp.SendAsync(data, data.Length, r.RemoteEndPoint);
-                Log?.Invoke($"discovery from {r.RemoteEndPoint}: answered {ProductName} {SerialNumber} on TCP {TcpPort}");
+                foreach (var device in Others.Prepend(this))
+                {
+                    // Device-alive: product 0-19, serial 20-27, model 28-35, date 36-44, hardware 45-48,
+                    // channel type 49 (1, the network), port count 50, ports from 51.
+                    var p = new byte[83];
+                    Encoding.ASCII.GetBytes(device.ProductName, 0, Math.Min(20, device.ProductName.Length), p, 0);
+                    Encoding.ASCII.GetBytes(device.SerialNumber, 0, Math.Min(8, device.SerialNumber.Length), p, 20);
+                    Encoding.ASCII.GetBytes(device.ModelNumber, 0, device.ModelNumber.Length, p, 28);
+                    Encoding.ASCII.GetBytes("01JAN2026", 0, 9, p, 36);
+                    Encoding.ASCII.GetBytes("1.0", 0, 3, p, 45);
+                    p[49] = 1;
+                    p[50] = 1;
+                    BitConverter.GetBytes((ushort)device.TcpPort).CopyTo(p, 51);
+                    var data = Frame(DeviceAlive, p);
+                    await udp.SendAsync(data, data.Length, r.RemoteEndPoint);
+                    Log?.Invoke($"discovery from {r.RemoteEndPoint}: answered {device.ProductName} {device.SerialNumber} on TCP {device.TcpPort}");
+                }
             }
         }
 
@@ -256,8 +263,9 @@ namespace DeviceStandIn
         {
             stop.Cancel();
             capture?.Cancel();
-            udp.Close();
+            udp?.Close();
             tcp.Stop();
+            Others.ForEach(other => other.Dispose());
         }
     }
 }

@@ -171,10 +171,11 @@ namespace DeviceNet.Tests
         {
             using (var run = new WizardRun(samples: "wand-samples.json"))
             {
+                run.Device.Others.Add(new Device(false, "20002", null, discovery: false));
                 run.Type("next");
-                run.Until("[devices] 1 Devices: GCHawk 20001");
+                run.Until("[devices] 2 Devices: GCHawk 20001, GCHawk 20002");
                 run.Type("device 1");
-                run.Until("[devices] 1 Devices: GCHawk 20001 (selected)");
+                run.Until("[devices] 2 Devices: GCHawk 20001 (selected), GCHawk 20002");
                 run.Type("next");
                 run.Until("[panel] MapHittingArea");
                 run.Until("[connected device] GCHawk 20001");
@@ -203,6 +204,25 @@ namespace DeviceNet.Tests
             run.Until("[message] Success! Hitting area and room area is mapped.");
             Assert.Contains(run.Shown, s => s == "[zones] hitting area 40/40 zones complete, room 56/56 zones complete");
             Assert.Contains((ushort)0x0230, run.Device.Received);
+            // Back from the impact screen, both areas mapped: next leads on again.
+            run.Type("previous", "previous");
+            run.Until("[panel] MapHittingArea");
+            run.Type("next", "next");
+            run.Until("[panel] ImpactScreen");
+        }
+
+        [Fact]
+        public void Areas_mapped_while_a_previous_file_loads_lead_to_the_impact_screen()
+        {
+            using var run = new WizardRun();
+            // The file draws one sample set a frame; the capture, sent at once, maps both areas while it loads.
+            run.Device.SampleIntervalMs = 0;
+            GlobalVariablesManager.EnsureCalibrationFolderExists();
+            File.Copy("room-samples.json", Path.Combine(GlobalVariablesManager.GetCalibrationFolderPath(), "WandSamples20001.json"));
+            run.Type("next");
+            run.Until("[devices] 1 Devices");
+            run.Type("device 1", "next");
+            run.Until("[panel] ImpactScreen");
         }
 
         [Fact]
