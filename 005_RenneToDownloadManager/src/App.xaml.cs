@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Threading.Tasks;
 using RenneTo.DownloadManager.Business.Managers;
 using RenneTo.DownloadManager.Business.Managers.Handlers;
 using RenneTo.DownloadManager.Business.Registrations;
@@ -103,17 +104,17 @@ namespace RenneTo.DownloadManager
             builder.SetMinimumLevel(LogLevel.Debug);
         }
 
-        private async void OnExit(object sender, ExitEventArgs e)
+        private void OnExit(object sender, ExitEventArgs e)
         {
             // Whatever code was recorded through SetApplicationExitCode during the run becomes the
             // process exit code.
             e.ApplicationExitCode = ApplicationExitCode;
             _logger.Info("Application Shutting Down...");
             // The host is disposed after StopAsync returns; hosted services get five seconds to
-            // stop.
+            // stop. The exit waits for it off the UI thread, so the process does not end first.
             using (_host)
             {
-                await _host.StopAsync(TimeSpan.FromSeconds(5));
+                Task.Run(() => _host.StopAsync(TimeSpan.FromSeconds(5))).GetAwaiter().GetResult();
             }
 
             _logger.Info("Application Shutted Down");

@@ -139,6 +139,28 @@ namespace RenneTo.DownloadManager.Communication.Tests
         }
 
         [Fact]
+        public async Task StartOnce_AfterAFailedConnect_CanStartAgain()
+        {
+            await _server.Stop();
+            var client = new PribevioTcpClient(NullLogger<PribevioTcpClient>.Instance);
+            Assert.False(client.StartOnce(_settings));
+
+            await _server.Start(_settings);
+            Assert.True(client.StartOnce(_settings));
+            Assert.True(_connected.TryTake(out _, 5000));
+        }
+
+        [Fact]
+        public void SendAndWait_ToAClientWithNoHandler_IsAnsweredEmpty()
+        {
+            Connect(out var serverSide);
+
+            var ask = _server.SendAndWait(serverSide.CreateCommand(CommandType.WaitApplicationReadyToInstallPackage));
+
+            Assert.False(ask.TryFromMetadata("Echo", out string _));
+        }
+
+        [Fact]
         public async Task Disconnects_RaiseClientDisconnected_WithTheirReason()
         {
             var leaving = Connect(out var leavingSide);

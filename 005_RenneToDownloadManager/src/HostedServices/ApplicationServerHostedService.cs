@@ -47,13 +47,13 @@ namespace RenneTo.DownloadManager.HostedServices
         {
             _logger.LogInformation($"StartAsync - Worker running at: {DateTime.Now}");
             
-            // The server is started before the handlers are attached, so events raised during
-            // start-up reach no handler.
-            await _pribevioTcpServer.Start(_settingsTcp);
+            // The handlers are attached before the server starts, so a client that connects at
+            // once is registered and answered.
             _pribevioTcpServer.ClientConnected += OnClientConnected;
             _pribevioTcpServer.ClientDisconnected += OnClientDisconnected;
             _pribevioTcpServer.MessageReceived += OnMessageReceived;
             _pribevioTcpServer.SyncRequestReceived += OnSyncRequestReceived;
+            await _pribevioTcpServer.Start(_settingsTcp);
             
             // The base call starts ExecuteAsync, so the queue loop only begins once the server is
             // listening.
@@ -73,9 +73,8 @@ namespace RenneTo.DownloadManager.HostedServices
             
             await _pribevioTcpServer.Stop();
             
-            // This call is not awaited, so the queue loop may still be finishing when this method
-            // returns.
-            base.StopAsync(cancellationToken);
+            // Awaited, so the queue loop has ended when this method returns.
+            await base.StopAsync(cancellationToken);
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -269,7 +269,7 @@ namespace RenneTo.DownloadManager.ViewModels
             }
 
             var command = new RemoteCommand(CommandType.DMCheckUpdates.ToString());
-            command.AddMetadata(new DMCheckUpdatesInfo { ActualVersion = "v1.0.1.1-gbc02987", ForceInstall = false });
+            command.AddMetadata(new DMCheckUpdatesInfo { ActualVersion = Constants.ApplicationVersion, ForceInstall = false });
             var commandProcessor = _serviceProvider.GetRequiredService<IRemoteCommandProcessor>();
 
             var notification = await commandProcessor.ProcessCommand(command);

@@ -48,7 +48,9 @@ namespace RenneTo.DownloadManager.Communication.Client
             var prepareResult = PrepareNewSession(settingsTcpClient);
             if (prepareResult)
             {
-                return CreateWatsonTcpClient();
+                // A failed connect ends the session, so a later start may try again.
+                IsStarted = CreateWatsonTcpClient();
+                return IsStarted;
             }
 
             return prepareResult;
@@ -258,9 +260,8 @@ namespace RenneTo.DownloadManager.Communication.Client
             _logger.LogInformation("OnSyncRequestReceived: Command=" + command.Command);
 
             var response = SyncRequestReceived?.Invoke(command);
-            // The response must not be null: the result of the handler is dereferenced directly,
-            // including when no handler is attached.
-            return new SyncResponse(args, response.Metadata, response.Data);
+            // With no handler attached the reply carries no metadata and no data.
+            return new SyncResponse(args, response?.Metadata, response?.Data);
         }
 
         public async Task<bool> Send(IRemoteNotification notification)

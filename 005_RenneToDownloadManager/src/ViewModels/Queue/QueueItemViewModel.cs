@@ -242,7 +242,7 @@ namespace RenneTo.DownloadManager.ViewModels.Queue
             var angleDegrees = 360 * (fraction / 100.0);
             var x = r * Math.Sin(angleDegrees * (Math.PI / 180));
             var y = -r * Math.Cos(angleDegrees * (Math.PI / 180));
-            var text = $"M0,0 L0,-{r} A{r},{r} 0 0 1 {x},{y} z";
+            var text = FormattableString.Invariant($"M0,0 L0,-{r} A{r},{r} 0 0 1 {x},{y} z");
             return text;
         }
 
@@ -258,7 +258,7 @@ namespace RenneTo.DownloadManager.ViewModels.Queue
             var angleDegrees = 360 * (fraction / 100.0);
             var x = -r * Math.Sin(angleDegrees * (Math.PI / 180));
             var y = r * Math.Cos(angleDegrees * (Math.PI / 180));
-            var text = $"M0,0 L0,{r} A{r},{r} 0 0 1 {x},{y} z";
+            var text = FormattableString.Invariant($"M0,0 L0,{r} A{r},{r} 0 0 1 {x},{y} z");
             return text;
         }
 

@@ -6,8 +6,7 @@ namespace RenneTo.DownloadManager.Communication.Models.ConnectedClients
     public sealed class ConnectedClientComparer : IEqualityComparer<IConnectedClient>
     {
         /// <summary>
-        /// Comparison ignores case, but GetHashCode uses the case-sensitive hash, so this comparer
-        /// suits only IpPort values that differ by digits and separators alone.
+        /// Comparison and hash both ignore case.
         /// </summary>
         public bool Equals(IConnectedClient x, IConnectedClient y) => string.Equals(x.IpPort, y.IpPort, StringComparison.InvariantCultureIgnoreCase);
 
@@ -15,7 +14,7 @@ namespace RenneTo.DownloadManager.Communication.Models.ConnectedClients
         {
             if (obj == null) throw new ArgumentNullException(nameof(obj));
             // Throws when IpPort is null, in addition to the null check on obj.
-            return obj.IpPort.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(obj.IpPort);
         }
     }
 
