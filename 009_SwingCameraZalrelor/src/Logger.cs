@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 
 namespace SwingCameraZalrelor
@@ -18,6 +19,7 @@ namespace SwingCameraZalrelor
 
         private static StreamWriter _writer;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void WriteLog(string msg, LogType type)
         {
             if (_writer == null)
@@ -74,11 +76,12 @@ namespace SwingCameraZalrelor
         {
 
             Console.WriteLine(msg);
+            WriteLog(msg, LogType.Debug);
             foreach (var data in dataList)
             {
                 Console.WriteLine(JsonConvert.SerializeObject(data));
 
-                WriteLog(msg, LogType.Debug);
+                WriteLog(JsonConvert.SerializeObject(data), LogType.Debug);
             }
         }
 

@@ -1,7 +1,9 @@
+using Accord.Video.FFMPEG;
 using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SwingCameraZalrelor.Host;
+using SwingCameraZalrelor.SwingCamera;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -59,20 +61,20 @@ namespace SwingCameraZalrelor.Tests
             return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
         }
 
-        private async Task<string> StartRecording(string videos)
+        private async Task<string> StartRecording(string videos, string converter = null)
         {
-            await Call("/swingcamera/uri", new { Uri = videos, ConverterPath = _server.Folder });
+            await Call("/swingcamera/uri", new { Uri = videos, ConverterPath = converter ?? _server.Folder });
             await Call("/swingcamera/activate", new[] { Camera });
             return (string)JObject.Parse((await Call("/swingcamera/startrecording", new { BufferSeconds = 1 })).body)["RecordId"];
         }
 
         /// <summary>Records one clip into its own folder and waits until the record is finished.</summary>
-        private async Task<(string recordId, string videos)> RecordClip()
+        private async Task<(string recordId, string videos)> RecordClip(string converter = null, uint endSeconds = 1)
         {
             var videos = _server.Folder + Guid.NewGuid().ToString("N") + "/";
             Directory.CreateDirectory(videos);
-            var recordId = await StartRecording(videos);
-            await Call("/swingcamera/stoprecording", new { RecordId = recordId, BufferSeconds = 1, ImpactTime = DateTime.Now });
+            var recordId = await StartRecording(videos, converter);
+            await Call("/swingcamera/stoprecording", new { RecordId = recordId, BufferSeconds = endSeconds, ImpactTime = DateTime.Now });
             for (int i = 0; i < 100 && (await Call("/swingcamera/recordfinished?recordId=" + recordId)).body.Contains("false"); i++)
                 await Task.Delay(100);
             return (recordId, videos);
@@ -103,6 +105,49 @@ namespace SwingCameraZalrelor.Tests
             var clips = Directory.GetFiles(videos, "*_trim*.avi");
             Assert.Equal(2, clips.Length);
             Assert.All(clips, clip => Assert.True(new FileInfo(clip).Length > 0));
+        }
+
+        [Fact]
+        public async Task TrimsWithAConverterThatLogsEveryFrame()
+        {
+            var converter = _server.Folder + "debug-ts/";
+            Directory.CreateDirectory(converter);
+            File.WriteAllText(converter + "ffmpeg.exe", "#!/bin/sh\nexec /usr/bin/ffmpeg -debug_ts \"$@\"\n");
+            Process.Start("chmod", $"+x {converter}ffmpeg.exe").WaitForExit();
+
+            var (recordId, videos) = await RecordClip(converter, 4);
+
+            Assert.Equal("{\"RecordFinished\":true}", (await Call("/swingcamera/recordfinished?recordId=" + recordId)).body);
+            Assert.Equal(2, Directory.GetFiles(videos, "*_trim*.avi").Length);
+        }
+
+        [Fact]
+        public async Task TrimsFromTheStartFrameAndShrinksForQuality()
+        {
+            var (_, videos) = await RecordClip();
+            var clip = Directory.GetFiles(videos, "*_trim.avi").Single();
+
+            new VideoManager().TrimVideo(clip, 30, 10, 14, videos + "cut.avi", 0);
+            Assert.InRange(BoxAt(videos + "cut.avi", 0) - BoxAt(clip, 10), -4, 4);
+            new VideoManager().TrimVideo(clip, 30, 0, 4, videos + "cut_sd.avi", 0, 1);
+            using (var reader = new VideoFileReader())
+            {
+                reader.Open(videos + "cut_sd.avi");
+                Assert.Equal((480, 320), (reader.Width, reader.Height));
+            }
+        }
+
+        /// <summary>Left edge of the stand-in camera's white box in the given frame of a video.</summary>
+        private static int BoxAt(string video, int index)
+        {
+            using (var reader = new VideoFileReader())
+            {
+                reader.Open(video);
+                for (int i = 0; i < index; i++)
+                    reader.ReadVideoFrame().Dispose();
+                using (var frame = reader.ReadVideoFrame())
+                    return Enumerable.Range(0, frame.Width).First(x => frame.GetPixel(x, frame.Height / 2).R > 150);
+            }
         }
 
         [Fact]

@@ -131,6 +131,8 @@ namespace SwingCameraZalrelor.Host
                     catch (Exception ex)
                     {
                         Logger.Log($"GetDevices Error: {ex}");
+                        context.Response.StatusCode = 400;
+                        await context.Response.WriteAsync($"ERROR: {ex.Message}");
                     }
                 }
                 else if (context.Request.Path.Value == @"/swingcamera/activate" && context.Request.Method == "POST")
@@ -515,12 +517,13 @@ namespace SwingCameraZalrelor.Host
                                 }
                             }
 
-                            if (preview.Finished)
+                            if (preview.Finished || watchdog >= 200)
                             {
                                 break;
                             }
 
                             watchdog++;
+                            await Task.Delay(10);
                         }
 
                         

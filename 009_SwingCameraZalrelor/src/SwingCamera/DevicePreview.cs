@@ -106,12 +106,14 @@ namespace SwingCameraZalrelor.SwingCamera
             _newFrameCatched = true;
             try
             {
-                System.IO.MemoryStream stream = new System.IO.MemoryStream();
-                var img = new System.Drawing.Bitmap(eventArgs.Frame, 360, 240);
-                img.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+                using (var img = new System.Drawing.Bitmap(eventArgs.Frame, 360, 240))
+                {
+                    img.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
 
-                Data = stream.ToArray();
-                IsNewFrame = true;
+                    Data = stream.ToArray();
+                    IsNewFrame = true;
+                }
             }
             catch (Exception ex)
             {

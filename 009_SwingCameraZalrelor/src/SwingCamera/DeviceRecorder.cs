@@ -62,6 +62,9 @@ namespace SwingCameraZalrelor.SwingCamera
             _newFrameCatched = false;
             Device.IsRecording = false;
             Active = false;
+            _impactTime = default(DateTime);
+            _oldTime = default(DateTime);
+            _canRestart = true;
             _writer.Close();
             RemoveTemporaryMainVideo();
             RemoveTrimVideos();
@@ -272,12 +275,17 @@ namespace SwingCameraZalrelor.SwingCamera
                                 proceso.BeginOutputReadLine();
                                 proceso.BeginErrorReadLine();
                                 proceso.WaitForExit();
+                                proceso.CancelOutputRead();
+                                proceso.CancelErrorRead();
 
                                 arguments = " -i " + QuotePath(this._mainVideoPath) + " -b:v 10000k -ss " + time + " -t " + endSeconds + " -async 1 " + QuotePath(this._trimVideoPathSd) + " -y";
                                 proceso.StartInfo.Arguments = arguments;
                                 Logger.Log(arguments);
                                 proceso.Start();
+                                proceso.BeginOutputReadLine();
+                                proceso.BeginErrorReadLine();
                                 proceso.WaitForExit();
+                                proceso.Dispose();
                                 this.Device.IsRecording = false;
                                 _impactTime = default(DateTime);
                                 _oldTime = default(DateTime);
@@ -336,7 +344,7 @@ namespace SwingCameraZalrelor.SwingCamera
                 }
 
                 //Just Recording upper 14AFR
-                var videoMax = _realDevice.VideoSource.VideoCapabilities.Where(cap => cap.AverageFrameRate > 14).OrderByDescending(cap => cap.AverageFrameRate).First();
+                var videoMax = _realDevice.VideoSource.VideoCapabilities.Where(cap => cap.AverageFrameRate > 14).OrderByDescending(cap => cap.AverageFrameRate).FirstOrDefault();
                 var videoCap = _realDevice.VideoSource.VideoCapabilities.OrderByDescending(cap => cap.AverageFrameRate).ThenByDescending(cap => cap.FrameSize.Height * cap.FrameSize.Width).First();
 
                 fps = videoCap.AverageFrameRate;

@@ -26,8 +26,8 @@ namespace SwingCameraZalrelor.SwingCamera
                 {
                     reader.Open(inputPathVideo);
 
-                    int width = reader.Width;
-                    int height = reader.Height;
+                    int width = quiality > 0 ? 480 : reader.Width;
+                    int height = quiality > 0 ? 320 : reader.Height;
                     VideoFileWriter writer = new VideoFileWriter()
                     {
                         Width = width,
@@ -39,6 +39,10 @@ namespace SwingCameraZalrelor.SwingCamera
                     using (writer)
                     {
                         writer.Open(outPathVideo);
+                        for (ulong i = 0; i < startFrame; i++)
+                        {
+                            reader.ReadVideoFrame().Dispose();
+                        }
                         for (ulong i = startFrame; i <= endFrame; i++)
                         {
                             var frame = reader.ReadVideoFrame();
@@ -66,6 +70,7 @@ namespace SwingCameraZalrelor.SwingCamera
             catch (Exception ex)
             {
                 Logger.LogError($"{ex.Message.ToString()}");
+                throw;
             }
         }
     }

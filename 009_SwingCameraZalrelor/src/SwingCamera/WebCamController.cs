@@ -281,16 +281,18 @@ namespace SwingCameraZalrelor.SwingCamera
 		{
 			var data = new byte[0];
 			VideoCaptureDevice videoSource = new VideoCaptureDevice(moniker);
-			HttpResponseMessage response = new HttpResponseMessage();
+			HttpResponseMessage response = new HttpResponseMessage { Content = new ByteArrayContent(data) };
 			videoSource.NewFrame += new NewFrameEventHandler((s, a) =>
 			{
 				using (MemoryStream ms = new MemoryStream())
 				{
 					try
 					{
-						var bitmap = ((System.Drawing.Bitmap)a.Frame.Clone());
-						bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-						data = ms.ToArray();
+						using (var bitmap = ((System.Drawing.Bitmap)a.Frame.Clone()))
+						{
+							bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+							data = ms.ToArray();
+						}
 					}
 					catch (System.Exception e)
 					{
@@ -301,10 +303,12 @@ namespace SwingCameraZalrelor.SwingCamera
 			});
 			videoSource.Start();
 
-			while (HttpContext.Current.Response.IsClientConnected)
+			while (HttpContext.Current?.Response.IsClientConnected == true)
 			{
 				await Task.Delay(100);
 			}
+
+			videoSource.SignalToStop();
 
 			Logger.Log("streaming ended");
 			response.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("multipart/x-mixed-replace; boundary=--boundary");
