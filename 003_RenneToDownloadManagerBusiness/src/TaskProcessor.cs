@@ -91,11 +91,16 @@ namespace RenneTo.DownloadManager.Business
                     await StartStep(activeTask);
                 }
             }
+            catch (OperationCanceledException) when (_cancellationToken.IsCancellationRequested)
+            {
+                // A step stopped by the token leaves the task in its state, as the check above
+                // does, so a later run takes it up again.
+            }
             catch (Exception e)
             {
-                // Any exception from a handler or notification marks the task UnknownError,
-                // deletes temp data and notifies the application, so the returned Task does not
-                // fault from here.
+                // Any other exception from a handler or notification marks the task
+                // InternalApplicationError, deletes temp data and notifies the application, so the
+                // returned Task does not fault from here.
                 _logger.LogError(e, $"StartStep: {activeTask.DownloadTaskId} {activeTask.CurrentState}");
 
                 var downloadTaskRepository = _serviceProvider.GetRequiredService<IDownloadTaskRepository>();

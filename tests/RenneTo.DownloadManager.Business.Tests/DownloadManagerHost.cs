@@ -195,7 +195,10 @@ namespace RenneTo.DownloadManager.Business.Tests
             return Task.FromResult(true);
         }
 
-        public IRemoteNotification SendAndWait(IRemoteClientCommand command) => new RemoteCommand(command.Command).NotificationSuccess();
+        /// <summary>How the app answers a command: by default with success.</summary>
+        public Func<IRemoteClientCommand, IRemoteNotification> Answer { get; set; } = command => new RemoteCommand(command.Command).NotificationSuccess();
+
+        public IRemoteNotification SendAndWait(IRemoteClientCommand command) => Answer(command);
 
         /// <summary>The first notification of the command, waiting for it to come.</summary>
         public IRemoteClientNotification WaitFor(string command)

@@ -1,15 +1,26 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using RenneTo.DownloadManager.Business.Download;
 using RenneTo.DownloadManager.Business.Managers;
+using RenneTo.DownloadManager.Business.Managers.Applications;
+using RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.Base;
 using RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.PribevioRepository;
 using RenneTo.DownloadManager.Business.Managers.ProcessHandlers;
 using RenneTo.DownloadManager.Communication.Extensions;
 using RenneTo.DownloadManager.Communication.Models;
+using RenneTo.DownloadManager.Communication.Models.Commands;
 using RenneTo.DownloadManager.Domain.Communication;
 using RenneTo.DownloadManager.Domain.Communication.ApplicationClient;
 using RenneTo.DownloadManager.Domain.Entities;
@@ -200,6 +211,141 @@ namespace RenneTo.DownloadManager.Business.Tests
             Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadResumed.ToString() && Is(x, first.DownloadTaskId));
             Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadPaused.ToString() && Is(x, second.DownloadTaskId));
             Assert.Contains(host.App.Received, x => x.Command == CommandType.PackageDownloadCanceled.ToString() && Is(x, third.DownloadTaskId));
+        }
+
+        [Fact]
+        public async Task CourseFromAUrlWithAQuery_IsInstalledUnderItsFileName()
+        {
+            using var host = new DownloadManagerHost();
+            host.ConnectGame();
+            File.WriteAllText(Path.Combine(host.Packages, "course-1.json"), new JObject { ["Name"] = "Course 1", ["Version"] = "1.0", ["URL"] = host.BaseUrl + "course-1.crs?v=1" }.ToString());
+            var courses = Path.Combine(host.Folder, "courses");
+            var course = await Queue(host, PackageType.Course, "course-1", "1.0", courses);
+
+            await host.RunUntil(course.DownloadTaskId, x => x == TaskState.WaitApplicationReadyToInstallPackage);
+            await host.Get<ITaskDispatcher>().ApplicationReadyToInstallPackage(course.DownloadTaskId, null);
+            Assert.Equal(TaskState.Completed, await host.RunUntil(course.DownloadTaskId, x => x >= TaskState.Completed));
+            Assert.Equal(DownloadManagerHost.Bytes(300_000), File.ReadAllBytes(Path.Combine(courses, "course-1.crs")));
+        }
+
+        [Fact]
+        public async Task RunStoppedByItsToken_EndsAndLeavesTheTaskWhereItWas()
+        {
+            using var host = new DownloadManagerHost();
+            host.ConnectGame();
+            // The game starts again after the update, but never reports back.
+            var gameExe = Path.Combine(host.Folder, "game.exe");
+            File.WriteAllText(gameExe, "#!/bin/sh\n");
+            File.SetUnixFileMode(gameExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var game = Path.Combine(host.Folder, "game");
+            Directory.CreateDirectory(game);
+            var update = await host.Get<INewDownloadTaskHandler>().Handle(new NewDownloadTask
+            {
+                PackageType = PackageType.GameUpdate, PublicAppId = "Game", PublicPackageId = "game-1", Title = "game-1", FolderPathToInstallPackage = game, RestartAfterInstall = true
+            });
+            await host.Get<ITaskProcessor>().Start(await host.Get<IDownloadTaskRepository>().GetDownloadTask(update.DownloadTaskId), CancellationToken.None);
+            var task = await host.Get<IDownloadTaskRepository>().GetDownloadTask(update.DownloadTaskId);
+            await host.Get<IDownloadTaskRepository>().UpdateTaskState(task, TaskState.InstallPackage);
+
+            // Stopped while it waits for the game, as the queue stops a run that another task displaces.
+            using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            var run = host.Get<ITaskProcessor>().Start(await host.Get<IDownloadTaskRepository>().GetDownloadTask(update.DownloadTaskId), stop.Token);
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Equal(TaskState.InstallPackage, await host.Get<IDownloadTaskRepository>().GetTaskState(update.DownloadTaskId));
+            Assert.True(File.Exists(task.TargetPath));
+        }
+
+        [Fact]
+        public async Task GameRequests_WithNoGameConnected_GiveNoAnswer_AndFailuresReachTheCaller()
+        {
+            using var host = new DownloadManagerHost();
+            var applicationManager = host.Get<IApplicationManager>();
+            // A game that does not answer in time: the server's wait for the command's client throws.
+            host.App.Answer = command => throw new TimeoutException($"No response from {command.Client.IpPort}");
+            Assert.Null(await applicationManager.SendRequestGameStatusCommand("Game", "status"));
+            Assert.Null(await applicationManager.SendRequestFsTrackingCommand("Game", "tracking"));
+
+            host.ConnectGame();
+            await Assert.ThrowsAsync<TimeoutException>(() => applicationManager.RequestGameStatuses());
+        }
+
+        private class DownloadedNotificationHandler : RemoteNotificationHandlerBase<PackageDownloadedInfo>
+        {
+            public int Calls;
+
+            public DownloadedNotificationHandler() : base(NullLogger.Instance)
+            {
+            }
+
+            public override Task ProcessNotification(PackageDownloadedInfo command)
+            {
+                Calls++;
+                return Task.CompletedTask;
+            }
+        }
+
+        [Fact]
+        public async Task NotificationWithoutItsMetadata_IsNotHandled()
+        {
+            var handler = new DownloadedNotificationHandler();
+            await handler.ProcessNotification(new RemoteCommand(CommandType.PackageDownloaded.ToString()).NotificationSuccess());
+            Assert.Equal(0, handler.Calls);
+        }
+
+        /// <summary>
+        /// Serves body once per connection on 127.0.0.1: "ignores ranges" sends all of it with 200,
+        /// "no HEAD" fails HEAD and honours GET ranges.
+        /// </summary>
+        private static async Task Serve(TcpListener listener, byte[] body, string server)
+        {
+            while (true)
+            {
+                using var connection = await listener.AcceptTcpClientAsync();
+                var stream = connection.GetStream();
+                var request = "";
+                var buffer = new byte[4096];
+                for (int read = 1; read > 0 && !request.Contains("\r\n\r\n"); request += Encoding.ASCII.GetString(buffer, 0, read))
+                {
+                    read = await stream.ReadAsync(buffer);
+                }
+
+                var range = Regex.Match(request, @"Range: bytes=(\d+)-");
+                var from = server != "ignores ranges" && range.Success ? int.Parse(range.Groups[1].Value) : 0;
+                var head = request.StartsWith("HEAD")
+                    ? server == "no HEAD" ? "500 Error\r\nContent-Length: 0" : $"200 OK\r\nContent-Length: {body.Length}"
+                    : server == "ignores ranges" ? $"200 OK\r\nContent-Length: {body.Length}" : $"206 Partial Content\r\nContent-Range: bytes {from}-{body.Length - 1}/{body.Length}\r\nContent-Length: {body.Length - from}";
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {head}\r\nConnection: close\r\n\r\n"));
+                if (request.StartsWith("GET")) await stream.WriteAsync(body.AsMemory(from));
+            }
+        }
+
+        [Theory]
+        [InlineData("ignores ranges")]
+        [InlineData("no HEAD")]
+        public async Task PartialDownload_IsResumedToTheWholeFile(string server)
+        {
+            var body = DownloadManagerHost.Bytes(50_000);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _ = Serve(listener, body, server);
+            var target = Path.Combine(DownloadManagerHost.Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DownloadManagerHost.Root);
+            File.WriteAllBytes(target, body.Take(20_000).ToArray());
+            var client = new FileDownloadClient(NullLogger<FileDownloadClient>.Instance)
+            {
+                SourceUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/package.zip", TargetPath = target
+            };
+
+            try
+            {
+                Assert.True(await client.Start());
+                Assert.Equal(body, File.ReadAllBytes(target));
+                Assert.Equal((body.Length, true), (client.ContentLength, client.Done));
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         private static bool Is(RenneTo.DownloadManager.Communication.Models.Commands.ICommand notification, Guid taskId) =>

@@ -20,8 +20,8 @@ namespace RenneTo.DownloadManager.Business.Download
     {
         private readonly ILogger<FileDownloadClient> _logger;
         /// <summary>
-        /// Cached after first read; 0 means the HEAD request failed or reported no length, and
-        /// Start retries from the GET response.
+        /// Cached after first read; 0 means the HEAD request failed and -1 that it reported no
+        /// length, and Start then retries from the GET response.
         /// </summary>
         private long? _contentLength = null;
         private volatile bool _allowedToRun = true;
@@ -133,16 +133,23 @@ namespace RenneTo.DownloadManager.Business.Download
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SourceUrl);
                 request.Method = "GET";
                 // Sends a Range header starting at the resume offset; a server that ignores it
-                // would return the whole body, which would be appended after the existing bytes.
+                // returns the whole body, so the file is then started over.
                 request.AddRange(BytesWritten);
 
                 using (WebResponse response = await request.GetResponseAsync())
                 {
-                    if (ContentLength == 0)
+                    if (BytesWritten > 0 && ((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        saveFileStream.Dispose();
+                        saveFileStream = new FileStream(TargetPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+                        BytesWritten = 0;
+                    }
+
+                    if (ContentLength <= 0)
                     {
                         // With a range request the response length covers only the remaining
-                        // bytes, not the full file.
-                        _contentLength = response.ContentLength;
+                        // bytes, so the bytes already written are added.
+                        _contentLength = BytesWritten + response.ContentLength;
                     }
 
                     using (Stream responseStream = response.GetResponseStream())
@@ -154,7 +161,7 @@ namespace RenneTo.DownloadManager.Business.Download
                             int bytesRead = 0;
                             try
                             {
-                                var cts = new CancellationTokenSource();
+                                using var cts = new CancellationTokenSource();
                                 // Each read gets 20 seconds; a timeout ends the loop with result
                                 // false so the caller can resume later.
                                 cts.CancelAfter(20000);

@@ -188,13 +188,13 @@ namespace RenneTo.DownloadManager.Business.Managers.Applications
         }
 
         /// <summary>
-        /// Parallel.ForEach does not await async lambdas, so this returns before the status
-        /// requests complete and their exceptions are not observed.
+        /// Returns once every status request has completed; a failed request faults the returned
+        /// Task.
         /// </summary>
         public async Task RequestGameStatuses()
         {
             var publicAppIds = _publicAppIdToClientMap.Keys.ToList();
-            System.Threading.Tasks.Parallel.ForEach(publicAppIds, async (publicAppId, state) =>
+            await System.Threading.Tasks.Parallel.ForEachAsync(publicAppIds, async (publicAppId, cancellationToken) =>
             {
                 await SendRequestGameStatusCommand(publicAppId, $"RequestGameStatus-{DateTime.Now}");
             });
@@ -205,6 +205,11 @@ namespace RenneTo.DownloadManager.Business.Managers.Applications
             // Falls back to any connected client when the id is not found, and yields null when
             // none are connected.
             var client = GetClient(publicAppId);
+            if (client == null)
+            {
+                _logger.LogError($"SendRequestGameStatusCommand: Client publicAppId={publicAppId} not connected");
+                return null;
+            }
 
             var command = client.CreateCommand(CommandType.RequestGameStatus)
                 .AddMetadata(new RequestGameStatusInfo()
@@ -238,6 +243,11 @@ namespace RenneTo.DownloadManager.Business.Managers.Applications
         public async Task<string> SendRequestFsTrackingCommand(string publicAppId, string argument)
         {
             var client = GetClient(publicAppId);
+            if (client == null)
+            {
+                _logger.LogError($"SendRequestFsTrackingCommand: Client publicAppId={publicAppId} not connected");
+                return null;
+            }
 
             var command = client.CreateCommand(CommandType.RequestFsTracking)
                 .AddMetadata(new RequestFsTrackingInfo()

@@ -34,8 +34,8 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
             var targetPath = Path.GetFullPath(appPath);
             shortcut.TargetPath = targetPath;
             shortcut.Description = "Download Manager";
-            // appPath is the exe file itself, so the icon path is built beneath the file name.
-            shortcut.IconLocation = appPath + @"\IconMain.ico";
+            // appPath is the exe file itself, so the icon is looked for beside it.
+            shortcut.IconLocation = Path.Combine(Path.GetDirectoryName(appPath), "IconMain.ico");
             shortcut.Save();
         }
 

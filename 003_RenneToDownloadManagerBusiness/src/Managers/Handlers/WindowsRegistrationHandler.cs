@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading.Tasks;
 
@@ -33,7 +34,7 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
 
         private void ExecuteCommand(string fileName, string arguments)
         {
-            Process execCmd = new Process();
+            using Process execCmd = new Process();
             var startInfo = new ProcessStartInfo
             {
                 FileName = fileName,
@@ -43,9 +44,16 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             execCmd.StartInfo = startInfo;
-            // Fire and forget: the exit code is never checked, so a declined elevation prompt goes
-            // unnoticed.
-            execCmd.Start();
+            // Fire and forget: the exit code is never checked. A declined elevation prompt throws
+            // here; it is logged and registration goes on.
+            try
+            {
+                execCmd.Start();
+            }
+            catch (Win32Exception e)
+            {
+                _logger.LogError(e, "ExecuteCommand: " + fileName + " was not started");
+            }
         }
 
         private void SetDownloadManagerPath(string appPath)

@@ -43,7 +43,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
                     break;
 
                 case PackageType.GameUpdate:
-                    success = await InstallGameUpdate(task, queueStateManager, downloadTaskRepository, applicationManager);
+                    success = await InstallGameUpdate(task, queueStateManager, downloadTaskRepository, applicationManager, cancellationToken);
                     break;
 
                 case PackageType.DMUpdate:
@@ -95,14 +95,14 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
                 return false;
             }
 
-            var filePath = Path.Combine(task.FolderPathToInstallPackage, Path.GetFileName(task.SourceUrl));
+            var filePath = Path.Combine(task.FolderPathToInstallPackage, Path.GetFileName(task.SourceUrl.Split('?')[0]));
             File.Move(task.TargetPath, filePath, true);
             _logger.LogInformation("InstallPackageHandler.InstallCourse: File '" + task.TargetPath + "' was moved to: " + task.FolderPathToInstallPackage);
 
             return true;
         }
 
-        private async Task<bool> InstallGameUpdate(DownloadTask task, IQueueStateManager queueStateManager, IDownloadTaskRepository downloadTaskRepository, IApplicationManager applicationManager)
+        private async Task<bool> InstallGameUpdate(DownloadTask task, IQueueStateManager queueStateManager, IDownloadTaskRepository downloadTaskRepository, IApplicationManager applicationManager, CancellationToken cancellationToken)
         {
             var applicationPath = await applicationManager.GetApplicationPath(task.PublicAppId);
             if (string.IsNullOrWhiteSpace(applicationPath) || !File.Exists(applicationPath))
@@ -142,12 +142,12 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
                     if (applicationProcess != null)
                     {
                         _logger.LogInformation("Wait application process for exit...");
-                        await applicationProcess.WaitForExitAsync();
+                        await applicationProcess.WaitForExitAsync(cancellationToken);
                         _logger.LogInformation("Application process exit");
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (e is not OperationCanceledException)
             {
                 _logger.LogError(e, "InstallPackageHandler.InstallGameUpdate: Get Application process error:");
                 task.CurrentState = await downloadTaskRepository.UpdateTaskState(task, TaskState.InstallPackage_GetApplicationProcess_Error);
@@ -177,7 +177,7 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
 
             var success = true;
             if (task.RestartAfterInstall == true)
-                success = await RestartGame(task, applicationPath);
+                success = await RestartGame(task, applicationPath, cancellationToken);
 
             if (success)
             {
@@ -188,15 +188,15 @@ namespace RenneTo.DownloadManager.Business.Managers.ProcessHandlers
             return success;
         }
 
-        private async Task<bool> RestartGame(DownloadTask task, string applicationPath)
+        private async Task<bool> RestartGame(DownloadTask task, string applicationPath, CancellationToken cancellationToken)
         {
             task.GameRestarted = false;
             _logger.LogInformation("InstallPackageHandler.RestartGame: Starting Game process: " + applicationPath);
-            Process.Start(applicationPath);
+            Process.Start(applicationPath)?.Dispose();
             _logger.LogInformation("InstallPackageHandler.RestartGame: Waiting for Game connect to DM...");
             while (task.GameRestarted != true)
             {
-                await Task.Delay(TimeSpan.FromSeconds(5));
+                await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
             }
 
             _logger.LogInformation("InstallPackageHandler.RestartGame: Game connected to DM successfully");

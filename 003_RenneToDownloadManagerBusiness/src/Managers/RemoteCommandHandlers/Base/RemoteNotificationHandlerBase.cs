@@ -33,6 +33,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.Base
 			{
 				string error = $"Can't parse {typeof(TRequest)} metadata: {notification.ToLogString()}";
 				_logger.LogError(error);
+				return;
 			}
 			await ProcessNotification(info);
 		}

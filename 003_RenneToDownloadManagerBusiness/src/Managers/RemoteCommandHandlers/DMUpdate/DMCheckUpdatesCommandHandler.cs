@@ -234,7 +234,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             try
             {
                 _logger.LogInformation("Starting installer...");
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo.FileName = pathToInstaller;
                 process.StartInfo.WorkingDirectory = Path.GetDirectoryName(pathToInstaller);
                 foreach (var argument in new List<string>

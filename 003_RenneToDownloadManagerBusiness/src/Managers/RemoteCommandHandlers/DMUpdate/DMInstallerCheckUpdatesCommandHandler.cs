@@ -144,6 +144,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 			catch (Exception e)
 			{
 				_logger.LogError(e, "ZipExtractToDirectory error:"); // Exceptions should be logged here
+				File.Delete(targetPath);
 				return TaskState.InstallPackage_ZipExtractToDirectory_Error;
 			}
 
@@ -151,6 +152,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
 			if(!File.Exists(pathToInstaller))
 			{
 				_logger.LogError("DM Installer EXE not exist: " + pathToInstaller);
+				File.Delete(targetPath);
 				return TaskState.DMInstallerNotExistsAfterUnpack;
 			}
 
