@@ -69,12 +69,12 @@ namespace SwingCameraZalrelor.Tests
         }
 
         /// <summary>Records one clip into its own folder and waits until the record is finished.</summary>
-        private async Task<(string recordId, string videos)> RecordClip(string converter = null, uint endSeconds = 1)
+        private async Task<(string recordId, string videos)> RecordClip(string converter = null)
         {
             var videos = _server.Folder + Guid.NewGuid().ToString("N") + "/";
             Directory.CreateDirectory(videos);
             var recordId = await StartRecording(videos, converter);
-            await Call("/swingcamera/stoprecording", new { RecordId = recordId, BufferSeconds = endSeconds, ImpactTime = DateTime.Now });
+            await Call("/swingcamera/stoprecording", new { RecordId = recordId, BufferSeconds = 1, ImpactTime = DateTime.Now });
             for (int i = 0; i < 100 && (await Call("/swingcamera/recordfinished?recordId=" + recordId)).body.Contains("false"); i++)
                 await Task.Delay(100);
             return (recordId, videos);
@@ -108,14 +108,14 @@ namespace SwingCameraZalrelor.Tests
         }
 
         [Fact]
-        public async Task TrimsWithAConverterThatLogsEveryFrame()
+        public async Task TrimsWithAConverterThatLogsMoreThanAPipeHolds()
         {
-            var converter = _server.Folder + "debug-ts/";
+            var converter = _server.Folder + "verbose/";
             Directory.CreateDirectory(converter);
-            File.WriteAllText(converter + "ffmpeg.exe", "#!/bin/sh\nexec /usr/bin/ffmpeg -debug_ts \"$@\"\n");
+            File.WriteAllText(converter + "ffmpeg.exe", "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\necho >&2\nexec /usr/bin/ffmpeg \"$@\"\n");
             Process.Start("chmod", $"+x {converter}ffmpeg.exe").WaitForExit();
 
-            var (recordId, videos) = await RecordClip(converter, 4);
+            var (recordId, videos) = await RecordClip(converter);
 
             Assert.Equal("{\"RecordFinished\":true}", (await Call("/swingcamera/recordfinished?recordId=" + recordId)).body);
             Assert.Equal(2, Directory.GetFiles(videos, "*_trim*.avi").Length);
