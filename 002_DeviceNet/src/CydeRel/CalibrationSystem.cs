@@ -138,13 +138,14 @@ namespace CydeRel
         /// </summary>
         public async void RefreshDevicesCommand()
         {
+            bool tookEvent = false;
             try
             {
                 // WaitOne(0) tests the gate without blocking. If a refresh already holds it, this
-                // call returns at once. The finally block still calls Set, so a call that was
-                // skipped here also reopens the gate.
+                // call returns at once and leaves the gate to that refresh.
                 if (!this.refreshDevicesEvent.WaitOne(0))
                     return;
+                tookEvent = true;
 
                 this.devices.Clear();
                 bool deviceListPopulated = await CheckDeviceList();
@@ -206,7 +207,8 @@ namespace CydeRel
             }
             finally
             {
-                this.refreshDevicesEvent.Set();
+                if (tookEvent)
+                    this.refreshDevicesEvent.Set();
                 UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnDisplayDevices());
             }
         }
@@ -218,8 +220,8 @@ namespace CydeRel
         public void SetDeviceCommand(string deviceSerial)
         {
             // The serial is stored before the gate is tested. A repeat call with the same serial
-            // does nothing, even if the earlier connect attempt found no device.
-            if (deviceSerial != this.CurrentDeviceSerial)
+            // does nothing once a device is selected.
+            if (deviceSerial != this.CurrentDeviceSerial || this.selectedDevice == null)
             {
                 this.CurrentDeviceSerial = deviceSerial;
                 try

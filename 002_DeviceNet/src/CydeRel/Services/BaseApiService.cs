@@ -61,8 +61,8 @@ namespace CydeRel.Services {
         private async Task<T> CallApi<T>(string url, string method, object data) where T : new() {
 
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + "/" + url);
-            // The same media type is set as both Content-Type and the Expect header.
-            request.ContentType = request.Expect = "application/json";
+            // The same media type is set as both Content-Type and the Accept header.
+            request.ContentType = request.Accept = "application/json";
             request.Method = method.ToString();
             // No connection reuse: each call opens and closes its own connection.
             request.KeepAlive = false;
@@ -143,9 +143,10 @@ namespace CydeRel.Services {
                     // A 204 or empty body gives a null response string here.
                     return JsonConvert.DeserializeObject<T>(response, serializerSettings);
                 }
-                catch (JsonSerializationException we)
+                catch (JsonException we)
                 {
-                    // A body whose shape does not match T is reported as an API version mismatch.
+                    // A body that is not JSON, or whose shape does not match T, is reported as an API
+                    // version mismatch.
                     var exception = new ApiException("Bay Manager is using an outdated version of the Data-Manager APIs",
                         we.Message,
                         HttpStatusCode.InternalServerError);
@@ -160,7 +161,7 @@ namespace CydeRel.Services {
 
                 var exception = new ApiException("An unexpected error occurred within the Data-Manager service.",
                     details,
-                    HttpStatusCode.InternalServerError);
+                    httpResponse.StatusCode);
                 //Write the response details
                 LogProcessor.Log(1, "BaseApiService", string.Format("{0};; {1};; code = {2}",
                     exception.Message, exception.ApiDetails, exception.HttpStatusCode), false);
