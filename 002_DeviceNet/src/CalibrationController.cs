@@ -495,7 +495,8 @@ public class CalibrationController : MonoBehaviour
         var desiredPanelIndex = (CalibrationPanel)((int)currentPanelIndex - 1);
 
         // ChooseMeasurements is never shown going forward, so stepping back from
-        // EnterRoomMeasurements or SetCenterLine lands on ImpactScreen instead.
+        // EnterRoomMeasurements lands on ImpactScreen instead. Back from SetCenterLine shows
+        // EnterRoomMeasurements, the only way to that step.
         if (desiredPanelIndex == CalibrationPanel.ChooseMeasurements)
             desiredPanelIndex = CalibrationPanel.ImpactScreen;
 

@@ -206,8 +206,9 @@ internal class CalibrationFacade : MonoBehaviour
         {
             try
             {
-                // A refresh already in progress blocks a new one. The flag is cleared only at the
-                // end of DisplayDevices, so that call must follow each refresh.
+                // A refresh already in progress blocks a new one. The flag is cleared at the end
+                // of DisplayDevices, so that call must follow each refresh, or below when the
+                // refresh fails before its search starts.
                 if (isRefreshing)
                 {
                     return;
@@ -233,6 +234,7 @@ internal class CalibrationFacade : MonoBehaviour
             catch (Exception e)
             {
                 Debug.Log(e);
+                isRefreshing = false;
             }
         }
 
@@ -526,7 +528,7 @@ internal class CalibrationFacade : MonoBehaviour
 
             // Marker objects are filled in order. A new call continues writing after the markers
             // of sets already drawn.
-            int index = wandSampleSetsAlreadyRendered;
+            int index = wandSampleSetsAlreadyRendered * WandSamplePoints;
             // A negative difference is how many more point objects the pool must supply. With 3
             // positions held and 2 sample sets of 4 points each, 3 - 8 = -5, so 5 more are
             // borrowed. A zero or positive value borrows nothing and keeps the extra objects.
@@ -692,6 +694,7 @@ internal class CalibrationFacade : MonoBehaviour
         {
             for (int i = 0; i < deviceSlots.Count; i++)
                 deviceSlotPool.AddPoolable(deviceSlots[i]);
+            deviceSlots.Clear();
         }
 
         public void SetSelectedDevice(string deviceSerial)

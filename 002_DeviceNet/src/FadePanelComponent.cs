@@ -32,7 +32,10 @@ public class FadePanelComponent : MonoBehaviour
     // Stops any running fade so that two fades never fight over alpha.
     StopAllCoroutines();
     if (alpha > 0)
+    {
+      fadeOutInProgress = false;
       StartCoroutine(FadeIn());
+    }
     else
       StartCoroutine(FadeOut());
   }
@@ -63,14 +66,15 @@ public class FadePanelComponent : MonoBehaviour
     canvas.interactable = true;
     // Stops any fade so it cannot change the alpha that was just set.
     StopAllCoroutines();
+    fadeOutInProgress = false;
   }
 
   public void FadeButton()
   {
     GetCanvas();
 
-    // Ignores repeat calls while a fade-out is still running. Once alpha reaches 0 the flag is
-    // cleared and a new fade-out may start.
+    // Ignores repeat calls while a fade-out is still running. Once alpha reaches 0, or the panel
+    // is shown again, the flag is cleared and a new fade-out may start.
     if (fadeOutInProgress)
     {
       if (canvas.alpha == 0)

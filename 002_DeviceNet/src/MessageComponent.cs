@@ -51,6 +51,7 @@ public class MessageComponent : MonoBehaviour
   /// </summary>
   private readonly float displayTime = 4;
   private readonly Queue<int> messageQueue = new Queue<int>();
+  private bool isDisplayingMessage;
   
   [Header("Message Colors")]
   [SerializeField]
@@ -147,7 +148,9 @@ public class MessageComponent : MonoBehaviour
 
     messageQueue.Enqueue(messageID);
 
-    StartCoroutine(QueueMessage());
+    // A message on screen shows the queued ones after it, one at a time.
+    if (!isDisplayingMessage)
+      StartCoroutine(QueueMessage());
   }
 
   private IEnumerator DisplayMessage()
@@ -172,11 +175,13 @@ public class MessageComponent : MonoBehaviour
     // An empty queue ends the chain of display coroutines.
     if (messageQueue.Count == 0)
     {
+      isDisplayingMessage = false;
       yield return 0;
       yield break;
     }
 
     var messageID = messageQueue.Dequeue();
+    isDisplayingMessage = true;
 
     SetMessageColor(messageID);
 

@@ -8,12 +8,16 @@ public class RefreshAnimatorComponent : MonoBehaviour
   [SerializeField] private Quaternion originalRotation;
 
   /// <summary>
-  /// Skips the call if the icon is already spinning, so only one rotation loop runs.
+  /// Skips the call if the icon is already spinning, so only one rotation loop runs. A loop ended
+  /// but not yet finished is stopped first.
   /// </summary>
   public void BeginAnimation() 
   {
     if(!isAnimating)
+    {
+      StopAllCoroutines();
       StartCoroutine(BeginAnimationCoroutine());
+    }
   }
 
   public void EndAnimation() => isAnimating = false;

@@ -86,7 +86,8 @@ public class UploadErrorComponent : MonoBehaviour
            (calibrationResult.File.ToLower().Contains(MeanLabel) || calibrationResult.File.ToLower().Contains(SkewLabel)))
         {
             Debug.LogError("UploadErrorComponent error. device disconnected. MeanLabel: mean.  SkewLabel: skew");
-            messageTitleText.text = messageComponent.GetMessageBody(18);
+            messageTitleText.text = messageComponent.GetMessageTitle(18);
+            messageBodyText.text = messageComponent.GetMessageBody(18);
             // Only the continue button is rewired, to delete and move on. The guide button keeps
             // its visibility and action.
             SetButtonToHandleBadCalibrationFile(buttonContinue, buttonContinueText);
@@ -130,6 +131,8 @@ public class UploadErrorComponent : MonoBehaviour
         messageBodyText.text = body;
         buttonContinueText.text = continueText;
         buttonGuideText.text = guideText;
+        // The buttons do what their captions say, even after a bad-calibration popup rewired them.
+        SetDefaultButtonActions();
 
         // show/hide the continue (and guide) buttons
         buttonContinue.gameObject.SetActive(showButtons);
@@ -146,6 +149,7 @@ public class UploadErrorComponent : MonoBehaviour
         messageTitleText.text = title;
         messageBodyText.text = body;
         buttonContinueText.text = continueText;
+        SetDefaultButtonActions();
 
         // Require the user to acknowledge.
         buttonContinue.gameObject.SetActive(true);

@@ -10,6 +10,7 @@ using CalibrationServerStandIn;
 using CalibrationWizard;
 using CommonNet.Math;
 using CydeRel;
+using CydeRel.Services;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -274,11 +275,108 @@ namespace DeviceNet.Tests
             run.MapAndSetLines();
             run.Type("finish");
             run.Until("[panel] FinalizeCalibration");
-            run.Until("[popup] Wand Sample File is corrupted, please delete the old file and map the room again. | The calibration could not be completed. | buttons: Delete, Check Guide");
+            run.Until("[popup] Error Bad Wand Sample File | Wand Sample File is corrupted, please delete the old file and map the room again. | buttons: Delete, Check Guide");
             // No server: three tries, then the internet message.
             run.Server.Dispose();
             run.Type("finish");
             run.Until("[popup] CONNECT TO THE INTERNET | An internet connection is required");
+        }
+
+        [Fact]
+        public void A_custom_error_after_a_bad_calibration_popup_only_continues()
+        {
+            using var run = new WizardRun(server: false);
+            run.Type("next");
+            run.Until("[panel] InitialInternetCheck");
+            var popup = UnityEngine.Object.FindObjectOfType<UploadErrorComponent>();
+            popup.DisplayCompleteCalibrationErrorMessage(new CalibrationResult { Status = "Failed", File = "mean" }, null, null);
+            run.Until("buttons: Delete, Check Guide");
+            popup.DisplayCustomError("Error", "Try again.");
+            run.Until("[popup] Error | Try again. | buttons: Continue, Check Guide");
+            run.Type("continue");
+            run.Until("[popup] (gone)");
+            Assert.Equal("InitialInternetCheck", run.Wizard.Panel);
+        }
+
+        [Fact]
+        public void Messages_are_shown_one_at_a_time()
+        {
+            using var run = new WizardRun(server: false);
+            var message = UnityEngine.Object.FindObjectOfType<MessageComponent>();
+            message.MessageRecieved((int)MessageComponent.MessageTypes.SuccessCenterLine);
+            message.MessageRecieved((int)MessageComponent.MessageTypes.SuccessGroundPlane);
+            run.Frames(1);
+            Assert.Contains("[message] Success! Center line is set.", run.Shown);
+            Assert.DoesNotContain(run.Shown, s => s.Contains("Ground Plane"));
+            run.Until("[message] Success! Ground Plane is set.");
+        }
+
+        [Fact]
+        public void A_panel_shown_again_fades_out_again()
+        {
+            Engine.Reset();
+            var panelObject = new GameObject();
+            var canvas = panelObject.AddComponent<CanvasGroup>();
+            var panel = panelObject.AddComponent<FadePanelComponent>();
+            panel.FadeButton();
+            for (int i = 0; i < 60; i++) Engine.Step();
+            foreach (Action show in new Action[] { panel.InstantShow, () => panel.SetVisibility(true) })
+            {
+                show();
+                for (int i = 0; i < 60; i++) Engine.Step();
+                panel.FadeButton();
+                for (int i = 0; i < 60; i++) Engine.Step();
+                Assert.True(canvas.alpha <= 0);
+            }
+            Engine.Reset();
+        }
+
+        [Fact]
+        public void Device_page_lists_again_after_a_failed_refresh_and_for_the_next_device()
+        {
+            GlobalVariablesManager.Instance._simulateDeviceButtons = true;
+            GlobalVariablesManager.Instance._numberButtonsToShow = 1;
+            try
+            {
+                using var run = new WizardRun(server: false);
+                // The refresh on entering the page fails while its icon is missing; the next one lists.
+                var icon = UnityEngine.Object.FindObjectOfType<RefreshAnimatorComponent>().gameObject;
+                icon.SetActive(false);
+                run.Type("next", "offline");
+                run.Until("[panel] DeviceConnection");
+                icon.SetActive(true);
+                run.Type("refresh");
+                run.Until("[devices] 1 Devices");
+                // The next device's page takes its slots afresh from the pool: one for each device.
+                run.Type("next-device");
+                run.Until("[panel] MainMenu");
+                GlobalVariablesManager.Instance._numberButtonsToShow = 4;
+                run.Type("next", "offline");
+                run.Until("[devices] 4 Devices");
+                Assert.Equal(4, UnityEngine.Object.FindObjectsOfType<DeviceButtonComponent>().Length);
+            }
+            finally
+            {
+                GlobalVariablesManager.Instance._simulateDeviceButtons = false;
+                GlobalVariablesManager.Instance._numberButtonsToShow = 3;
+            }
+        }
+
+        [Fact]
+        public void Loading_positions_again_draws_only_the_new_sets_after_the_drawn_ones()
+        {
+            using var run = new WizardRun(samples: "wand-samples.json");
+            run.Connect();
+            var facade = UnityEngine.Object.FindObjectOfType<CalibrationFacade>();
+            facade.ResetZones();
+            var sets = facade.GetWandSampleSets;
+            var later = sets.Skip(4).ToList();
+            sets.RemoveRange(4, sets.Count - 4);
+            for (var load = facade.LoadCalibrationPositions(); load.MoveNext();) { }
+            sets.AddRange(later);
+            for (var load = facade.LoadCalibrationPositions(); load.MoveNext();) { }
+            var drawn = UnityEngine.Object.FindObjectsOfType<CalibrationPointComponent>().Select(p => p.transform.position).ToList();
+            Assert.All(sets.SelectMany(set => set.WorldPoints), p => Assert.Contains(new Vector3((float)p.Z, -2900, (float)p.X) * 0.001f, drawn));
         }
 
         [Fact]
