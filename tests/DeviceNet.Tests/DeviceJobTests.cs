@@ -1,6 +1,12 @@
+using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using DeviceNet.Channels.Net;
+using DeviceNet.Data;
+using DeviceNet.Devices;
 using Xunit;
 
 namespace DeviceNet.Tests
@@ -84,6 +90,65 @@ namespace DeviceNet.Tests
             Assert.Equal(data, rig.Device.Files[name]);
             // A Falcon is polled until it has consumed the file.
             Assert.Equal(falcon, rig.Device.Received.Contains((ushort)0x0249));
+        }
+
+        /// <summary>A finder that reports the devices it is given.</summary>
+        private sealed class ListFinder : INetDeviceFinder
+        {
+            public ReadOnlyCollection<DeviceConnectionInfo<NetworkConnectionInfo>> DeviceConnectionInfos { get; set; }
+            public void FindDevices() { }
+        }
+
+        [Fact]
+        public void Disposing_the_manager_disconnects_its_devices()
+        {
+            using var device = new DeviceStandIn.Device(false, Rig.Serial, null, discovery: false);
+            var info = new DeviceInfo { ProductName = "GCHawk", ModelNumber = "GCH100", SerialNumber = Rig.Serial };
+            var connection = new NetworkConnectionInfo(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, device.TcpPort));
+            var manager = new DeviceManager(new ListFinder
+            {
+                DeviceConnectionInfos = new[] { new DeviceConnectionInfo<NetworkConnectionInfo>(info, connection) }.ToList().AsReadOnly()
+            });
+            manager.Refresh();
+            var found = manager.Devices.Single();
+            Assert.True(found.Tcp.IsConnected);
+
+            manager.Dispose();
+
+            Assert.False(found.Tcp.IsConnected);
+        }
+
+        [Fact]
+        public void A_tcp_connection_closed_by_the_device_reads_as_disconnected_and_reconnects()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var channel = new DeviceTcpChannel();
+            var info = new NetworkConnectionInfo(new IPEndPoint(IPAddress.Loopback, 0), (IPEndPoint)listener.LocalEndpoint);
+            channel.ConnectionInfo = info;
+            channel.Connect();
+
+            listener.AcceptTcpClient().Close();
+            Rig.Until(() => !channel.IsConnected);
+            // As each refresh does for a known device.
+            channel.ConnectionInfo = info;
+            channel.Connect();
+
+            Assert.True(channel.IsConnected);
+            listener.Stop();
+        }
+
+        [Fact]
+        public void A_udp_channel_is_disposed_after_a_disconnect()
+        {
+            var channel = new DeviceUdpChannel();
+            channel.ConnectionInfo = new NetworkConnectionInfo(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, 9));
+            channel.Connect();
+
+            channel.Disconnect();
+            channel.Dispose();
+
+            Assert.False(channel.IsConnected);
         }
     }
 }

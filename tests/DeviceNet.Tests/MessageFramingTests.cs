@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using CommonNet.Math;
 using DeviceNet.Channels.Net;
 using DeviceNet.Messaging;
 using Xunit;
@@ -29,6 +31,13 @@ namespace DeviceNet.Tests
             Assert.Equal(new ushort[] { 0x1203, 0x3D }, received.Select(m => m.ID));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, received[0].Payload);
             Assert.Empty(received[1].Payload);
+        }
+
+        [Fact]
+        public void Round_trip_strings_parse_back_to_the_same_value()
+        {
+            Assert.Equal(1.5e-20, double.Parse(1.5e-20.ToRoundTripString(), CultureInfo.InvariantCulture));
+            Assert.Equal(1.5e-20f, float.Parse(1.5e-20f.ToRoundTripString(), CultureInfo.InvariantCulture));
         }
     }
 }

@@ -1,12 +1,14 @@
+using System.Globalization;
+
 namespace CommonNet.Math
 {
     internal static class DoubleExtensions
     {
-        private const string doubleFormat = "F17";
+        private const string doubleFormat = "G17";
 
         public static string ToRoundTripString(this double d)
         {
-            return d.ToString(doubleFormat);
+            return d.ToString(doubleFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

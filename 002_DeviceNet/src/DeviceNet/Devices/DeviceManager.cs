@@ -93,7 +93,7 @@ namespace DeviceNet.Devices
         private bool _disposed = false;
 
         /// <summary>
-        /// Only the finder is disposed. Devices in the list are not disposed here.
+        /// The devices in the list are disposed, closing their channels, and then the finder.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -101,6 +101,10 @@ namespace DeviceNet.Devices
             {
                 if (disposing)
                 {
+                    lock (devicesLock)
+                    {
+                        devices.ForEach(x => x.Dispose());
+                    }
                     (netDeviceFinder as IDisposable)?.Dispose();
                 }
 

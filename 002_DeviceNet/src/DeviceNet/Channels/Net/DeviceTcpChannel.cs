@@ -53,6 +53,7 @@ namespace DeviceNet.Channels.Net
                         if (Client == null) return;
                         if (Client.Connected) return;
                         Disconnect();
+                        connectionInfo = value;
                     }
                     else
                     {
@@ -101,6 +102,9 @@ namespace DeviceNet.Channels.Net
                         var localEndPoint = (IPEndPoint)client.Client.LocalEndPoint;
                         var remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
                         var bytesRead = await client.GetStream().ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false);
+                        // A 0-byte read means the device closed the connection. The client is
+                        // closed so it reads as disconnected and the loop waits for the next Connect.
+                        if (bytesRead == 0) lock (connectLock) client.Close();
                         // The data is copied out because the next read overwrites the shared
                         // buffer. A 0-byte read gives an empty array.
                         var data = new byte[bytesRead];

@@ -225,10 +225,12 @@ namespace DeviceNet.Channels.Net
         {
             lock (connectLock)
             {
-                ctsConnect.Cancel();
-
                 if (ctsConnect != null)
+                {
+                    ctsConnect.Cancel();
                     ctsConnect.Dispose();
+                    ctsConnect = null;
+                }
 
                 if (client != null)
                     client.Close();
@@ -423,7 +425,7 @@ namespace DeviceNet.Channels.Net
         {
             return Observable.Create<NetworkMessage>(ob =>
             {
-                token.Register(() =>
+                return token.Register(() =>
                 {
                     try
                     {
@@ -435,7 +437,6 @@ namespace DeviceNet.Channels.Net
                         ob.OnError(ex);
                     }
                 });
-                return Disposable.Empty;
             });
         }
     }

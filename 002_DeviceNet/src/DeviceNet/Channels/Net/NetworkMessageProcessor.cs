@@ -72,7 +72,16 @@ namespace DeviceNet.Channels.Net
                             Reset();
                             return false;
                         }
-                        PayloadBuffer = new byte[payloadLength];
+                        try
+                        {
+                            PayloadBuffer = new byte[payloadLength];
+                        }
+                        catch (OutOfMemoryException)
+                        {
+                            // Too large to hold, so not a valid header either
+                            Reset();
+                            return false;
+                        }
                         State = FrameMessageState.Payload;
                         return true;
                     }
