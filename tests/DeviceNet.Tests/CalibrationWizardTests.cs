@@ -432,7 +432,7 @@ namespace DeviceNet.Tests
             run.Type("next");
             run.Until("[panel] MapHittingArea");
             run.Type("quit");
-            run.Frames(1);
+            for (var end = DateTime.UtcNow.AddSeconds(10); run.Device.Received.Count(id => id == 0x0230) < 2 && DateTime.UtcNow < end;) run.Frames(0.1f);
             Assert.Equal(2, run.Device.Received.Count(id => id == 0x0230));
         }
     }
