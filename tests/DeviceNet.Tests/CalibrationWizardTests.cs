@@ -40,6 +40,8 @@ namespace DeviceNet.Tests
             listener.Stop();
             File.WriteAllText(Path.Combine(Application.persistentDataPath, "Config.json"), $"{{\"ServerEndpoint\":\"http://127.0.0.1:{port}/\",\"DiscoveryAddress\":\"127.0.0.1\"}}");
             Engine.Reset();
+            // As in a new process, calibration systems of earlier runs no longer hear the quit.
+            typeof(Application).GetField("quitting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Device = new Device(falcon, Rig.Serial, samples ?? RoomSamples()) { SampleIntervalMs = 2 };
             Server = new CalibrationServer(port);
             if (server) Server.Start();

@@ -409,7 +409,7 @@ namespace CydeRel
         /// <summary>
         /// Executes the stop calibration command.
         /// </summary>
-        public async void StopCalibrationCommand()
+        public async Task StopCalibrationCommand()
         {
             try
             {
@@ -1321,8 +1321,8 @@ namespace CydeRel
 
         public async void HandleAppQuit()
         {
-            // The stop command runs on a worker thread before the devices are disconnected.
-            // StopCalibrationCommand is async void, so only its synchronous part is awaited here.
+            // The stop command runs on a worker thread, and the devices are disconnected once it
+            // has been sent.
             await Task.Run(() => StopCalibrationCommand());
             ResetDeviceManager();
         }
