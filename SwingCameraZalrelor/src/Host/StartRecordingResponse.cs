@@ -1,7 +1,7 @@
 namespace SwingCameraZalrelor.Host
 {
     /// <summary>
-    /// Response body reporting the buffer length in seconds.
+    /// Request body of startrecording carrying the buffer length in seconds.
     /// </summary>
     public class StartRecordingResponse
     {
