@@ -240,13 +240,12 @@ namespace SwingCameraZalrelor.SwingCamera
 
                                 Logger.Log($"[{Device.Name}]-- Start Seconds: {this._startSeconds} -- End Seconds: {this._endSeconds}");
                                 Logger.Log($"[{Device.Name}]-- Impact time: {this._impactTime} -- Init Time: {this._oldTime} -- elapsed Time: {elapsedTime}");
-                                TimeSpan logTime = timeSinceImpact;
                                 TimeSpan impTrimEnd =  TimeSpan.FromSeconds(this._startSeconds) + TimeSpan.FromSeconds(this._endSeconds);
 
 
 
                                 LastTimeSinceContact = timeSinceImpact;
-                                var time = logTime.ToString(@"hh\:mm\:ss\.fff");
+                                var time = timeSinceImpact.ToString(@"hh\:mm\:ss\.fff");
                                 var endSeconds = impTrimEnd.ToString(@"hh\:mm\:ss");
                                 var arguments = "";
                                 var proceso = new Process();
