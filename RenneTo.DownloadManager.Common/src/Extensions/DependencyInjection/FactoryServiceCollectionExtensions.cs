@@ -94,15 +94,15 @@ namespace RenneTo.DownloadManager.Common.Extensions.DependencyInjection
         {
             _services = services;
             _registrations = settings.CaseInsensitiveNames
-                ? (IDictionary<string, Type>) new Dictionary<string, Type>(
+                ? new Dictionary<string, Type>(
                     StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, Type>();
         }
 
-        public ServicesByNameBuilder<TService> Add(string name, Type implemtnationType)
+        public ServicesByNameBuilder<TService> Add(string name, Type implementationType)
         {
             // Throws if the name is already present, using the comparer chosen for this builder.
-            _registrations.Add(name, implemtnationType);
+            _registrations.Add(name, implementationType);
             return this;
         }
 
