@@ -101,7 +101,7 @@ namespace RenneTo.DownloadManager.Common
         /// </summary>
         public static string ProcessFilePath(string path)
         {
-            var baseDirectoryConfig = path;
+            var processedPath = path;
             var pathRegex = new Regex(@"^\s*\%(.+?)\%", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
             if (pathRegex.IsMatch(path))
             {
@@ -114,12 +114,12 @@ namespace RenneTo.DownloadManager.Common
                     {
                         pathfromSetting = pathfromSetting.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     }
-                    baseDirectoryConfig = Path.Combine(pathVariable, pathfromSetting);
+                    processedPath = Path.Combine(pathVariable, pathfromSetting);
                 }
             }
 
             // Paths written with Windows separators still resolve elsewhere.
-            return baseDirectoryConfig.Replace('\\', Path.DirectorySeparatorChar);
+            return processedPath.Replace('\\', Path.DirectorySeparatorChar);
         }
     }
 }

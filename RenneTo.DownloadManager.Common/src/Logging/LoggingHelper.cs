@@ -59,8 +59,8 @@ namespace RenneTo.DownloadManager.Common.Logging
         /// </summary>
         public static string GetFilePath()
         {
-            var config = (FileTarget)NLog.LogManager.Configuration.FindTargetByName(FILE_TARGET_NAME);
-            return config.FileName.Render(new NLog.LogEventInfo() { TimeStamp = DateTime.Now });
+            var fileTarget = (FileTarget)NLog.LogManager.Configuration.FindTargetByName(FILE_TARGET_NAME);
+            return fileTarget.FileName.Render(new NLog.LogEventInfo() { TimeStamp = DateTime.Now });
         }
 
     }
