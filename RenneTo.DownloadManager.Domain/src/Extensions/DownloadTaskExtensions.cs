@@ -33,8 +33,7 @@ namespace RenneTo.DownloadManager.Domain.Extensions
         /// </summary>
         public static string PrepareTargetPath(this DownloadTask task)
         {
-            var targetPath = PackageReferenceExtensions.PrepareTargetPath(task.PublicAppId, task.PublicPackageId, task.Version, task.DownloadTaskId);
-            return targetPath;
+            return PackageReferenceExtensions.PrepareTargetPath(task.PublicAppId, task.PublicPackageId, task.Version, task.DownloadTaskId);
         }
     }
 

@@ -20,8 +20,7 @@ namespace RenneTo.DownloadManager.Domain.Extensions
             var targetFileName = $"{publicPackageId}_{version}_{taskId}.temp";
             // %programdata% is expanded per machine. Files are grouped in one folder per
             // application id.
-            var targetPath = System.Environment.ExpandEnvironmentVariables($@"%programdata%\RenneTo\Range\DownloadManager\Temp\Packages\{publicAppId}\{targetFileName}");
-            return targetPath;
+            return System.Environment.ExpandEnvironmentVariables($@"%programdata%\RenneTo\Range\DownloadManager\Temp\Packages\{publicAppId}\{targetFileName}");
         }
     }
 }
