@@ -315,7 +315,7 @@ namespace CydeRel
                     .SubscribeOn(NewThreadScheduler.Default)
                     .Subscribe(TcpReceiveHandler);
                 
-                await dev.Tcp.SendAsync(new Message(559, new byte[0]));
+                await dev.Tcp.SendAsync(new Message(GchMessageID.StartCalibration, new byte[0]));
                 LogProcessor.Log("CalibrationSystem", "Start wand capture command sent to device!", true);
             }
             catch (Exception ex)
@@ -422,7 +422,7 @@ namespace CydeRel
                 }
                 else
                 { 
-                    await this.selectedDevice.Tcp.SendAsync(new Message(560, new byte[0]));
+                    await this.selectedDevice.Tcp.SendAsync(new Message(GchMessageID.StopCalibration, new byte[0]));
                     LogProcessor.Log("Stop calibration command sent to device!");
                 }
             }
@@ -457,7 +457,7 @@ namespace CydeRel
                     // requests the orthogonal set. The reply is awaited with ID 4657 and a 10000
                     // ms timeout. Because of ConfigureAwait(false), the code after this line may
                     // run off the Unity main thread, so UI work is queued through the dispatcher.
-                    var netMsg = await this.selectedDevice.Tcp.SendReceiveAsync(new Message(561, BitConverter.GetBytes((uint)0)), 4657, 10000).ConfigureAwait(false);
+                    var netMsg = await this.selectedDevice.Tcp.SendReceiveAsync(new Message(GchMessageID.ProcessFloorWand, BitConverter.GetBytes((uint)0)), GchMessageID.ProcessFloorWandResponse, 10000).ConfigureAwait(false);
                 
                     WandSampleProcessor.WandSampleResult result;
                     using (MemoryStream ms = new MemoryStream(netMsg.Message.Payload))
@@ -578,7 +578,7 @@ namespace CydeRel
                 }
                 else
                 {
-                    var netMsg = await this.selectedDevice.Tcp.SendReceiveAsync(new Message(561, BitConverter.GetBytes((uint)1)), 4657, 10000).ConfigureAwait(false);
+                    var netMsg = await this.selectedDevice.Tcp.SendReceiveAsync(new Message(GchMessageID.ProcessFloorWand, BitConverter.GetBytes((uint)1)), GchMessageID.ProcessFloorWandResponse, 10000).ConfigureAwait(false);
                 
                     WandSampleProcessor.WandSampleResult result;
                     using (MemoryStream ms = new MemoryStream(netMsg.Message.Payload))
@@ -1108,9 +1108,9 @@ namespace CydeRel
             {
                 // Message 60 carries one wand sample set and message 61 signals that capture has
                 // finished. Any other ID is ignored.
-                if (message.Message.ID == 60)
+                if (message.Message.ID == GchMessageID.WandSampleData)
                     HandleWandSampleDataMessage(message.Message.Payload);
-                else if(message.Message.ID == 61)
+                else if(message.Message.ID == GchMessageID.CalibrationFinished)
                     HandleCalibrationFinishedMessage(message.Message.Payload);
             }
             catch (Exception ex)
