@@ -160,7 +160,7 @@ namespace CydeRel
                         {
                             if (dev.Tcp.IsConnected)
                             {
-                                GchVersionData verData = await device.Tcp.GetVersionData(500).ConfigureAwait(false);
+                                GchVersionData verData = await device.Tcp.GetVersionData(DeviceNetConstants.DefaultTimeout).ConfigureAwait(false);
 
                                 // A unit whose Tiva version is at or above FalconMinVersion is
                                 // flagged true and is later looked up by serial in
@@ -379,7 +379,7 @@ namespace CydeRel
             tcpSubscription?.Dispose();
 
             // Get the latest version data.
-            GchVersionData verData = await device.Tcp.GetVersionData(500);
+            GchVersionData verData = await device.Tcp.GetVersionData(DeviceNetConstants.DefaultTimeout);
             WandSampleFile wandSampleFile = this.CalibrationDataModel.GetWandSampleFile;
             
             // Update the notes field.
@@ -835,7 +835,7 @@ namespace CydeRel
             { 
                 try
                 {
-                    await this.selectedDevice.Tcp.ResetDevice( 500 ).ConfigureAwait(false);
+                    await this.selectedDevice.Tcp.ResetDevice( DeviceNetConstants.DefaultTimeout ).ConfigureAwait(false);
                         
                 } 
                 catch
@@ -1297,7 +1297,7 @@ namespace CydeRel
             {   
                 UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage((int)MessageComponent.MessageTypes.NotConnectedToADevice));
                 //Trying to Restart Device:
-                bool isReset = device.Tcp.ResetDevice( 500 ).Result;
+                bool isReset = device.Tcp.ResetDevice( DeviceNetConstants.DefaultTimeout ).Result;
                 deviceManager.Refresh();
                 return false;
             }
