@@ -14,8 +14,7 @@ namespace CydeRel
         {
             // The cast does not check the value, so codes outside the enum pass through unchanged.
             result = (WandSampleResult)reader.ReadUInt32();
-            var ret = ProcessWandSampleSet(reader);
-            return ret;
+            return ProcessWandSampleSet(reader);
         }
 
         public static WandSampleSet ProcessWandSampleSet(BinaryReader reader)
@@ -25,19 +24,19 @@ namespace CydeRel
             // Both counts are single bytes, so a set holds at most 255 samples and 255 world
             // points. All samples come before all world points.
             byte sampleCount = reader.ReadByte();
-            byte unitCount = reader.ReadByte();
+            byte worldPointCount = reader.ReadByte();
 
             for (int i = 0; i < sampleCount; ++i)
                 sampleSet.Samples.Add(ProcessWandSample(reader));
 
-            for (int i = 0; i < unitCount; ++i)
+            for (int i = 0; i < worldPointCount; ++i)
             {
-                Vector3D sample = new Vector3D();
-                sample.X = reader.ReadSingle();
-                sample.Y = reader.ReadSingle();
-                sample.Z = reader.ReadSingle();
+                Vector3D worldPoint = new Vector3D();
+                worldPoint.X = reader.ReadSingle();
+                worldPoint.Y = reader.ReadSingle();
+                worldPoint.Z = reader.ReadSingle();
 
-                sampleSet.WorldPoints.Add(sample);
+                sampleSet.WorldPoints.Add(worldPoint);
             }
 
             return sampleSet;
