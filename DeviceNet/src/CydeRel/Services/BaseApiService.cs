@@ -35,9 +35,7 @@ namespace CydeRel.Services {
         }
 
         protected async Task<T> Put<T>(string url, object data) where T : new() {
-            T apiResponse = await CallApi<T>(url, MethodPut, data);
-
-            return apiResponse;
+            return await CallApi<T>(url, MethodPut, data);
         }
         // This function is intended to provide some information about network info the APP is using - not sure if it is necessary
         // To check network resources used by the app check: window system->resource monitor->network->listening ports [UnityEngine.exe]
@@ -63,7 +61,7 @@ namespace CydeRel.Services {
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + "/" + url);
             // The same media type is set as both Content-Type and the Accept header.
             request.ContentType = request.Accept = "application/json";
-            request.Method = method.ToString();
+            request.Method = method;
             // No connection reuse: each call opens and closes its own connection.
             request.KeepAlive = false;
 
