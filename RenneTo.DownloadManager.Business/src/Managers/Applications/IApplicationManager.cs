@@ -70,7 +70,7 @@ namespace RenneTo.DownloadManager.Business.Managers.Applications
         Task SendPackageDownloadErrorNotification(string publicAppId,
                                                   string publicPackageId,
                                                   Guid downloadTaskId,
-                                                  string errorMesssage);
+                                                  string errorMessage);
 
         Task<string> GetApplicationPath(string publicAppId);
 

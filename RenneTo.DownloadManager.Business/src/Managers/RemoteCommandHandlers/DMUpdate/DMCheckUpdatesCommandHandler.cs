@@ -74,7 +74,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
         {
             _logger.LogInformation("CheckVersion...");
 
-            var _pribevioRepositoryHelper = _serviceProvider.GetRequiredService<IPribevioRepositoryHelper>();
+            var pribevioRepositoryHelper = _serviceProvider.GetRequiredService<IPribevioRepositoryHelper>();
 
             if (string.IsNullOrWhiteSpace(model.ActualVersion))
             {
@@ -86,7 +86,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             var appName = "DownloadManager";
             var appType = PackageType.DMUpdate;
 
-            model.PublicPackageSourceId = await _pribevioRepositoryHelper.GetPublicPackageSourceId(appName, appType);
+            model.PublicPackageSourceId = await pribevioRepositoryHelper.GetPublicPackageSourceId(appName, appType);
             if (string.IsNullOrWhiteSpace(model.PublicPackageSourceId))
             {
                 _logger.LogError($"PublicPackageSourceId is empty:{Environment.NewLine}AppName={appName}{Environment.NewLine}PackageType={appType}");
@@ -94,7 +94,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
                 return;
             }
 
-            var packageSource = await _pribevioRepositoryHelper.GetPackageSource(model.PublicPackageSourceId);
+            var packageSource = await pribevioRepositoryHelper.GetPackageSource(model.PublicPackageSourceId);
             var infoUrl = packageSource?.InfoUrl;
             if (string.IsNullOrWhiteSpace(packageSource?.InfoUrl))
             {
@@ -103,7 +103,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
                 return;
             }
 
-            model.PublicPackageId = _pribevioRepositoryHelper.GetUrlPublicPackageId(infoUrl);
+            model.PublicPackageId = pribevioRepositoryHelper.GetUrlPublicPackageId(infoUrl);
 
             if (string.IsNullOrWhiteSpace(model.PublicPackageId))
             {
@@ -120,7 +120,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
                 return;
             }
 
-            var packageInfos = await _pribevioRepositoryHelper.DownloadPackageInfos(infoUrl);
+            var packageInfos = await pribevioRepositoryHelper.DownloadPackageInfos(infoUrl);
 
             if (packageInfos == null || !packageInfos.Any())
             {
@@ -141,7 +141,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
                 return;
             }
 
-            if (!_pribevioRepositoryHelper.TryGetPackageRecord(packageInfos, newVersion, out var packageInfo))
+            if (!pribevioRepositoryHelper.TryGetPackageRecord(packageInfos, newVersion, out var packageInfo))
             {
                 var json = JsonSerializerHelper.Serialize(packageInfos);
                 _logger.LogError(@$"PackageInfo.Version={model.ActualVersion} not found:{Environment.NewLine}PublicPackageSourceId={model.PublicPackageSourceId}{Environment.NewLine}InfoUrl={infoUrl}{Environment.NewLine}PackageInfos={json}");
@@ -158,7 +158,7 @@ namespace RenneTo.DownloadManager.Business.Managers.RemoteCommandHandlers.DMUpda
             }
 
             model.NewVersion = newVersion;
-            model.SourceUrl = _pribevioRepositoryHelper.SetUrlProductUpdateId(downloadUrl, packageInfo.ProductUpdateID);
+            model.SourceUrl = pribevioRepositoryHelper.SetUrlProductUpdateId(downloadUrl, packageInfo.ProductUpdateID);
             model.CurrentState = TaskState.NeedUpdate;
         }
 
