@@ -131,8 +131,7 @@ namespace RenneTo.DownloadManager.Business
         {
             // Handlers are registered by the enum name, so renaming a TaskState value requires
             // renaming its handler registration.
-            var handler = _taskHandlerFactory.GetByName(state.ToString());
-            return handler;
+            return _taskHandlerFactory.GetByName(state.ToString());
         }
     }
 }

@@ -41,7 +41,7 @@ namespace RenneTo.DownloadManager.Business.Managers
             }
 
             task.TargetPath = task.PrepareTargetPath();
-            _logger.LogInformation("FillPackageReference: " + JsonSerializerHelper.Serialize((object)task));
+            _logger.LogInformation("FillPackageReference: " + JsonSerializerHelper.Serialize(task));
             // The updated fields are saved before the state change, so the stored row holds the
             // target path by the time it reaches GettingPackage.
             await _downloadTaskRepository.UpdateDownloadTask(task);

@@ -392,8 +392,7 @@ namespace RenneTo.DownloadManager.Business.Managers.Applications
 
         private IApplicationServerManager GetApplicationServerManager()
         {
-            var manager = _serviceProvider.GetRequiredService<IApplicationServerManager>();
-            return manager;
+            return _serviceProvider.GetRequiredService<IApplicationServerManager>();
         }
 
         public async Task<string> GetApplicationPath(string publicAppId)

@@ -50,8 +50,7 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
         public string GetAppPath()
         {
             // MainModule can be null, which would then fail inside Path calls.
-            string strExeFileName = Process.GetCurrentProcess().MainModule?.FileName;
-            return strExeFileName;
+            return Process.GetCurrentProcess().MainModule?.FileName;
         }
     }
 }

@@ -27,8 +27,7 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
 
         private static string GetAppPath()
         {
-            string appPath = Process.GetCurrentProcess().MainModule?.FileName;
-            return appPath;
+            return Process.GetCurrentProcess().MainModule?.FileName;
         }
     }
 }

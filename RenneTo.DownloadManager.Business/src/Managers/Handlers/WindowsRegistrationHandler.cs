@@ -65,8 +65,7 @@ namespace RenneTo.DownloadManager.Business.Managers.Handlers
 
         private string GetAppPath()
         {
-            string appPath = Process.GetCurrentProcess().MainModule?.FileName;
-            return appPath;
+            return Process.GetCurrentProcess().MainModule?.FileName;
         }
     }
 }

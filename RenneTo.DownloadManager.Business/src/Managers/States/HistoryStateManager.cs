@@ -21,9 +21,7 @@ namespace RenneTo.DownloadManager.Business.Managers.States
         {
 
             var downloadTaskRepository = _serviceProvider.GetRequiredService<Repository.EntityFramework.IDownloadTaskRepository>();
-            var result = await downloadTaskRepository.GetHistoryItems();
-
-            return result;
+            return await downloadTaskRepository.GetHistoryItems();
         }
     }
 }

@@ -81,8 +81,7 @@ namespace RenneTo.DownloadManager.Business.Managers.States
         /// </summary>
         public bool RemoveProgress(Guid downloadTaskId)
         {
-            var result = _queueProgressMap.TryRemove(downloadTaskId, out DownloadQueueProgress progress);
-            return result;
+            return _queueProgressMap.TryRemove(downloadTaskId, out _);
         }
     }
 }

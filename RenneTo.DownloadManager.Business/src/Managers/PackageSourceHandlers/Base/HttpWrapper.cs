@@ -13,8 +13,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base
         public static async Task<string> GetString(string url)
         {
             // Non-success status codes throw HttpRequestException, which the caller catches.
-            string data = await _httpClient.GetStringAsync(url);
-            return data;
+            return await _httpClient.GetStringAsync(url);
         }
     }
 }

@@ -24,32 +24,28 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.F
 
         public async Task<string> GetPublicPackageSourceId(string publicApplicationId, PackageType packageType)
         {
-            string result = await _packageSourceRepository.GetPublicPackageSourceId(publicApplicationId, packageType);
-            return result;
+            return await _packageSourceRepository.GetPublicPackageSourceId(publicApplicationId, packageType);
         }
 
         public string SetUrlPublicPackageId(string url, string publicPackageId)
         {
             // Null URL passes through as null so callers can test a single value for emptiness.
-            string result = url?.Replace("[[PUBLIC_PACKAGE_ID]]", publicPackageId);
-            return result;
+            return url?.Replace("[[PUBLIC_PACKAGE_ID]]", publicPackageId);
         }
 
         public string GetUrlPublicPackageId(string url)
         {
             // Lowercases the whole URL, so the returned id is lowercase; with no "productid=" the
             // whole lowercased URL comes back.
-            string result = url?
+            return url?
                 .ToLowerInvariant()
                 .Split("ProductID=".ToLowerInvariant(), StringSplitOptions.RemoveEmptyEntries)
                 .LastOrDefault();
-            return result;
         }
 
         public string SetUrlProductUpdateId(string url, string productUpdateId)
         {
-            string result = url?.Replace("[[PRODUCT_UPDATE_ID]]", productUpdateId);
-            return result;
+            return url?.Replace("[[PRODUCT_UPDATE_ID]]", productUpdateId);
         }
 
         /// <summary>
@@ -59,9 +55,6 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Base.F
         public async Task<List<FssRepositoryPackageInfo>> DownloadPackageInfos(string url)
         {
             _logger.LogInformation($"DownloadPackageInfos: Url={url}");
-
-            // This client is never used; the request goes through the shared HttpWrapper client.
-            using var client = new HttpClient();
 
             string packageInfoString;
             try
