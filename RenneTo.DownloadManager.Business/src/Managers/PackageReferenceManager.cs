@@ -24,7 +24,7 @@ namespace RenneTo.DownloadManager.Business.Managers
 
         /// <summary>
         /// Resolves the source handler from the task's PublicPackageSourceId. Once the task is
-        /// filled in, its target path is stored and its state moves to GettingPackage. An unknown
+        /// filled in, its target path is stored and its state moves to PackageReference. An unknown
         /// source id fails in the factory lookup.
         /// </summary>
         public async Task<DownloadTask> FillPackageReferences(DownloadTask task)
@@ -43,7 +43,7 @@ namespace RenneTo.DownloadManager.Business.Managers
             task.TargetPath = task.PrepareTargetPath();
             _logger.LogInformation("FillPackageReference: " + JsonSerializerHelper.Serialize(task));
             // The updated fields are saved before the state change, so the stored row holds the
-            // target path by the time it reaches GettingPackage.
+            // target path by the time it reaches PackageReference.
             await _downloadTaskRepository.UpdateDownloadTask(task);
             task.CurrentState = await _downloadTaskRepository.UpdateTaskState(task, Domain.Enums.TaskState.PackageReference);
             return task;

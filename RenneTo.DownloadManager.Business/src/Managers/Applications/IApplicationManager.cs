@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace RenneTo.DownloadManager.Business.Managers.Applications
 {
     /// <summary>
-    /// Raised with true on connect and false on disconnect.
+    /// Raised after a connect or disconnect with whether any app is connected.
     /// </summary>
     public delegate void AppConnectedDelegate(bool connected);
     public delegate void CloseAfterInstallerStartedDelegate();

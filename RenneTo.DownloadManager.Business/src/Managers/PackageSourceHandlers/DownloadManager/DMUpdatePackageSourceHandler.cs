@@ -84,7 +84,7 @@ namespace RenneTo.DownloadManager.Business.Managers.PackageSourceHandlers.Downlo
             _logger.LogInformation("ActualVersion=" + actualVersion);
             _logger.LogInformation("NewVersion=" + newVersion);
             // Equal or newer installed versions stop here, e.g. installed 1.2.0 against published
-            // 1.2.0 gives ApplicationUpToDate.
+            // 1.2.0 gives Completed.
             if (actualVersion.ParseToVersion() >= newVersion.ParseToVersion())
             {
                 _logger.LogInformation("No need to update");
