@@ -12,17 +12,17 @@ namespace DeviceNet.Channels.Net.Gch
 
         public Task StartCalibration()
         {
-            return SendAsync(new Message(0x022F, new byte[] { }));
+            return SendAsync(new Message(GchMessageID.StartCalibration, new byte[] { }));
         }
 
         public Task StopCalibration()
         {
-            return SendAsync(new Message(0x0230, new byte[] { }));
+            return SendAsync(new Message(GchMessageID.StopCalibration, new byte[] { }));
         }
 
         public async Task<GchVersionData> GetVersionData(double timeout_ms = 500)
         {
-            NetworkMessage response = await SendReceiveAsync(new Message(0x0203, new byte[] { }), (ushort)0x1203, timeout_ms).ConfigureAwait(false);
+            NetworkMessage response = await SendReceiveAsync(new Message(0x0203, new byte[] { }), 0x1203, timeout_ms).ConfigureAwait(false);
             
             byte[] data = response.Message.Payload;
             var ver = new GchVersionData
@@ -44,7 +44,7 @@ namespace DeviceNet.Channels.Net.Gch
                 {
                     bw.Write(System.Text.Encoding.UTF8.GetBytes(filename));
                     var data = ms.ToArray();
-                    NetworkMessage response = await SendReceiveAsync(new Message(0x0249, data), (ushort)0x1249, 10000).ConfigureAwait(false);
+                    NetworkMessage response = await SendReceiveAsync(new Message(0x0249, data), 0x1249, 10000).ConfigureAwait(false);
                     using (var ms2 = new MemoryStream(response.Message.Payload))
                     {
                         using (var br = new BinaryReader(ms2))
@@ -92,7 +92,7 @@ namespace DeviceNet.Channels.Net.Gch
 
             var response = await SendReceiveAsync(
                 new Message(0x0214, data),
-                (ushort)0x1214,
+                0x1214,
                 60000).ConfigureAwait(false);
 
             if (response.Message.Payload.Length == 0)
