@@ -170,13 +170,11 @@ namespace DeviceNet.Devices
                 if (!udpChannels.TryGetValue(message.LocalEndPoint, out udpChannel))
                     return;
 
-                // 32 is the device-alive message ID, the same one DeviceAliveMessageDataFormatter
-                // writes.
-                if (message.Message.ID == 32)
+                if (message.Message.ID == MessageID.DeviceAlive)
                 {
                     // The acknowledgement (ID 34, empty payload) is sent before the payload is
                     // parsed. A device is acknowledged even if it is then rejected below.
-                    udpChannel.Send(new Message(34, new byte[0]), message.RemoteEndPoint);
+                    udpChannel.Send(new Message(MessageID.DeviceAliveReceived, new byte[0]), message.RemoteEndPoint);
                     var data = DeviceAliveMessageDataFormatter.DefaultMessageFormatter.Deserialize(message.Message);
 
 
@@ -201,7 +199,7 @@ namespace DeviceNet.Devices
                     IPEndPoint localEndpoint = new IPEndPoint(message.LocalEndPoint.Address, 0);
                     // The device address comes from the UDP sender; the port comes from the
                     // payload, not from the sending port.
-                    IPEndPoint deviceEndpoint = new IPEndPoint(message.RemoteEndPoint.Address, (int)data.PortsAvailable[0]);
+                    IPEndPoint deviceEndpoint = new IPEndPoint(message.RemoteEndPoint.Address, data.PortsAvailable[0]);
 
                     lock (devConInfosLock)
                     {

@@ -70,7 +70,7 @@ namespace DeviceNet.Data.Formatters
             }                        
 
             //Wrap the payload in a device alive message.
-            return new Message(32, payload);
+            return new Message(MessageID.DeviceAlive, payload);
         }
 
         DeviceAliveMessageData IMessageFormatter<DeviceAliveMessageData>.Deserialize(Message message)

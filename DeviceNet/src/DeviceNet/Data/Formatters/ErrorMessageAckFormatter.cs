@@ -26,8 +26,7 @@ namespace DeviceNet.Data.Formatters
             byte[] payload = new byte[DataLength];
             // Machine byte order, the same as the ToUInt32 call on the read side.
             Buffer.BlockCopy(BitConverter.GetBytes(data.TransactionID), 0, payload, 0, DataLength);
-            // 54 is the error-ack message ID.
-            return new Message(54, payload);
+            return new Message(MessageID.ErrorAck, payload);
         }
 
         ErrorMessageAckData IMessageFormatter<ErrorMessageAckData>.Deserialize(Message message)

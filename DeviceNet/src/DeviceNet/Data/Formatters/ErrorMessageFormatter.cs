@@ -30,8 +30,7 @@ namespace DeviceNet.Data.Formatters
             // Only the low byte of Severity is written, so severity values above 255 do not
             // survive a round trip.
             payload[sizeof(UInt32) * 2] = (byte)data.Severity;
-            // 53 is the error message ID.
-            return new Message(53, payload);
+            return new Message(MessageID.Error, payload);
         }
 
         ErrorMessageData IMessageFormatter<ErrorMessageData>.Deserialize(Message message)
