@@ -212,7 +212,7 @@ namespace DeviceNet.Channels.Net
         /// Only messages arriving after this call are seen. Amb takes the first match, or the null
         /// emitted after timeout_ms, and that null becomes a TimeoutException.
         /// </summary>
-        public async Task<NetworkMessage> ReceiveAsync(ushort returnMessageId, double timeout_ms = 500d)
+        public async Task<NetworkMessage> ReceiveAsync(ushort returnMessageId, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             var msg = await NetworkMessageObservable.SubscribeOn(NewThreadScheduler.Default).Where(x => x.Message.ID == returnMessageId).Take(1)
                 .Amb(Observable.Return((NetworkMessage)null).Delay(TimeSpan.FromMilliseconds(timeout_ms))).GetAwaiter();
@@ -220,13 +220,13 @@ namespace DeviceNet.Channels.Net
             return msg;
         }
 
-        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageId, double timeout_ms = 500)
+        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageId, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             message.Serialize(out var data);
             return SendReceiveAsync(data, returnMessageId, timeout_ms);
         }
 
-        public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageId, double timeout_ms = 500)
+        public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageId, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             // Replay is connected before sending, so a reply that arrives before the await below
             // is buffered rather than lost. Disposing the connection stops listening. Both happen
@@ -242,14 +242,14 @@ namespace DeviceNet.Channels.Net
             }
         }
 
-        public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = 500d)
+        public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             var msg = await SendReceiveAsync(new Message(MessageID.GetDeviceInfo, new byte[0]), MessageID.GetDeviceInfoResp, timeout_ms).ConfigureAwait(false);
             var device = messageSerializer.Deserialize<DeviceInfo>(msg.Message);
             return device;
         }
 
-        public async Task<bool> ResetDevice(double timeout_ms = 500d)
+        public async Task<bool> ResetDevice(double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             var msg = await SendReceiveAsync(new Message(MessageID.FactoryReset, Array.Empty<byte>()), MessageID.FactoryResetResponse, timeout_ms).ConfigureAwait(false);
             // The first 4 payload bytes are read as a uint, and only 1 means success. A payload
@@ -264,7 +264,7 @@ namespace DeviceNet.Channels.Net
             await SendAsync(new Message(MessageID.SetAutoShotSaveMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
         }
 
-        public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = 500)
+        public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             var sendMessage = messageSerializer.Serialize(pingData);
             var receiveMessage = await SendReceiveAsync(sendMessage, MessageID.PingResponse, timeout_ms);
@@ -275,7 +275,7 @@ namespace DeviceNet.Channels.Net
         /// <summary>
         /// Any failure, timeout included, gives false; this never throws.
         /// </summary>
-        public async Task<bool> IsConnectedPing(double timeout_ms = 5000)
+        public async Task<bool> IsConnectedPing(double timeout_ms = DeviceNetConstants.IsConnectedPingTimeout)
         {
             try
             {

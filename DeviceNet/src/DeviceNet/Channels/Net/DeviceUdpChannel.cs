@@ -306,17 +306,17 @@ namespace DeviceNet.Channels.Net
             return await receiveTask;
         }
 
-        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, double timeout_ms = 500)
+        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             return SendReceiveAsync(message, returnMessageID, null, timeout_ms);
         }
 
-        public Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, double timeout_ms = 500)
+        public Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             return SendReceiveAsync(data, returnMessageID, null, timeout_ms);
         }
 
-        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = 500)
+        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             byte[] data;
             message.Serialize(out data);
@@ -327,7 +327,7 @@ namespace DeviceNet.Channels.Net
         /// Waits for the first message with returnMessageID from remoteEndPoint. Disposing the
         /// connection at the end of the using block stops the filtered subscription.
         /// </summary>
-        public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = 500)
+        public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             remoteEndPoint = remoteEndPoint ?? ConnectionInfo?.RemoteEndPoint;
 

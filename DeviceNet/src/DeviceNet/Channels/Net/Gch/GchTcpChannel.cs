@@ -20,7 +20,7 @@ namespace DeviceNet.Channels.Net.Gch
             return SendAsync(new Message(GchMessageID.StopCalibration, new byte[] { }));
         }
 
-        public async Task<GchVersionData> GetVersionData(double timeout_ms = 500)
+        public async Task<GchVersionData> GetVersionData(double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             NetworkMessage response = await SendReceiveAsync(new Message(0x0203, new byte[] { }), 0x1203, timeout_ms).ConfigureAwait(false);
             
