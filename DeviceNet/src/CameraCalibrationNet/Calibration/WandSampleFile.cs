@@ -106,15 +106,15 @@ namespace CameraCalibrationNet.Calibration
 			}
 			
 			var localSampleCache = new WandSample[camIDs.Length];
-			uint nextFrameID = 0;
+			uint currentFrameID = 0;
 			foreach( var sample in samples )
 			{
-				if( sample.FrameID != nextFrameID )
+				if( sample.FrameID != currentFrameID )
 				{
 					for( int i = 0; i < camIDs.Length; i++ )
 						localSampleCache[i] = null;
 					
-					nextFrameID = sample.FrameID;
+					currentFrameID = sample.FrameID;
 				}
 
 				// A later sample from the same camera in the same frame replaces the earlier one.
