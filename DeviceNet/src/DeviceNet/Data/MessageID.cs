@@ -27,8 +27,8 @@ namespace DeviceNet.Data
 		public const ushort GetDeviceInfo = 514;
 		public const ushort GetDeviceInfoResp = 4610;
 		/// <summary>
-		/// No ID for the factory reset stands anywhere in the code or its notes. These are
-		/// placeholders, following the plus 0x1000 rule, until the device's own ID is known.
+		/// The device's own factory reset ID is not known. These are placeholders, following
+		/// the plus 0x1000 rule.
 		/// </summary>
 		public const ushort FactoryReset = 0x0FFF;
 		public const ushort FactoryResetResponse = 0x1FFF;
