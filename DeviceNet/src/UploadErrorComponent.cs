@@ -86,8 +86,8 @@ public class UploadErrorComponent : MonoBehaviour
            (calibrationResult.File.ToLower().Contains(MeanLabel) || calibrationResult.File.ToLower().Contains(SkewLabel)))
         {
             Debug.LogError("UploadErrorComponent error. device disconnected. MeanLabel: mean.  SkewLabel: skew");
-            messageTitleText.text = messageComponent.GetMessageTitle(18);
-            messageBodyText.text = messageComponent.GetMessageBody(18);
+            messageTitleText.text = messageComponent.GetMessageTitle((int)MessageComponent.MessageTypes.ErrorBadWandSampleFile);
+            messageBodyText.text = messageComponent.GetMessageBody((int)MessageComponent.MessageTypes.ErrorBadWandSampleFile);
             // Only the continue button is rewired, to delete and move on. The guide button keeps
             // its visibility and action.
             SetButtonToHandleBadCalibrationFile(buttonContinue, buttonContinueText);
@@ -96,7 +96,7 @@ public class UploadErrorComponent : MonoBehaviour
         else if (!string.IsNullOrEmpty(sendCalibrationFileToDeviceError))
         {
             Debug.LogError("UploadErrorComponent error. sendCalibrationFileToDeviceError: " + sendCalibrationFileToDeviceError);
-            int errorIndex = 19;// Send calibration failed. Please reconnect your device and try again.
+            int errorIndex = (int)MessageComponent.MessageTypes.ErrorUnableToConsumeCalibrationFile; // Send calibration failed. Please reconnect your device and try again.
             messageTitleText.text = messageComponent.GetMessageTitle(errorIndex);
             messageBodyText.text = messageComponent.GetMessageBody(errorIndex);
         }
@@ -104,7 +104,7 @@ public class UploadErrorComponent : MonoBehaviour
         else if (!string.IsNullOrEmpty(uploadServerSamplesFailureException))
         {
             Debug.LogError("UploadErrorComponent error. uploadServerSamplesFailureException: " + uploadServerSamplesFailureException);
-            int errorIndex = 20; // Calibrate samples failed.
+            int errorIndex = (int)MessageComponent.MessageTypes.ErrorUnableToUploadToServer; // Calibrate samples failed.
             messageTitleText.text = messageComponent.GetMessageTitle(errorIndex);
             messageBodyText.text = messageComponent.GetMessageBody(errorIndex);
             // Only DisplayCustomError sets the guide button active again. SetFullDefault does not.
