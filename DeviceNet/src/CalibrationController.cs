@@ -258,7 +258,7 @@ public class CalibrationController : MonoBehaviour
     public void HandleNext()
     {
         previousCurrentPanelIndex = currentPanelIndex;
-        currentPanelIndex = (CalibrationPanel)(int)(currentPanelIndex + 1);
+        currentPanelIndex = currentPanelIndex + 1;
 
         HandleCurrentPanelIndex();
     }
@@ -492,7 +492,7 @@ public class CalibrationController : MonoBehaviour
     /// </summary>
     public void HandlePrevious()
     {
-        var desiredPanelIndex = (CalibrationPanel)((int)currentPanelIndex - 1);
+        var desiredPanelIndex = currentPanelIndex - 1;
 
         // ChooseMeasurements is never shown going forward, so stepping back from
         // EnterRoomMeasurements lands on ImpactScreen instead. Back from SetCenterLine shows
