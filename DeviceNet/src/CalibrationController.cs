@@ -420,7 +420,7 @@ public class CalibrationController : MonoBehaviour
     /// Jumps to any panel. The same skip and redirect rules as HandleNext still apply, so the panel
     /// shown may differ from the one requested.
     /// </summary>
-    public void RequestUpdateToCurrentPlayerIndex(CalibrationController.CalibrationPanel desiredPanel)
+    public void RequestUpdateToCurrentPanelIndex(CalibrationController.CalibrationPanel desiredPanel)
     {
         previousCurrentPanelIndex = currentPanelIndex;
         currentPanelIndex = desiredPanel;

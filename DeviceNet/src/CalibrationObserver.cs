@@ -124,7 +124,7 @@ public class CalibrationObserver : MonoBehaviour
     {
         LogProcessor.Log(nameof(CalibrationObserver), "OnHittingAndRoomCompleted", overrideDebug: false);
         calibrationController.HandleButtonNextButtonDisplay();
-        calibrationController.RequestUpdateToCurrentPlayerIndex(CalibrationController.CalibrationPanel.ImpactScreen);
+        calibrationController.RequestUpdateToCurrentPanelIndex(CalibrationController.CalibrationPanel.ImpactScreen);
     }
 
     private void OnHandleHittingAreaSubzoneCompleted()
