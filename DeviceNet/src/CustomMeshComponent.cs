@@ -38,7 +38,7 @@ public class CustomMeshComponent : MonoBehaviour
 
     // Uses 24 vertices, 4 per face, so that each face gets its own UVs and flat normals. Shared
     // corners would blend the normals across faces.
-    Vector3[] vertices2 = new Vector3[]
+    Vector3[] faceVertices = new Vector3[]
     {
             // Front Face
             vertLeftTopFront,       //0
@@ -77,7 +77,7 @@ public class CustomMeshComponent : MonoBehaviour
             vertRightBottomBack,    //5
     };
 
-    mesh.vertices = vertices2;
+    mesh.vertices = faceVertices;
 
     // Each face uses its block of 4 vertices as two triangles. The winding order decides which
     // side is visible and which side the collider hits.
@@ -110,7 +110,7 @@ public class CustomMeshComponent : MonoBehaviour
 
     mesh.triangles = triangles;
 
-    // Holds one UV per vertex, in the same order as vertices2. The counts must match or assignment
+    // Holds one UV per vertex, in the same order as faceVertices. The counts must match or assignment
     // fails.
     Vector2[] uv = new Vector2[]
     {
