@@ -860,10 +860,10 @@ internal class CalibrationFacade : MonoBehaviour
             // negated Z as Unity X and X as Unity Z. The array is reused for every mesh, so
             // GenerateMesh has to read it immediately.
             var points = new Vector3[8];
-            var zoneScaleMM = new Vector3(1, 1, 1);
+            var inboardZoneScale = new Vector3(1, 1, 1);
             // All inboard meshes share one origin 3 m below zero. The vertices already carry the
             // world layout in meters, so the scale stays at 1.
-            var zonePositionMM = new Vector3(0, -3000, 0) * convertMillimetersToMeters;
+            var inboardZonePosition = new Vector3(0, -3000, 0) * convertMillimetersToMeters;
 
             for (int i = 0; i < subZonesLeft.Count; i++)
             {
@@ -912,8 +912,8 @@ internal class CalibrationFacade : MonoBehaviour
                 var mesh = leftGridZoneTransforms[i].GetComponent<CustomMeshComponent>();
                 mesh.GenerateMesh(points);
 
-                leftGridZoneTransforms[i].position = zonePositionMM;
-                leftGridZoneTransforms[i].localScale = zoneScaleMM;
+                leftGridZoneTransforms[i].position = inboardZonePosition;
+                leftGridZoneTransforms[i].localScale = inboardZoneScale;
                 leftGridZoneTransforms[i].GetComponent<IPoolable>().InitializePooledObject(true);
 
                 // The right zone at the same index is built in the same iteration. The right list
@@ -963,8 +963,8 @@ internal class CalibrationFacade : MonoBehaviour
                 mesh = rightGridZoneTransforms[i].GetComponent<CustomMeshComponent>();
                 mesh.GenerateMesh(points);
 
-                rightGridZoneTransforms[i].position = zonePositionMM;
-                rightGridZoneTransforms[i].localScale = zoneScaleMM;
+                rightGridZoneTransforms[i].position = inboardZonePosition;
+                rightGridZoneTransforms[i].localScale = inboardZoneScale;
                 rightGridZoneTransforms[i].GetComponent<IPoolable>().InitializePooledObject(true);
             }
         }
