@@ -26,12 +26,8 @@ public class RefreshAnimatorComponent : MonoBehaviour
   {
     isAnimating = true;
 
-    float elapsedTime = 0.0f;
-
     while (isAnimating)
     {
-      elapsedTime += Time.deltaTime * 1;
-
       // Rotates by rotateSpeed degrees per second, clockwise because of the negative Z angle.
       float rotateAmount = Time.deltaTime * rotateSpeed;
       Quaternion rotateQuaternion = Quaternion.Euler(0, 0, -rotateAmount);

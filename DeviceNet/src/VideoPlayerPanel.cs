@@ -87,7 +87,6 @@ public class VideoPlayerPanel : MonoBehaviour, IPointerClickHandler
             // Expand in size, position, and move to the center
             Vector2 targetSize = _originalSizeDelta * _videoPlayerSize; // Adjust scale factor as needed
 
-            Vector2 centerPosition = _rectTransform.anchoredPosition;
             // Anchors and pivot at 0.5 with a zero position center the panel in its parent.
             StartCoroutine(AnimateSizeAndPosition(targetSize, new Vector2(0,0), new Vector2(.5f,.5f), new Vector2(.5f, .5f), new Vector2(.5f, .5f)));
 
