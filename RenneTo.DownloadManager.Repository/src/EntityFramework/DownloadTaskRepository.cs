@@ -56,7 +56,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
                 {
                     new DownloadTaskHistoryEntity
                     {
-                        // The initial history row records the move from NoTask to CreatedByUser.
+                        // The initial history row records the move from None to Created.
                         // It is saved by the same SaveChangesAsync as the task, so a new task
                         // never exists without its first history entry.
                         OldState = Domain.Enums.TaskState.None,

@@ -102,7 +102,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
         }
 
         /// <summary>
-        /// Unlike the download queue, this includes RefreshingDeviceManager and ignores IsPaused.
+        /// Unlike the download queue, this includes Canceling and ignores IsPaused.
         /// </summary>
         public static IQueryable<DownloadTaskEntity> TasksToInstallQueue(this IQueryable<DownloadTaskEntity> query)
         {

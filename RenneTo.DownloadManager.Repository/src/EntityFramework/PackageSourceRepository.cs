@@ -29,8 +29,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
         }
 
         /// <summary>
-        /// Finds the one source of the given package type under an application, matched by the
-        /// application's public id, or returns null if there is none.
+        /// The source's data read as the given type; null when the source is unknown.
         /// </summary>
         public async Task<object> GetPackageSourceParams(string publicPackageSourceId, Type type)
         {
@@ -38,6 +37,10 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
             return data == null ? null : JsonSerializerHelper.Deserialize(JsonSerializerHelper.Serialize(data), type);
         }
 
+        /// <summary>
+        /// Finds the one source of the given package type under an application, matched by the
+        /// application's public id, or returns null if there is none.
+        /// </summary>
         public async Task<string> GetPublicPackageSourceId(string publicApplicationId, PackageType packageType)
         {
             // Two sources of the same type under one application make SingleOrDefaultAsync throw.
