@@ -222,15 +222,15 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
                 .Include(t => t.Application.PackageSources)
                 .ToList();
 
-            var bottom = tasks.FirstOrDefault(x => x.Id == downloadTaskId)
+            var task = tasks.FirstOrDefault(x => x.Id == downloadTaskId)
                 ?.ToDownloadTask();
 
-            if (bottom == null)
+            if (task == null)
             {
                 throw new TaskNotFoundException();
             }
 
-            await UpdateTaskState(bottom, Domain.Enums.TaskState.Canceling);
+            await UpdateTaskState(task, Domain.Enums.TaskState.Canceling);
         }
 
         public async Task<Domain.Enums.TaskState> GetTaskState(Guid downloadTaskId)

@@ -50,7 +50,7 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework
             PackageType = x.PackageType,
             PublicPackageId = x.PublicPackageId,
             PublicAppId = x.Application.PublicApplicationId,
-            PublicPackageSourceId = x.Application.PackageSources.Single(y => (int)y.PackageType == (int)x.PackageType).PublicPackageSourceId,
+            PublicPackageSourceId = x.Application.PackageSources.Single(y => y.PackageType == x.PackageType).PublicPackageSourceId,
             Title = x.Title,
             CurrentState = x.CurrentState,
             SourceUrl = x.Url,
