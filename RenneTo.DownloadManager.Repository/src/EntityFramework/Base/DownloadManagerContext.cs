@@ -77,14 +77,14 @@ namespace RenneTo.DownloadManager.Repository.EntityFramework.Base
             // applied, so a configuration class only takes effect if its assembly is loaded and it
             // has a parameterless constructor.
             var configTypes = typeof(IEntityConfiguration);
-            var types = AppDomain.CurrentDomain.GetAssemblies()
+            var configurations = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(s => s.GetTypes())
                 .Where(p => p.IsClass && !p.IsAbstract && configTypes.IsAssignableFrom(p))
                 .Select(t => Activator.CreateInstance(t) as IEntityConfiguration);
 
-            foreach (var type in types)
+            foreach (var configuration in configurations)
             {
-                type?.AddConfiguration(modelBuilder);
+                configuration?.AddConfiguration(modelBuilder);
             }
         }
     }
