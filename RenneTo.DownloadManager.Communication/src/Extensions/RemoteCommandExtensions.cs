@@ -20,14 +20,14 @@ namespace RenneTo.DownloadManager.Communication.Extensions
         public static RemoteNotification NotificationSuccess(this IRemoteCommand command)
         {
             var response = new RemoteNotification(command.Command);
-            response.MetadataAddSuccesKey();
+            response.MetadataAddSuccessKey();
             return response;
         }
 
         public static RemoteClientNotification NotificationSuccess(this IRemoteClientCommand command)
         {
             var response = new RemoteClientNotification(command.Client, command.Command);
-            response.MetadataAddSuccesKey();
+            response.MetadataAddSuccessKey();
             return response;
         }
 
@@ -48,7 +48,7 @@ namespace RenneTo.DownloadManager.Communication.Extensions
         /// <summary>
         /// Uses Add, so calling this twice, or on metadata that already has "Success", throws.
         /// </summary>
-        private static void MetadataAddSuccesKey(this ICommand command)
+        private static void MetadataAddSuccessKey(this ICommand command)
         {
             command.Metadata.Add(SuccessKey, true);
         }
