@@ -67,9 +67,9 @@ namespace RenneTo.DownloadManager.Communication.Server
             _logger.LogInformation($"{nameof(PribevioTcpServer)} started: {SettingsTcp.IpAddress}:{SettingsTcp.Port}");
         }
 
-        private void ServerLogger(Severity arg1, string arg2)
+        private void ServerLogger(Severity severity, string message)
         {
-            _logger.LogDebug($"WatsonTcpServer: {arg1}: {arg2}");
+            _logger.LogDebug($"WatsonTcpServer: {severity}: {message}");
         }
 
         /// <summary>
