@@ -34,7 +34,7 @@ namespace RenneTo.DownloadManager
         {
             // Logging starts before the host is built so a failure in building the host can still
             // be written to the log.
-            LoggingHelper.Init(FilePaths.LogDir, "DownloadManager", "v1.0.1.1-gbc02987");
+            LoggingHelper.Init(FilePaths.LogDir, "DownloadManager", Constants.ApplicationVersion);
             _logger = LogManager.GetCurrentClassLogger();
             _logger.Info("Application Starting Up...");
             

@@ -131,7 +131,7 @@ namespace RenneTo.DownloadManager
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            _notifyIcon = new NotifyIconHelper("PRIBEVIO Download Manager", _applicationService);
+            _notifyIcon = new NotifyIconHelper(App.ApplicationTitle, _applicationService);
             _notifyIcon.Show += OnNotifyIconShow;
             _notifyIcon.AppFolder += OnNotifyIconAppFolder;
             _notifyIcon.DataFolder += OnNotifyIconDataFolder;

@@ -101,7 +101,7 @@ namespace RenneTo.DownloadManager.ViewModels
             var command = new RemoteCommand(CommandType.DMCheckUpdates.ToString(), null);
             command.AddMetadata(new DMCheckUpdatesInfo()
             {
-                ActualVersion = "v1.0.1.1-gbc02987",
+                ActualVersion = Constants.ApplicationVersion,
                 ForceInstall = true
             });
 

@@ -52,7 +52,7 @@ namespace RenneTo.DownloadManager.ViewModels
             }
         }
 
-        public static string ApplicationTitle => "PRIBEVIO Download Manager";
+        public static string ApplicationTitle => App.ApplicationTitle;
         public TabType ActiveTab
         {
             get { return _activeTab; }
