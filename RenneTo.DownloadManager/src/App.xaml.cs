@@ -50,9 +50,9 @@ namespace RenneTo.DownloadManager
                         // and the error is logged and rethrown.
                         configurationBuilder.AddJsonFile("appsettings.json", false);
                     })
-                    .ConfigureServices((@as, services) =>
+                    .ConfigureServices((hostContext, services) =>
                     {
-                        services.AddSettings(@as.Configuration);
+                        services.AddSettings(hostContext.Configuration);
                         services.AddHostedServices();
                         services.AddViewModels();
                         services.AddBusiness();

@@ -264,12 +264,12 @@ namespace RenneTo.DownloadManager
 
         private void OnTabPreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            var gridTab = (System.Windows.Controls.Border) sender;
-            var viewModel = (TabViewModel) gridTab.DataContext;
+            var tabBorder = (System.Windows.Controls.Border) sender;
+            var tabViewModel = (TabViewModel) tabBorder.DataContext;
 
-            if (DataContext is MainWindowViewModel viewModal)
+            if (DataContext is MainWindowViewModel viewModel)
             {
-                viewModal.ChangeActiveTab(viewModel.TabType);
+                viewModel.ChangeActiveTab(tabViewModel.TabType);
             }
         }
     }
