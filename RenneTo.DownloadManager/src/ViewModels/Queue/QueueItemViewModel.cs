@@ -60,7 +60,7 @@ namespace RenneTo.DownloadManager.ViewModels.Queue
         /// Depends on TaskState's numeric order: only states up to Downloading can be paused or
         /// cancelled.
         /// </summary>
-        public bool ChangeStatusIsVisible => (int)_model.State <= (int)TaskState.Downloading;
+        public bool ChangeStatusIsVisible => _model.State <= TaskState.Downloading;
         public bool PlayIsVisible => Status == QueueStatus.Queued;
         public bool StopIsVisible => Status == QueueStatus.InProgress;
         public int Progress
@@ -288,7 +288,7 @@ namespace RenneTo.DownloadManager.ViewModels.Queue
         private string CalculateEta()
         {
             var items = _etaMap.TakeLast(5).ToList();
-            var etaList = new List<double>();
+            var speeds = new List<double>();
             if (items.Count < 2)
             {
                 return $"Remaining: ... ";
@@ -303,12 +303,12 @@ namespace RenneTo.DownloadManager.ViewModels.Queue
                 // Two samples with the same timestamp cannot both be present, because they share a
                 // dictionary key, so the elapsed time between samples is never zero.
                 var speed = downloadedDelta / timeDelta.TotalSeconds;
-                etaList.Add(speed);
+                speeds.Add(speed);
             }
 
-            if (!etaList.Any()) return "-";
+            if (!speeds.Any()) return "-";
             
-            var avgSpeed = etaList.Average();
+            var avgSpeed = speeds.Average();
             if (avgSpeed <= 0) return "N/A";
 
             var remaining = (_model.DownloadProgress.TotalSize - _model.DownloadProgress.DowloadedSize) / avgSpeed;
